@@ -1,4 +1,3 @@
-using CoreText;
 using CoreGraphics;
 using Foundation;
 using AppKit;

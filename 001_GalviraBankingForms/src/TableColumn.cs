@@ -5,8 +5,6 @@ using CoreGraphics;
 using Foundation;
 using ObjCRuntime;
 using Galvira.FinModel;
-using Galvira.FinModelClient;
-using Galvira.AppTheme;
 using Galvira.AppBase;
 using Galvira.Mac;
 

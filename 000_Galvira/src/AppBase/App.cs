@@ -1,0 +1,140 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.Json;
+
+namespace Galvira.AppBase
+{
+	/// <summary>
+	/// The running application: its command line and its settings. The platform part derives from
+	/// it and is installed once with SetAppSingleton.
+	/// </summary>
+	public abstract class App
+	{
+		#region Data
+
+		private static App g_aSingleton;
+
+		private Assembly m_vAssembly;
+		private AppArgs m_aArgs;
+		private AppSettings m_aSettings;
+
+		#endregion
+
+		#region Singleton
+
+		public static App Singleton
+		{
+			get { return g_aSingleton; }
+		}
+
+		public static void SetAppSingleton(App aApp, Assembly vAssembly)
+		{
+			aApp.m_vAssembly = vAssembly;
+			aApp.m_aArgs = new AppArgs(Environment.GetCommandLineArgs().Skip(1).ToArray());
+			aApp.m_aSettings = new AppSettings(Path.Combine(aApp.GetAppDataFolder(), "Settings.json"));
+			g_aSingleton = aApp;
+		}
+
+		#endregion
+
+		#region Properties
+
+		public Assembly Assembly
+		{
+			get { return m_vAssembly; }
+		}
+
+		public string ProductName
+		{
+			get { return m_vAssembly.GetName().Name; }
+		}
+
+		public AppArgs Args
+		{
+			get { return m_aArgs; }
+		}
+
+		public AppSettings Settings
+		{
+			get { return m_aSettings; }
+		}
+
+		#endregion
+
+		#region Platform
+
+		/// <summary>
+		/// The folder of this user's application data for the product.
+		/// </summary>
+		protected abstract string GetAppDataFolder();
+
+		#endregion
+	}
+
+	/// <summary>
+	/// The options of the command line, such as "-Cmd".
+	/// </summary>
+	public sealed class AppArgs
+	{
+		private readonly string[] m_vsArgs;
+
+		public AppArgs(string[] vsArgs)
+		{
+			m_vsArgs = vsArgs;
+		}
+
+		public string[] Args
+		{
+			get { return m_vsArgs; }
+		}
+
+		public bool GetBoolOption(string sOption)
+		{
+			return m_vsArgs.Any(s => string.Equals(s, sOption, StringComparison.OrdinalIgnoreCase));
+		}
+	}
+
+	/// <summary>
+	/// Named text values of the user, kept in a plain file that each change rewrites.
+	/// </summary>
+	public sealed class AppSettings
+	{
+		private readonly string m_sFile;
+		private readonly Dictionary<string, string> m_vValues;
+
+		public AppSettings(string sFile)
+		{
+			m_sFile = sFile;
+			m_vValues = File.Exists(sFile) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(sFile)) : new Dictionary<string, string>();
+		}
+
+		public string GetValue(string sName)
+		{
+			string sValue;
+			lock (m_vValues)
+			{
+				return m_vValues.TryGetValue(sName, out sValue) ? sValue : null;
+			}
+		}
+
+		public void SetValue(string sName, string sValue)
+		{
+			lock (m_vValues)
+			{
+				if (sValue == null)
+				{
+					m_vValues.Remove(sName);
+				}
+				else
+				{
+					m_vValues[sName] = sValue;
+				}
+				Directory.CreateDirectory(Path.GetDirectoryName(m_sFile));
+				File.WriteAllText(m_sFile, JsonSerializer.Serialize(m_vValues));
+			}
+		}
+	}
+}

@@ -1,0 +1,20 @@
+using System;
+using System.Runtime.InteropServices;
+using AppKit;
+
+namespace Galvira.Forms.Elements
+{
+	/// <summary>
+	/// A read-only block of wrapped text.
+	/// </summary>
+	public class TextView : NSTextField
+	{
+		/// <summary>
+		/// The height sText needs when wrapped at nWidth; a null font is the system font.
+		/// </summary>
+		public static NFloat HeightOfText(string sText, NFloat nWidth, NSFont aFont)
+		{
+			return NSStringMetrics.Measure(sText, aFont ?? NSFont.SystemFontOfSize(NSFont.SystemFontSize), nWidth).Height;
+		}
+	}
+}

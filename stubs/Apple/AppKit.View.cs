@@ -1,0 +1,827 @@
+// Stand-in for Apple's AppKit and CoreAnimation (macOS only): views hold their frame, subviews and
+// state, controls their values and events. Text is measured by a plain rule (NSStringMetrics);
+// nothing is drawn.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using CoreAnimation;
+using CoreGraphics;
+using Foundation;
+using ObjCRuntime;
+
+namespace CoreAnimation
+{
+	public class CALayer : NSObject
+	{
+		public CGColor BackgroundColor { get; set; }
+		public CGColor BorderColor { get; set; }
+		public NFloat BorderWidth { get; set; }
+		public NFloat CornerRadius { get; set; }
+		public bool MasksToBounds { get; set; }
+	}
+}
+
+namespace AppKit
+{
+	[Flags]
+	public enum NSViewResizingMask : ulong
+	{
+		NotSizable = 0,
+		MinXMargin = 1,
+		WidthSizable = 2,
+		MaxXMargin = 4,
+		MinYMargin = 8,
+		HeightSizable = 16,
+		MaxYMargin = 32,
+	}
+
+	public enum NSTextAlignment : ulong { Left = 0, Right = 1, Center = 2, Justified = 3, Natural = 4 }
+	public enum NSLineBreakMode : ulong { ByWordWrapping = 0, CharWrapping = 1, Clipping = 2, TruncatingHead = 3, TruncatingTail = 4, TruncatingMiddle = 5 }
+	public enum NSImageAlignment : ulong { Center = 0, Top, TopLeft, TopRight, Left, Bottom, BottomLeft, BottomRight, Right }
+	public enum NSImageScale : ulong { ProportionallyDown = 0, AxesIndependently, None, ProportionallyUpOrDown }
+	public enum NSFocusRingType : ulong { Default = 0, None = 1, Exterior = 2 }
+	public enum NSCellStateValue : long { Mixed = -1, Off = 0, On = 1 }
+	public enum NSButtonType : ulong { MomentaryLightButton = 0, PushOnPushOff, Toggle, Switch, Radio, MomentaryChange, OnOff, MomentaryPushIn }
+	public enum NSLayoutConstraintOrientation : long { Horizontal = 0, Vertical = 1 }
+	public enum NSLayoutRelation : long { LessThanOrEqual = -1, Equal = 0, GreaterThanOrEqual = 1 }
+	public enum NSLayoutAttribute : long { NoAttribute = 0, Left = 1, Right, Top, Bottom, Leading, Trailing, Width, Height, CenterX, CenterY, LastBaseline, FirstBaseline = 12 }
+	[Flags]
+	public enum NSStringDrawingOptions : ulong { UsesLineFragmentOrigin = 1, UsesFontLeading = 2, DisableScreenFontSubstitution = 4, UsesDeviceMetrics = 8, OneShot = 16, TruncatesLastVisibleLine = 32 }
+
+	public static class NSFontWeight
+	{
+		public static readonly NFloat UltraLight = -0.8f;
+		public static readonly NFloat Thin = -0.6f;
+		public static readonly NFloat Light = -0.4f;
+		public static readonly NFloat Regular = 0;
+		public static readonly NFloat Medium = 0.23f;
+		public static readonly NFloat Semibold = 0.3f;
+		public static readonly NFloat Bold = 0.4f;
+		public static readonly NFloat Heavy = 0.56f;
+		public static readonly NFloat Black = 0.62f;
+	}
+
+	public class NSFont : NSObject
+	{
+		NSFont(NFloat nPointSize, NFloat nWeight)
+		{
+			PointSize = nPointSize;
+			Weight = nWeight;
+		}
+
+		public NFloat PointSize { get; }
+		public NFloat Weight { get; }
+
+		public static NFloat SystemFontSize => 13;
+		public static NFloat SmallSystemFontSize => 11;
+		public static NFloat LabelFontSize => 10;
+
+		public static NSFont SystemFontOfSize(NFloat nSize) => new NSFont(nSize, NSFontWeight.Regular);
+		public static NSFont SystemFontOfSize(NFloat nSize, NFloat nWeight) => new NSFont(nSize, nWeight);
+		public static NSFont BoldSystemFontOfSize(NFloat nSize) => new NSFont(nSize, NSFontWeight.Bold);
+		public static NSFont MonospacedDigitSystemFontOfSize(NFloat nSize, NFloat nWeight) => new NSFont(nSize, nWeight);
+	}
+
+	/// <summary>
+	/// The stand-in's plain text rule in place of a font engine: a line is ceil(1.2 x point size)
+	/// high and a character half the point size wide; wrapping breaks at spaces.
+	/// </summary>
+	public static class NSStringMetrics
+	{
+		public static NFloat LineHeight(NSFont aFont) => (NFloat)Math.Ceiling((double)aFont.PointSize * 1.2);
+		public static NFloat CharWidth(NSFont aFont) => aFont.PointSize / 2;
+
+		public static CGSize Measure(string sText, NSFont aFont, NFloat nMaxWidth)
+		{
+			int nMaxChars = nMaxWidth > 0 ? Math.Max(1, (int)(nMaxWidth / CharWidth(aFont))) : int.MaxValue;
+			int nLines = 0;
+			int nWidest = 0;
+			foreach (string sParagraph in (sText ?? string.Empty).Split('\n'))
+			{
+				int nLine = 0;
+				nLines++;
+				foreach (string sWord in sParagraph.Split(' '))
+				{
+					int nNeeded = nLine == 0 ? sWord.Length : nLine + 1 + sWord.Length;
+					if (nNeeded > nMaxChars && nLine > 0)
+					{
+						nWidest = Math.Max(nWidest, nLine);
+						nLines += 1 + (sWord.Length - 1) / nMaxChars;
+						nLine = (sWord.Length - 1) % nMaxChars + 1;
+					}
+					else
+					{
+						nLine = nNeeded;
+					}
+				}
+				nWidest = Math.Max(nWidest, Math.Min(nLine, nMaxChars));
+			}
+			return new CGSize(nWidest * CharWidth(aFont), nLines * LineHeight(aFont));
+		}
+	}
+
+	public class NSLayoutManager : NSObject
+	{
+		public NFloat GetDefaultLineHeight(NSFont aFont) => NSStringMetrics.LineHeight(aFont);
+	}
+
+	public class NSColor : NSObject
+	{
+		protected NSColor(NFloat r, NFloat g, NFloat b, NFloat a)
+		{
+			RedComponent = r;
+			GreenComponent = g;
+			BlueComponent = b;
+			AlphaComponent = a;
+		}
+
+		public NFloat RedComponent { get; }
+		public NFloat GreenComponent { get; }
+		public NFloat BlueComponent { get; }
+		public NFloat AlphaComponent { get; }
+
+		public CGColor CGColor => new CGColor(RedComponent, GreenComponent, BlueComponent, AlphaComponent);
+
+		public static NSColor FromRgba(NFloat r, NFloat g, NFloat b, NFloat a) => new NSColor(r, g, b, a);
+		public static NSColor FromRgb(NFloat r, NFloat g, NFloat b) => new NSColor(r, g, b, 1);
+		public static NSColor FromRgba(byte r, byte g, byte b, byte a) => new NSColor(r / 255f, g / 255f, b / 255f, a / 255f);
+		public static NSColor FromRgb(byte r, byte g, byte b) => FromRgba(r, g, b, (byte)255);
+		public static NSColor FromCalibratedRgba(NFloat r, NFloat g, NFloat b, NFloat a) => new NSColor(r, g, b, a);
+		public static NSColor FromWhite(NFloat w, NFloat a) => new NSColor(w, w, w, a);
+
+		public static NSColor Clear => new NSColor(0, 0, 0, 0);
+		public static NSColor Black => new NSColor(0, 0, 0, 1);
+		public static NSColor White => new NSColor(1, 1, 1, 1);
+		public static NSColor Red => new NSColor(1, 0, 0, 1);
+		public static NSColor Gray => new NSColor(0.5f, 0.5f, 0.5f, 1);
+		public static NSColor ControlText => Black;
+		public static NSColor SecondaryLabelColor => new NSColor(0, 0, 0, 0.5f);
+
+		public NSColor ColorWithAlphaComponent(NFloat nAlpha) => new NSColor(RedComponent, GreenComponent, BlueComponent, nAlpha);
+
+		/// <summary>Makes this the current context's fill and stroke colour.</summary>
+		public void Set()
+		{
+			if (NSGraphicsContext.CurrentContext != null)
+			{
+				NSGraphicsContext.CurrentContext.GraphicsPort.SetFillColor(CGColor);
+			}
+		}
+
+		public override bool Equals(object aOther) => aOther is NSColor c && c.RedComponent == RedComponent && c.GreenComponent == GreenComponent && c.BlueComponent == BlueComponent && c.AlphaComponent == AlphaComponent;
+		public override int GetHashCode() => HashCode.Combine(RedComponent, GreenComponent, BlueComponent, AlphaComponent);
+	}
+
+	public static class NSStringAttributeKey
+	{
+		public static readonly NSString Font = new NSString("NSFont");
+		public static readonly NSString ForegroundColor = new NSString("NSColor");
+		public static readonly NSString ParagraphStyle = new NSString("NSParagraphStyle");
+	}
+
+	public class NSParagraphStyle : NSObject
+	{
+		public NSLineBreakMode LineBreakMode { get; set; }
+		public NSTextAlignment Alignment { get; set; }
+	}
+
+	public class NSMutableParagraphStyle : NSParagraphStyle
+	{
+	}
+
+	public class NSAppearance : NSObject
+	{
+		NSAppearance(string sName)
+		{
+			Name = sName;
+		}
+
+		public string Name { get; }
+
+		public static readonly string NameAqua = "NSAppearanceNameAqua";
+		public static readonly string NameDarkAqua = "NSAppearanceNameDarkAqua";
+		public static readonly string NameVibrantDark = "NSAppearanceNameVibrantDark";
+		public static readonly string NameVibrantLight = "NSAppearanceNameVibrantLight";
+
+		public static NSAppearance GetAppearance(string sName) => new NSAppearance(sName);
+	}
+
+	/// <summary>The current drawing context: only what a view's DrawRect is handed while it draws.</summary>
+	public class NSGraphicsContext : NSObject
+	{
+		public NSGraphicsContext(CGContext aContext)
+		{
+			GraphicsPort = aContext;
+			CGContext = aContext;
+		}
+
+		public static NSGraphicsContext CurrentContext { get; set; }
+		public CGContext GraphicsPort { get; }
+		public CGContext CGContext { get; }
+
+		public void SaveGraphicsState()
+		{
+		}
+
+		public void RestoreGraphicsState()
+		{
+		}
+	}
+
+	/// <summary>A path that remembers its points; the stand-in strokes nothing.</summary>
+	public class NSBezierPath : NSObject
+	{
+		readonly List<CGPoint> m_vPoints = new List<CGPoint>();
+
+		public NFloat LineWidth { get; set; } = 1;
+
+		public void MoveTo(CGPoint tPoint) => m_vPoints.Add(tPoint);
+		public void LineTo(CGPoint tPoint) => m_vPoints.Add(tPoint);
+
+		public void SetLineDash(NFloat[] vPattern, NFloat nPhase)
+		{
+		}
+
+		public void Stroke()
+		{
+		}
+
+		public void Fill()
+		{
+		}
+
+		public static NSBezierPath FromRoundedRect(CGRect tRect, NFloat nXRadius, NFloat nYRadius)
+		{
+			NSBezierPath aPath = new NSBezierPath();
+			aPath.MoveTo(tRect.Location);
+			return aPath;
+		}
+	}
+
+	public class NSImage : NSObject
+	{
+		public NSImage()
+		{
+		}
+
+		public NSImage(CGSize tSize)
+		{
+			Size = tSize;
+		}
+
+		public NSImage(NSData aData)
+		{
+			Data = aData;
+		}
+
+		public NSImage(CGImage aImage, CGSize tSize)
+		{
+			CGImage = aImage;
+			Size = tSize;
+		}
+
+		public CGSize Size { get; set; }
+		public NSData Data { get; }
+		public CGImage CGImage { get; }
+		public bool Template { get; set; }
+		public string Name { get; set; }
+	}
+
+	public class NSLayoutConstraint : NSObject
+	{
+		public NSObject FirstItem { get; private set; }
+		public NSLayoutAttribute FirstAttribute { get; private set; }
+		public NSLayoutRelation Relation { get; private set; }
+		public NSObject SecondItem { get; private set; }
+		public NSLayoutAttribute SecondAttribute { get; private set; }
+		public NFloat Multiplier { get; private set; }
+		public NFloat Constant { get; set; }
+		public bool Active { get; set; } = true;
+
+		public static NSLayoutConstraint Create(NSObject aView1, NSLayoutAttribute nAttribute1, NSLayoutRelation nRelation, NSObject aView2, NSLayoutAttribute nAttribute2, NFloat nMultiplier, NFloat nConstant)
+		{
+			return new NSLayoutConstraint { FirstItem = aView1, FirstAttribute = nAttribute1, Relation = nRelation, SecondItem = aView2, SecondAttribute = nAttribute2, Multiplier = nMultiplier, Constant = nConstant };
+		}
+
+		public static NSLayoutConstraint Create(NSObject aView1, NSLayoutAttribute nAttribute1, NSLayoutRelation nRelation, NFloat nMultiplier, NFloat nConstant)
+		{
+			return Create(aView1, nAttribute1, nRelation, null, NSLayoutAttribute.NoAttribute, nMultiplier, nConstant);
+		}
+	}
+
+	public class NSResponder : NSObject
+	{
+		public NSResponder()
+		{
+		}
+
+		public NSResponder(NativeHandle aHandle) : base(aHandle)
+		{
+		}
+
+		public NSResponder NextResponder { get; set; }
+
+		public virtual bool AcceptsFirstResponder() => false;
+		public virtual bool BecomeFirstResponder() => true;
+		public virtual bool ResignFirstResponder() => true;
+		public virtual void KeyDown(NSEvent aEvent) => NextResponder?.KeyDown(aEvent);
+		public virtual void MouseDown(NSEvent aEvent) => NextResponder?.MouseDown(aEvent);
+	}
+
+	public class NSView : NSResponder
+	{
+		CGRect m_tFrame;
+		CGRect m_tBounds;
+		readonly List<NSView> m_vSubviews = new List<NSView>();
+		readonly List<NSLayoutConstraint> m_vConstraints = new List<NSLayoutConstraint>();
+		internal NSWindow m_aWindow;
+		CALayer m_aLayer;
+
+		public NSView()
+		{
+		}
+
+		public NSView(CGRect tFrame)
+		{
+			m_tFrame = tFrame;
+			m_tBounds = new CGRect(CGPoint.Empty, tFrame.Size);
+		}
+
+		public NSView(NativeHandle aHandle) : base(aHandle)
+		{
+		}
+
+		#region Geometry
+
+		public virtual CGRect Frame
+		{
+			get => m_tFrame;
+			set
+			{
+				CGSize tOld = m_tFrame.Size;
+				m_tFrame = value;
+				m_tBounds.Size = value.Size;
+				if (AutoresizesSubviews && (tOld.Width != value.Width || tOld.Height != value.Height))
+				{
+					ResizeSubviewsWithOldSize(tOld);
+				}
+			}
+		}
+
+		public virtual CGRect Bounds
+		{
+			get => m_tBounds;
+			set => m_tBounds = value;
+		}
+
+		public void SetFrameSize(CGSize tSize) => Frame = new CGRect(m_tFrame.Location, tSize);
+		public void SetFrameOrigin(CGPoint tPoint) => Frame = new CGRect(tPoint, m_tFrame.Size);
+		public void SetBoundsSize(CGSize tSize) => m_tBounds.Size = tSize;
+
+		public NSViewResizingMask AutoresizingMask { get; set; }
+		public bool AutoresizesSubviews { get; set; } = true;
+		public virtual bool IsFlipped => false;
+
+		/// <summary>Applies each subview's autoresizing mask to the change of this view's size.</summary>
+		public virtual void ResizeSubviewsWithOldSize(CGSize tOldSize)
+		{
+			NFloat dx = m_tFrame.Width - tOldSize.Width;
+			NFloat dy = m_tFrame.Height - tOldSize.Height;
+			foreach (NSView aView in m_vSubviews)
+			{
+				CGRect tFrame = aView.Frame;
+				NSViewResizingMask nMask = aView.AutoresizingMask;
+				if (nMask.HasFlag(NSViewResizingMask.WidthSizable))
+				{
+					tFrame.Width += dx;
+				}
+				else if (nMask.HasFlag(NSViewResizingMask.MinXMargin))
+				{
+					tFrame.X += dx;
+				}
+				if (nMask.HasFlag(NSViewResizingMask.HeightSizable))
+				{
+					tFrame.Height += dy;
+				}
+				else if (nMask.HasFlag(IsFlipped ? NSViewResizingMask.MaxYMargin : NSViewResizingMask.MinYMargin))
+				{
+					tFrame.Y += dy;
+				}
+				aView.Frame = tFrame;
+			}
+		}
+
+		public virtual CGSize IntrinsicContentSize => new CGSize(-1, -1);
+		public virtual CGSize FittingSize => m_tFrame.Size;
+
+		public void InvalidateIntrinsicContentSize()
+		{
+			NeedsLayout = true;
+		}
+
+		public bool TranslatesAutoresizingMaskIntoConstraints { get; set; } = true;
+
+		public void AddConstraint(NSLayoutConstraint aConstraint) => m_vConstraints.Add(aConstraint);
+		public void AddConstraints(NSLayoutConstraint[] vConstraints) => m_vConstraints.AddRange(vConstraints);
+		public NSLayoutConstraint[] Constraints => m_vConstraints.ToArray();
+
+		public void SetContentCompressionResistancePriority(float nPriority, NSLayoutConstraintOrientation nOrientation)
+		{
+		}
+
+		public void SetContentHuggingPriorityForOrientation(float nPriority, NSLayoutConstraintOrientation nOrientation)
+		{
+		}
+
+		#endregion
+
+		#region Hierarchy
+
+		public NSView Superview { get; private set; }
+		public NSView[] Subviews => m_vSubviews.ToArray();
+
+		public NSWindow Window => m_aWindow ?? Superview?.Window;
+
+		public virtual void AddSubview(NSView aView)
+		{
+			aView.RemoveFromSuperview();
+			m_vSubviews.Add(aView);
+			aView.Superview = this;
+			aView.NextResponder = this;
+		}
+
+		public void AddSubview(NSView aView, NSWindowOrderingMode nPlace, NSView aOther)
+		{
+			AddSubview(aView);
+		}
+
+		public virtual void RemoveFromSuperview()
+		{
+			if (Superview != null)
+			{
+				Superview.m_vSubviews.Remove(this);
+				Superview = null;
+			}
+		}
+
+		public bool IsDescendantOf(NSView aView)
+		{
+			for (NSView aNext = this; aNext != null; aNext = aNext.Superview)
+			{
+				if (aNext == aView)
+				{
+					return true;
+				}
+			}
+			return false;
+		}
+
+		#endregion
+
+		#region State
+
+		public virtual bool Hidden { get; set; }
+		public string Identifier { get; set; }
+		public nint Tag { get; set; }
+		public NSView NextKeyView { get; set; }
+		public NSAppearance Appearance { get; set; }
+		public string ToolTip { get; set; }
+		public NFloat AlphaValue { get; set; } = 1;
+
+		public bool WantsLayer { get; set; }
+
+		public CALayer Layer
+		{
+			get => m_aLayer ??= WantsLayer ? new CALayer() : null;
+			set => m_aLayer = value;
+		}
+
+		public bool AccessibilityElement { get; set; } = true;
+		public bool AccessibilityEnabled { get; set; } = true;
+		public string AccessibilityLabel { get; set; }
+		public string AccessibilityTitle { get; set; }
+		public string AccessibilityRole { get; set; }
+		public NSObject AccessibilityValue { get; set; }
+
+		#endregion
+
+		#region Display and layout
+
+		public bool NeedsDisplay { get; set; }
+		bool m_fNeedsLayout;
+
+		public bool NeedsLayout
+		{
+			get => m_fNeedsLayout;
+			set => m_fNeedsLayout = value;
+		}
+
+		public void NeedsToDraw(CGRect tRect) => NeedsDisplay = true;
+		public void SetNeedsDisplayInRect(CGRect tRect) => NeedsDisplay = true;
+
+		public virtual void DrawRect(CGRect tDirtyRect)
+		{
+		}
+
+		public virtual void Layout()
+		{
+		}
+
+		/// <summary>Lays out this view and its subviews where they asked for it.</summary>
+		public void LayoutSubtreeIfNeeded()
+		{
+			if (m_fNeedsLayout)
+			{
+				m_fNeedsLayout = false;
+				Layout();
+			}
+			foreach (NSView aView in m_vSubviews.ToArray())
+			{
+				aView.LayoutSubtreeIfNeeded();
+			}
+		}
+
+		public virtual void ViewDidMoveToWindow()
+		{
+		}
+
+		public virtual void UpdateTrackingAreas()
+		{
+		}
+
+		#endregion
+	}
+
+	public class NSControl : NSView
+	{
+		string m_sStringValue = string.Empty;
+
+		public NSControl()
+		{
+		}
+
+		public NSControl(CGRect tFrame) : base(tFrame)
+		{
+		}
+
+		public NSControl(NativeHandle aHandle) : base(aHandle)
+		{
+		}
+
+		public event EventHandler Activated;
+
+		public virtual string StringValue
+		{
+			get => m_sStringValue;
+			set => m_sStringValue = value ?? string.Empty;
+		}
+
+		public virtual bool Enabled { get; set; } = true;
+		public NSFont Font { get; set; } = NSFont.SystemFontOfSize(NSFont.SystemFontSize);
+		public NSTextAlignment Alignment { get; set; }
+		public NSLineBreakMode LineBreakMode { get; set; } = NSLineBreakMode.Clipping;
+		public NSAttributedString AttributedStringValue { get; set; }
+
+		/// <summary>Sends the control's action, as a click or Return does.</summary>
+		public virtual void PerformClick(NSObject aSender)
+		{
+			if (Enabled)
+			{
+				OnActivated();
+			}
+		}
+
+		protected void OnActivated()
+		{
+			Activated?.Invoke(this, EventArgs.Empty);
+		}
+
+		/// <summary>The size the text needs; a width above 0 wraps a wrapping control's text at it.</summary>
+		public virtual CGSize SizeThatFits(CGSize tSize)
+		{
+			bool fWraps = LineBreakMode == NSLineBreakMode.ByWordWrapping || LineBreakMode == NSLineBreakMode.CharWrapping;
+			return NSStringMetrics.Measure(StringValue, Font, fWraps ? tSize.Width : 0);
+		}
+
+		public void SizeToFit()
+		{
+			SetFrameSize(SizeThatFits(new CGSize(0, 0)));
+		}
+	}
+
+	public class NSTextField : NSControl
+	{
+		public NSTextField()
+		{
+		}
+
+		public NSTextField(CGRect tFrame) : base(tFrame)
+		{
+		}
+
+		public NSTextField(NativeHandle aHandle) : base(aHandle)
+		{
+		}
+
+		public event EventHandler Changed;
+
+		public NSColor TextColor { get; set; }
+		public NSColor BackgroundColor { get; set; }
+		public bool DrawsBackground { get; set; }
+		public bool Selectable { get; set; } = true;
+		public bool Editable { get; set; } = true;
+		public bool Bordered { get; set; } = true;
+		public bool Bezeled { get; set; } = true;
+		public string PlaceholderString { get; set; }
+		public bool UsesSingleLineMode { get; set; }
+		public nint MaximumNumberOfLines { get; set; }
+		public NFloat PreferredMaxLayoutWidth { get; set; }
+
+		/// <summary>Types the text into the field as a user does: the value changes and Changed is raised.</summary>
+		public void TypeText(string sText)
+		{
+			StringValue = sText;
+			Changed?.Invoke(this, EventArgs.Empty);
+		}
+	}
+
+	public class NSButton : NSControl
+	{
+		NSButtonType m_nType;
+
+		public NSButton()
+		{
+		}
+
+		public NSButton(CGRect tFrame) : base(tFrame)
+		{
+		}
+
+		public NSButton(NativeHandle aHandle) : base(aHandle)
+		{
+		}
+
+		public string Title { get; set; } = string.Empty;
+		public NSAttributedString AttributedTitle { get; set; }
+		public NSCellStateValue State { get; set; }
+		public string KeyEquivalent { get; set; } = string.Empty;
+		public NSFocusRingType FocusRingType { get; set; }
+		public NSImage Image { get; set; }
+		public bool Bordered { get; set; } = true;
+		public NSButtonType ButtonType => m_nType;
+
+		public void SetButtonType(NSButtonType nType)
+		{
+			m_nType = nType;
+		}
+
+		/// <summary>
+		/// A switch or toggle flips its state; a radio button turns on and turns off the radio
+		/// buttons beside it in the same superview. Then the action is sent.
+		/// </summary>
+		public override void PerformClick(NSObject aSender)
+		{
+			if (!Enabled)
+			{
+				return;
+			}
+			if (m_nType == NSButtonType.Radio)
+			{
+				State = NSCellStateValue.On;
+				foreach (NSButton aOther in Superview?.Subviews.OfType<NSButton>() ?? Enumerable.Empty<NSButton>())
+				{
+					if (aOther != this && aOther.m_nType == NSButtonType.Radio)
+					{
+						aOther.State = NSCellStateValue.Off;
+					}
+				}
+			}
+			else if (m_nType == NSButtonType.Switch || m_nType == NSButtonType.PushOnPushOff || m_nType == NSButtonType.Toggle || m_nType == NSButtonType.OnOff)
+			{
+				State = State == NSCellStateValue.On ? NSCellStateValue.Off : NSCellStateValue.On;
+			}
+			OnActivated();
+		}
+
+		public override string StringValue
+		{
+			get => Title;
+			set => Title = value;
+		}
+	}
+
+	public class NSImageView : NSControl
+	{
+		public NSImageView()
+		{
+		}
+
+		public NSImageView(CGRect tFrame) : base(tFrame)
+		{
+		}
+
+		public NSImage Image { get; set; }
+		public NSImageAlignment ImageAlignment { get; set; }
+		public NSImageScale ImageScaling { get; set; }
+	}
+
+	public class NSViewController : NSResponder
+	{
+		NSView m_aView;
+
+		public NSViewController()
+		{
+		}
+
+		public NSViewController(NativeHandle aHandle) : base(aHandle)
+		{
+		}
+
+		public virtual NSView View
+		{
+			get
+			{
+				if (m_aView == null)
+				{
+					LoadView();
+					if (m_aView != null)
+					{
+						ViewDidLoad();
+					}
+				}
+				return m_aView;
+			}
+			set => m_aView = value;
+		}
+
+		public string Title { get; set; }
+		public NSViewController PresentingViewController { get; internal set; }
+
+		public virtual void LoadView()
+		{
+		}
+
+		public virtual void ViewDidLoad()
+		{
+		}
+
+		public virtual void ViewWillAppear()
+		{
+		}
+
+		public virtual void ViewDidAppear()
+		{
+		}
+
+		public virtual void ViewWillDisappear()
+		{
+		}
+
+		public virtual void ViewDidDisappear()
+		{
+		}
+	}
+}
+
+namespace AppKit
+{
+	[Flags]
+	public enum NSEventModifierMask : ulong
+	{
+		AlphaShiftKeyMask = 65536,
+		ShiftKeyMask = 131072,
+		ControlKeyMask = 262144,
+		AlternateKeyMask = 524288,
+		CommandKeyMask = 1048576,
+		NumericPadKeyMask = 2097152,
+		HelpKeyMask = 4194304,
+		FunctionKeyMask = 8388608,
+		DeviceIndependentModifierFlagsMask = 4294901760,
+	}
+
+	public enum NSEventType : ulong { LeftMouseDown = 1, LeftMouseUp = 2, RightMouseDown = 3, RightMouseUp = 4, MouseMoved = 5, KeyDown = 10, KeyUp = 11, FlagsChanged = 12, ScrollWheel = 22 }
+
+	/// <summary>A keyboard or mouse event as the program is handed it.</summary>
+	public class NSEvent : NSObject
+	{
+		public NSEventType Type { get; private set; }
+		public CGPoint LocationInWindow { get; private set; }
+		public NSEventModifierMask ModifierFlags { get; private set; }
+		public string Characters { get; private set; } = string.Empty;
+		public string CharactersIgnoringModifiers { get; private set; } = string.Empty;
+		public ushort KeyCode { get; private set; }
+		public nint ClickCount { get; private set; }
+		public NSWindow Window { get; private set; }
+
+		public static NSEvent KeyEvent(NSEventType nType, CGPoint tLocation, NSEventModifierMask nFlags, double nTime, nint nWindowNumber, NSGraphicsContext aContext, string sCharacters, string sCharactersIgnoringModifiers, bool fRepeat, ushort nKeyCode)
+		{
+			return new NSEvent { Type = nType, LocationInWindow = tLocation, ModifierFlags = nFlags, Characters = sCharacters, CharactersIgnoringModifiers = sCharactersIgnoringModifiers, KeyCode = nKeyCode };
+		}
+
+		public static NSEvent MouseEvent(NSEventType nType, CGPoint tLocation, NSEventModifierMask nFlags, double nTime, nint nWindowNumber, NSGraphicsContext aContext, nint nEventNumber, nint nClickCount, float nPressure)
+		{
+			return new NSEvent { Type = nType, LocationInWindow = tLocation, ModifierFlags = nFlags, ClickCount = nClickCount };
+		}
+	}
+}
