@@ -662,7 +662,7 @@ namespace AppKit
 		{
 		}
 
-		public string Title { get; set; } = string.Empty;
+		public virtual string Title { get; set; } = string.Empty;
 		public NSAttributedString AttributedTitle { get; set; }
 		public NSCellStateValue State { get; set; }
 		public string KeyEquivalent { get; set; } = string.Empty;

@@ -441,6 +441,7 @@ namespace AppKit
 		public NSMenuItem[] Items => m_vItems.ToArray();
 		public nint Count => m_vItems.Count;
 		public bool AutoEnablesItems { get; set; } = true;
+		internal NSPopUpButton PopUpButton;
 
 		public void AddItem(NSMenuItem aItem) => InsertItem(aItem, m_vItems.Count);
 
@@ -473,7 +474,14 @@ namespace AppKit
 		/// <summary>Picks the item at nIndex as a click does: its action runs when it is enabled.</summary>
 		public void PerformActionForItem(nint nIndex)
 		{
-			ItemAt(nIndex)?.PerformAction();
+			if (PopUpButton != null)
+			{
+				PopUpButton.Pick(nIndex);
+			}
+			else
+			{
+				ItemAt(nIndex)?.PerformAction();
+			}
 		}
 	}
 

@@ -1,0 +1,132 @@
+using System;
+using Galvira.World;
+
+namespace Galvira.FinModel
+{
+	#region AcctTypes
+
+	/// <summary>The kinds of account.</summary>
+	public enum AcctTypes
+	{
+		Giro,
+		Savings,
+		CreditCard,
+		Depot,
+		Cash,
+		Loan,
+		Crypto,
+	}
+
+	/// <summary>Names and currency kinds of the account types.</summary>
+	public static class AcctType
+	{
+		/// <summary>The English name of the account type.</summary>
+		public static string GetName(AcctTypes nType)
+		{
+			switch (nType)
+			{
+				case AcctTypes.Giro: return "Current Account";
+				case AcctTypes.Savings: return "Savings Account";
+				case AcctTypes.CreditCard: return "Credit Card";
+				case AcctTypes.Depot: return "Securities Account";
+				case AcctTypes.Cash: return "Cash Account";
+				case AcctTypes.Loan: return "Loan Account";
+				case AcctTypes.Crypto: return "Crypto Wallet";
+				default: throw new ArgumentOutOfRangeException(nameof(nType), nType, null);
+			}
+		}
+
+		/// <summary>The kinds of currency an account of this type may hold.</summary>
+		public static CurrencyTypes GetCurrencyTypes(AcctTypes nType)
+		{
+			return nType == AcctTypes.Crypto ? CurrencyTypes.Crypto : CurrencyTypes.Fiat;
+		}
+	}
+
+	#endregion
+
+	#region BankingMethods
+
+	/// <summary>How an account is kept up to date.</summary>
+	public enum BankingMethods
+	{
+		None,
+		FinTS,
+		Email,
+		Offline,
+	}
+
+	#endregion
+
+	#region Acct
+
+	/// <summary>An account of the wallet.</summary>
+	public class Acct : ModelObject
+	{
+		private readonly AcctTypes m_nAcctType;
+		private string m_sAcctName;
+		private string m_sCurrencyCode;
+		private BankingMethods m_nBankingMethod;
+
+		public Acct(Model aModel, AcctTypes nType) : base(aModel)
+		{
+			m_nAcctType = nType;
+		}
+
+		public AcctTypes AcctType
+		{
+			get { return m_nAcctType; }
+		}
+
+		public string AcctName
+		{
+			get { return m_sAcctName; }
+			set
+			{
+				if (m_sAcctName != value)
+				{
+					m_sAcctName = value;
+					OnChanged();
+				}
+			}
+		}
+
+		public string CurrencyCode
+		{
+			get { return m_sCurrencyCode; }
+			set
+			{
+				if (m_sCurrencyCode != value)
+				{
+					m_sCurrencyCode = value;
+					OnChanged();
+				}
+			}
+		}
+
+		public BankingMethods BankingMethod
+		{
+			get { return m_nBankingMethod; }
+			set
+			{
+				if (m_nBankingMethod != value)
+				{
+					m_nBankingMethod = value;
+					OnChanged();
+				}
+			}
+		}
+
+		/// <summary>"name · type name · currency"; parts that are not set are left out.</summary>
+		public string AcctInfoDisplayString
+		{
+			get
+			{
+				string[] vParts = { m_sAcctName, FinModel.AcctType.GetName(m_nAcctType), m_sCurrencyCode };
+				return string.Join(" · ", Array.FindAll(vParts, sPart => !string.IsNullOrEmpty(sPart)));
+			}
+		}
+	}
+
+	#endregion
+}

@@ -1,0 +1,186 @@
+// Stand-in for Apple's AppKit controls (macOS only): pop-up buttons, secure fields, date pickers
+// and the save panel hold their values; a pick from a pop-up's menu selects the item and sends
+// the action.
+using System;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using CoreGraphics;
+using Foundation;
+using ObjCRuntime;
+
+namespace AppKit
+{
+	public class NSPopUpButton : NSButton
+	{
+		NSMenu m_aMenu;
+		nint m_nSelected = -1;
+
+		public NSPopUpButton()
+		{
+			Menu = new NSMenu();
+		}
+
+		public NSPopUpButton(CGRect tFrame, bool fPullsDown) : base(tFrame)
+		{
+			PullsDown = fPullsDown;
+			Menu = new NSMenu();
+		}
+
+		public bool PullsDown { get; set; }
+
+		public NSMenu Menu
+		{
+			get => m_aMenu;
+			set
+			{
+				m_aMenu = value;
+				m_aMenu.PopUpButton = this;
+				m_nSelected = m_aMenu.Count > 0 ? 0 : -1;
+			}
+		}
+
+		public nint ItemCount => m_aMenu.Count;
+		public NSMenuItem[] Items() => m_aMenu.Items;
+		public nint IndexOfSelectedItem => m_nSelected < m_aMenu.Count ? m_nSelected : -1;
+		public NSMenuItem SelectedItem => m_aMenu.ItemAt(IndexOfSelectedItem);
+		public string TitleOfSelectedItem => SelectedItem?.Title;
+
+		public void AddItem(string sTitle)
+		{
+			m_aMenu.AddItem(new NSMenuItem(sTitle));
+			if (m_nSelected < 0)
+			{
+				m_nSelected = 0;
+			}
+		}
+
+		public void AddItems(string[] vsTitles)
+		{
+			foreach (string sTitle in vsTitles)
+			{
+				AddItem(sTitle);
+			}
+		}
+
+		public void RemoveAllItems()
+		{
+			m_aMenu.RemoveAllItems();
+			m_nSelected = -1;
+		}
+
+		public NSMenuItem ItemAtIndex(nint nIndex) => m_aMenu.ItemAt(nIndex);
+
+		public void SelectItem(nint nIndex)
+		{
+			m_nSelected = nIndex;
+		}
+
+		public void SelectItem(NSMenuItem aItem)
+		{
+			m_nSelected = m_aMenu.IndexOf(aItem);
+		}
+
+		public void SelectItemWithTitle(string sTitle)
+		{
+			m_nSelected = m_aMenu.IndexOf(m_aMenu.ItemWithTitle(sTitle));
+		}
+
+		public override string Title
+		{
+			get => TitleOfSelectedItem ?? string.Empty;
+			set
+			{
+			}
+		}
+
+		/// <summary>The user picks the item at nIndex: it is selected, and the action is sent.</summary>
+		internal void Pick(nint nIndex)
+		{
+			if (Enabled && m_aMenu.ItemAt(nIndex) is NSMenuItem aItem && aItem.Enabled)
+			{
+				m_nSelected = nIndex;
+				aItem.PerformAction();
+				OnActivated();
+			}
+		}
+	}
+
+	public class NSSecureTextField : NSTextField
+	{
+		public NSSecureTextField()
+		{
+		}
+
+		public NSSecureTextField(CGRect tFrame) : base(tFrame)
+		{
+		}
+	}
+
+	[Flags]
+	public enum NSDatePickerElementFlags : ulong { HourMinute = 12, HourMinuteSecond = 14, TimeZone = 16, YearMonthDate = 224, YearMonthDateDay = 192, Era = 256 }
+	public enum NSDatePickerStyle : ulong { TextFieldAndStepper = 0, ClockAndCalendar = 1, TextField = 2 }
+
+	public class NSDatePicker : NSControl
+	{
+		NSDate m_aDateValue = NSDate.Now;
+
+		public NSDatePicker()
+		{
+		}
+
+		public NSDatePicker(CGRect tFrame) : base(tFrame)
+		{
+		}
+
+		public NSDatePickerElementFlags DatePickerElements { get; set; }
+		public NSDatePickerStyle DatePickerStyle { get; set; }
+
+		public NSDate DateValue
+		{
+			get => m_aDateValue;
+			set => m_aDateValue = value;
+		}
+
+		/// <summary>The user sets a date: the value changes and the action is sent.</summary>
+		public void PickDate(DateTime tDate)
+		{
+			DateValue = (NSDate)tDate;
+			OnActivated();
+		}
+	}
+
+	/// <summary>
+	/// The save panel: RunModal runs a modal session in which the user (a queued action here)
+	/// names the file and presses Ok or Cancel.
+	/// </summary>
+	public class NSSavePanel : NSPanel
+	{
+		public static NSSavePanel SavePanel => new NSSavePanel { Title = "Save" };
+
+		public string NameFieldStringValue { get; set; } = string.Empty;
+		public NSUrl DirectoryUrl { get; set; } = NSUrl.FromFilename(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
+		public string[] AllowedFileTypes { get; set; }
+		public string Message { get; set; }
+		public bool CanCreateDirectories { get; set; }
+
+		public NSUrl Url => NSUrl.FromFilename(Path.Combine(DirectoryUrl.Path, NameFieldStringValue));
+
+		public nint RunModal()
+		{
+			return NSApplication.SharedApplication.RunModalForWindow(this) == (nint)NSModalResponse.OK ? 1 : 0;
+		}
+
+		public void Ok(NSObject aSender)
+		{
+			NSApplication.SharedApplication.StopModalWithCode((nint)NSModalResponse.OK);
+			OrderOut(aSender);
+		}
+
+		public void Cancel(NSObject aSender)
+		{
+			NSApplication.SharedApplication.StopModalWithCode((nint)NSModalResponse.Cancel);
+			OrderOut(aSender);
+		}
+	}
+}
