@@ -160,6 +160,13 @@ namespace AppKit
 
 		public NSColor ColorWithAlphaComponent(NFloat nAlpha) => new NSColor(RedComponent, GreenComponent, BlueComponent, nAlpha);
 
+		/// <summary>This colour mixed with nFraction of aColor.</summary>
+		public NSColor BlendedColor(NFloat nFraction, NSColor aColor)
+		{
+			NFloat Mix(NFloat a, NFloat b) => a + (b - a) * nFraction;
+			return new NSColor(Mix(RedComponent, aColor.RedComponent), Mix(GreenComponent, aColor.GreenComponent), Mix(BlueComponent, aColor.BlueComponent), Mix(AlphaComponent, aColor.AlphaComponent));
+		}
+
 		/// <summary>Makes this the current context's fill and stroke colour.</summary>
 		public void Set()
 		{
@@ -280,6 +287,9 @@ namespace AppKit
 			CGImage = aImage;
 			Size = tSize;
 		}
+
+		/// <summary>The stand-in has no images in its bundle: each name gives a blank 16 by 16 image of that name.</summary>
+		public static NSImage ImageNamed(string sName) => string.IsNullOrEmpty(sName) ? null : new NSImage(new CGSize(16, 16)) { Name = sName };
 
 		public CGSize Size { get; set; }
 		public NSData Data { get; }

@@ -15,12 +15,22 @@ namespace Galvira.AppBase
 		System11Medium,
 	}
 
+	/// <summary>The named colours of the theme.</summary>
+	public enum AppThemeColors
+	{
+		Secondary,
+		Success,
+		Warning,
+		Error,
+		Branding,
+	}
+
 	/// <summary>
 	/// The theme of the application: the platform's theme object is installed once as Singleton.
 	/// </summary>
 	public abstract class AppThemeImplBase
 	{
-		public static AppThemeImplBase Singleton { get; set; }
+		public static AppThemeImplBase<NSColor> Singleton { get; set; }
 
 		public bool IsLightTheme { get; set; } = true;
 	}
@@ -33,6 +43,18 @@ namespace Galvira.AppBase
 		public static new AppThemeImplBase<TColor> Singleton
 		{
 			get { return AppThemeImplBase.Singleton as AppThemeImplBase<TColor>; }
+		}
+
+		public TColor GetColor(AppThemeColors nColor)
+		{
+			switch (nColor)
+			{
+				case AppThemeColors.Success: return ShinyColorTextPlusAmount;
+				case AppThemeColors.Error: return ShinyColorTextMinusAmount;
+				case AppThemeColors.Warning: return _Color(0xE65100FF, 0xFFB74DFF);
+				case AppThemeColors.Branding: return ShinyColorBranding;
+				default: return ShinyColorTextSecondary;
+			}
 		}
 
 		#region Colours

@@ -242,6 +242,13 @@ namespace Galvira.Forms
 			return aButton;
 		}
 
+		public NSButton CreateAccessoryButton(NSImage aImage)
+		{
+			NSButton aButton = CreateAccessoryButton(FormAccessory.Choose);
+			aButton.Image = aImage;
+			return aButton;
+		}
+
 		/// <summary>The marker shows while a mandatory value is missing.</summary>
 		public void SetUpMandatoryButton(NSButton aButton)
 		{
