@@ -335,8 +335,22 @@ namespace AppKit
 		public virtual bool AcceptsFirstResponder() => false;
 		public virtual bool BecomeFirstResponder() => true;
 		public virtual bool ResignFirstResponder() => true;
+		public NSMenu Menu { get; set; }
+
 		public virtual void KeyDown(NSEvent aEvent) => NextResponder?.KeyDown(aEvent);
+		public virtual bool PerformKeyEquivalent(NSEvent aEvent) => false;
 		public virtual void MouseDown(NSEvent aEvent) => NextResponder?.MouseDown(aEvent);
+		public virtual void RightMouseDown(NSEvent aEvent) => NextResponder?.RightMouseDown(aEvent);
+		public virtual void MouseMoved(NSEvent aEvent)
+		{
+		}
+		public virtual void MouseEntered(NSEvent aEvent)
+		{
+		}
+		public virtual void MouseExited(NSEvent aEvent)
+		{
+		}
+		public virtual NSMenu MenuForEvent(NSEvent aEvent) => Menu;
 	}
 
 	public class NSView : NSResponder
@@ -386,6 +400,27 @@ namespace AppKit
 		}
 
 		public void SetFrameSize(CGSize tSize) => Frame = new CGRect(m_tFrame.Location, tSize);
+
+		/// <summary>The point in this view's coordinates of a point in aView's (the window's when null); y runs down everywhere here.</summary>
+		public CGPoint ConvertPointFromView(CGPoint tPoint, NSView aView)
+		{
+			CGPoint tFrom = aView?._OriginInWindow() ?? CGPoint.Empty;
+			CGPoint tTo = _OriginInWindow();
+			return new CGPoint(tPoint.X + tFrom.X - tTo.X, tPoint.Y + tFrom.Y - tTo.Y);
+		}
+
+		CGPoint _OriginInWindow()
+		{
+			NFloat x = 0, y = 0;
+			for (NSView aView = this; aView != null; aView = aView.Superview)
+			{
+				x += aView.Frame.X - aView.Bounds.X;
+				y += aView.Frame.Y - aView.Bounds.Y;
+			}
+			return new CGPoint(x, y);
+		}
+
+		public CGRect VisibleRect() => m_tBounds;
 		public void SetFrameOrigin(CGPoint tPoint) => Frame = new CGRect(tPoint, m_tFrame.Size);
 		public void SetBoundsSize(CGSize tSize) => m_tBounds.Size = tSize;
 
