@@ -159,7 +159,7 @@ namespace AppKit
 		public static NSSavePanel SavePanel => new NSSavePanel { Title = "Save" };
 
 		public string NameFieldStringValue { get; set; } = string.Empty;
-		public NSUrl DirectoryUrl { get; set; } = NSUrl.FromFilename(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
+		public NSUrl DirectoryUrl { get; set; } = NSUrl.FromFilename(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile, Environment.SpecialFolderOption.DoNotVerify));
 		public string[] AllowedFileTypes { get; set; }
 		public string Message { get; set; }
 		public bool CanCreateDirectories { get; set; }

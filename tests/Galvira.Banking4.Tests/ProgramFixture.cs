@@ -18,6 +18,7 @@ namespace Galvira.Banking4.Tests
 
 		static Program()
 		{
+			Directory.CreateDirectory(DataFolder);
 			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", DataFolder);
 			Environment.SetEnvironmentVariable("HOME", DataFolder);
 			NSApplication.Init();
