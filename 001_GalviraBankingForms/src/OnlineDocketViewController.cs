@@ -5,7 +5,6 @@ using Foundation;
 using Galvira.AppBase;
 using Galvira.FinModel;
 using Galvira.Forms;
-using Galvira.Forms.Mac;
 using Galvira.Mac;
 using Galvira.Forms.Elements;
 using Galvira.BluetoothHHD;
@@ -13,7 +12,6 @@ using Galvira.AuthUI;
 
 using System;
 using System.Collections.Generic;
-using Galvira.SevDesk;
 using Galvira.Sepa;
 using Galvira.Sepa.VerificationOfPayee;
 

@@ -24,6 +24,11 @@ namespace Foundation
 			m_vIndexes.Add((nuint)nIndex);
 		}
 
+		public NSIndexSet(nuint nIndex)
+		{
+			m_vIndexes.Add(nIndex);
+		}
+
 		public NSIndexSet(IEnumerable<nuint> vIndexes)
 		{
 			m_vIndexes.UnionWith(vIndexes);

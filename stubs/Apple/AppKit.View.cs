@@ -124,6 +124,8 @@ namespace AppKit
 	public class NSLayoutManager : NSObject
 	{
 		public NFloat GetDefaultLineHeight(NSFont aFont) => NSStringMetrics.LineHeight(aFont);
+
+		public NSTextContainer[] TextContainers { get; } = new[] { new NSTextContainer() };
 	}
 
 	public class NSColor : NSObject
@@ -421,11 +423,26 @@ namespace AppKit
 		}
 
 		public CGRect VisibleRect() => m_tBounds;
+
+		/// <summary>Scrolls the clip view around this view, if any, so that tPoint is at its origin.</summary>
+		public void ScrollPoint(CGPoint tPoint)
+		{
+			if (Superview is NSClipView aClipView)
+			{
+				aClipView.Bounds = new CGRect(tPoint, aClipView.Bounds.Size);
+			}
+		}
 		public void SetFrameOrigin(CGPoint tPoint) => Frame = new CGRect(tPoint, m_tFrame.Size);
 		public void SetBoundsSize(CGSize tSize) => m_tBounds.Size = tSize;
 
 		public NSViewResizingMask AutoresizingMask { get; set; }
 		public bool AutoresizesSubviews { get; set; } = true;
+
+		public bool AutosizesSubviews
+		{
+			get => AutoresizesSubviews;
+			set => AutoresizesSubviews = value;
+		}
 		public virtual bool IsFlipped => false;
 
 		/// <summary>Applies each subview's autoresizing mask to the change of this view's size.</summary>
@@ -683,6 +700,12 @@ namespace AppKit
 		public nint MaximumNumberOfLines { get; set; }
 		public NFloat PreferredMaxLayoutWidth { get; set; }
 
+		/// <summary>Selects the field's text for the user's next typing, which replaces it.</summary>
+		public void SelectText(NSObject aSender)
+		{
+			Window?.MakeFirstResponder(this);
+		}
+
 		/// <summary>Types the text into the field as a user does: the value changes and Changed is raised.</summary>
 		public void TypeText(string sText)
 		{
@@ -714,6 +737,7 @@ namespace AppKit
 		public NSFocusRingType FocusRingType { get; set; }
 		public NSImage Image { get; set; }
 		public bool Bordered { get; set; } = true;
+		public bool IgnoresMultiClick { get; set; }
 		public NSButtonType ButtonType => m_nType;
 
 		public void SetButtonType(NSButtonType nType)

@@ -224,6 +224,7 @@ namespace AppKit
 
 		public void EndSheet(NSWindow aSheet) => NSApplication.SharedApplication.EndSheet(aSheet);
 		public void EndSheet(NSWindow aSheet, nint nCode) => NSApplication.SharedApplication.EndSheet(aSheet, nCode);
+		public void EndSheet(NSWindow aSheet, NSModalResponse nCode) => NSApplication.SharedApplication.EndSheet(aSheet, (nint)nCode);
 	}
 
 	public class NSPanel : NSWindow
@@ -398,6 +399,7 @@ namespace AppKit
 	public class NSAlert : NSObject
 	{
 		readonly List<NSButton> m_vButtons = new List<NSButton>();
+		NSWindow m_aWindow;
 
 		public string MessageText { get; set; } = string.Empty;
 		public string InformativeText { get; set; } = string.Empty;
@@ -409,6 +411,39 @@ namespace AppKit
 			NSButton aButton = new NSButton { Title = sTitle };
 			m_vButtons.Add(aButton);
 			return aButton;
+		}
+
+		/// <summary>The alert's window, with its buttons, made when first asked for; its title is the message.</summary>
+		public NSWindow Window
+		{
+			get
+			{
+				if (m_aWindow == null)
+				{
+					m_aWindow = new NSPanel(new CGRect(0, 0, 420, 120), NSWindowStyle.Titled, NSBackingStore.Buffered, false) { Title = MessageText };
+					for (int n = 0; n < m_vButtons.Count; n++)
+					{
+						nint nCode = 1000 + n;
+						m_vButtons[n].Activated += (sender, e) => NSApplication.SharedApplication.EndSheet(m_aWindow, nCode);
+						m_aWindow.ContentView.AddSubview(m_vButtons[n]);
+					}
+				}
+				return m_aWindow;
+			}
+		}
+
+		/// <summary>
+		/// Shows the alert as a sheet on aParent. A click on a button ends it, and the handler gets
+		/// 1000 for the first button, 1001 for the second; an EndSheet from the program passes its code.
+		/// </summary>
+		public void BeginSheetForResponse(NSWindow aParent, Action<nint> aHandler)
+		{
+			NSWindow aWindow = Window;
+			NSApplication.SharedApplication.BeginSheet(aWindow, aParent, nCode =>
+			{
+				aWindow.OrderOut(this);
+				aHandler?.Invoke(nCode);
+			});
 		}
 
 		/// <summary>

@@ -272,6 +272,7 @@ namespace Foundation
 		static Thread g_aMainThread = Thread.CurrentThread;
 
 		public static NSThread MainThread { get; } = new NSThread();
+		public static NSThread Current => IsMain ? MainThread : new NSThread();
 		public static bool IsMain => Thread.CurrentThread == g_aMainThread;
 
 		/// <summary>Makes the calling thread the main thread (NSApplication.Init does).</summary>

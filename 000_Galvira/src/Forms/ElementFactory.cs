@@ -31,6 +31,30 @@ namespace Galvira.Forms
 			return aLabel;
 		}
 
+		/// <summary>A label in the header font; a null font is the bold system font.</summary>
+		public static NSTextField CreateHeader(string sText, NSFont aFont)
+		{
+			NSTextField aLabel = CreateLabel(sText, true);
+			aLabel.Font = aFont ?? aLabel.Font;
+			aLabel.SetFrameSize(aLabel.SizeThatFits(CGSize.Empty));
+			return aLabel;
+		}
+
+		/// <summary>A block of text wrapped at nWidth, as high as the text needs.</summary>
+		public static Elements.TextView CreateReadOnlyTextView(string sText, NFloat nWidth)
+		{
+			Elements.TextView aTextView = new Elements.TextView();
+			aTextView.Editable = false;
+			aTextView.Bordered = false;
+			aTextView.Bezeled = false;
+			aTextView.DrawsBackground = false;
+			aTextView.LineBreakMode = NSLineBreakMode.ByWordWrapping;
+			aTextView.Frame = new CGRect(0, 0, nWidth, 0);
+			aTextView.Value = sText;
+			aTextView.AdjustLayout();
+			return aTextView;
+		}
+
 		/// <summary>
 		/// A push button as wide as its title needs, at least 80 points.
 		/// </summary>

@@ -58,6 +58,7 @@ namespace Galvira.Forms
 				{
 					NSApplication.SharedApplication.StopModal();
 				}
+				aPanel.FormClosed(fSubmitted);
 			};
 
 			NSView aContent = new FormPanelView(new CGRect(0, 0, aPanel.View.Frame.Width, aPanel.View.Frame.Height + c_nBARHEIGHT));
@@ -76,7 +77,7 @@ namespace Galvira.Forms
 			aSubmit.SetFrameOrigin(new CGPoint(aContent.Frame.Width - 20 - aSubmit.Frame.Width, nBarY));
 			aCancel.SetFrameOrigin(new CGPoint(aSubmit.Frame.X - 12 - aCancel.Frame.Width, nBarY));
 			aContent.AddSubview(aCancel);
-			if (nMode != FormMode.Read)
+			if (nMode != FormMode.Read || aPanel.FormSubmitsWhenRead)
 			{
 				aContent.AddSubview(aSubmit);
 				aPanel.SubmitButton = aSubmit;

@@ -42,6 +42,9 @@ namespace Galvira.Forms
 
 		public virtual string FormSubmitButtonText => Banking4.Txt.Get("OK");
 
+		/// <summary>Whether the form offers its submit button when read-only too, for a choice about what it shows.</summary>
+		public virtual bool FormSubmitsWhenRead => false;
+
 		public NSView View => m_aView;
 
 		public IFormHost Host => m_aHost;
@@ -91,6 +94,11 @@ namespace Galvira.Forms
 		{
 		}
 
+		/// <summary>The host closed the form, submitted or not.</summary>
+		protected virtual void OnFormClosed(bool fSubmitted)
+		{
+		}
+
 		protected virtual void OnFormSubmit(object aObject, bool fAddObject, Action fnCloseForm)
 		{
 			FormReadOut(fAddObject);
@@ -119,6 +127,11 @@ namespace Galvira.Forms
 			}
 			Layout();
 			UpdateAcceptable();
+		}
+
+		internal void FormClosed(bool fSubmitted)
+		{
+			OnFormClosed(fSubmitted);
 		}
 
 		internal void AddComponent(FormComponent aComponent)

@@ -9,6 +9,18 @@ namespace Galvira.Forms.Elements
 	/// </summary>
 	public class TextView : NSTextField
 	{
+		public string Value
+		{
+			get { return StringValue; }
+			set { StringValue = value; }
+		}
+
+		/// <summary>Makes the view as high as its text needs at its width.</summary>
+		public void AdjustLayout()
+		{
+			SetFrameSize(new CoreGraphics.CGSize(Frame.Width, HeightOfText(Value, Frame.Width, Font)));
+		}
+
 		/// <summary>
 		/// The height sText needs when wrapped at nWidth; a null font is the system font.
 		/// </summary>
