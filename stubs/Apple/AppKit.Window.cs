@@ -257,7 +257,7 @@ namespace AppKit
 	}
 
 	/// <summary>The application: its windows, sheets, modal sessions and the main run loop.</summary>
-	public class NSApplication : NSResponder
+	public partial class NSApplication : NSResponder
 	{
 		readonly List<NSWindow> m_vWindows = new List<NSWindow>();
 		readonly Stack<nint?> m_vModalResults = new Stack<nint?>();
