@@ -11,7 +11,7 @@ namespace Galvira.AppBase
 	/// The running application: its command line and its settings. The platform part derives from
 	/// it and is installed once with SetAppSingleton.
 	/// </summary>
-	public abstract class App
+	public abstract partial class App
 	{
 		#region Data
 
@@ -94,6 +94,13 @@ namespace Galvira.AppBase
 		public bool GetBoolOption(string sOption)
 		{
 			return m_vsArgs.Any(s => string.Equals(s, sOption, StringComparison.OrdinalIgnoreCase));
+		}
+
+		/// <summary>The value that follows the option, e.g. the file of "-Wallet file"; null without one.</summary>
+		public string GetOption(string sOption)
+		{
+			int nIndex = Array.FindIndex(m_vsArgs, s => string.Equals(s, sOption, StringComparison.OrdinalIgnoreCase));
+			return nIndex >= 0 && nIndex + 1 < m_vsArgs.Length ? m_vsArgs[nIndex + 1] : null;
 		}
 	}
 

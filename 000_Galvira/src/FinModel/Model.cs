@@ -168,7 +168,7 @@ namespace Galvira.FinModel
 	#region Model
 
 	/// <summary>The wallet: accounts, invoices and online contacts, saved encrypted with a password.</summary>
-	public class Model
+	public partial class Model
 	{
 		private readonly ModelObjectList<Acct> m_vAccts = new ModelObjectList<Acct>();
 		private readonly ModelObjectList<Invoice> m_vInvoices = new ModelObjectList<Invoice>();

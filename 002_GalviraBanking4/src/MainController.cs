@@ -1,0 +1,114 @@
+using System;
+using System.IO;
+using System.Linq;
+using AppKit;
+using CoreGraphics;
+using Galvira.FinModel;
+using Galvira.Forms;
+using Galvira.SuperWallet;
+
+namespace Galvira.Banking4
+{
+	/// <summary>Opens a wallet, or creates it when its file does not exist, into its main window.</summary>
+	public static class MainController
+	{
+		/// <summary>aOnCompletion gets the main window, or null after the alert that says why the wallet did not open.</summary>
+		public static void Create(NSWindow parWindow, WalletInfo aWalletInfo, Action<NSWindow> aOnCompletion)
+		{
+			Model aModel;
+			try
+			{
+				if (File.Exists(aWalletInfo.FileName))
+				{
+					aModel = Model.Open(aWalletInfo.FileName, aWalletInfo.Password);
+				}
+				else
+				{
+					aModel = new Model();
+					aModel.Save(aWalletInfo.FileName, aWalletInfo.Password);
+				}
+			}
+			catch (Exception aEx) when (aEx is WalletPasswordException || aEx is IOException || aEx is UnauthorizedAccessException || aEx is InvalidDataException)
+			{
+				string sText = aEx is WalletPasswordException ? Txt.Get("MainController_WrongPassword") : aEx.Message;
+				new FormHost(parWindow).ShowAlert(Txt.Format("MainController_OpenFailed", aWalletInfo.FileName), sText, null);
+				aOnCompletion(null);
+				return;
+			}
+			BankingMainWindowController aController = new BankingMainWindowController(aModel, aWalletInfo.Password);
+			aController.Window.MakeKeyAndOrderFront(null);
+			aOnCompletion(aController.Window);
+		}
+	}
+
+	/// <summary>
+	/// The main window of the open wallet, titled with its name, showing the model's notifications.
+	/// It makes the wallet the session's; closing it saves the wallet and ends the session.
+	/// </summary>
+	public class BankingMainWindowController
+	{
+		private readonly Model m_aModel;
+		private string m_sPassword;
+		private readonly NSTextField m_aNotifications;
+
+		public BankingMainWindowController(Model aModel, string sPassword)
+		{
+			m_aModel = aModel;
+			m_sPassword = sPassword;
+			Window = new NSWindow(new CGRect(0, 0, 640, 400), NSWindowStyle.Titled | NSWindowStyle.Closable | NSWindowStyle.Miniaturizable | NSWindowStyle.Resizable, NSBackingStore.Buffered, false);
+			Window.Title = Path.GetFileNameWithoutExtension(aModel.FileName);
+			NSTextField aHeader = ElementFactory.CreateLabel(Txt.Get("BankingMainWindowController_Notifications"), true);
+			aHeader.SetFrameOrigin(new CGPoint(20, 360));
+			m_aNotifications = ElementFactory.CreateMultiLineLabel(null);
+			m_aNotifications.AccessibilityLabel = aHeader.StringValue;
+			m_aNotifications.Frame = new CGRect(20, 20, 600, 330);
+			Window.ContentView.AddSubview(aHeader);
+			Window.ContentView.AddSubview(m_aNotifications);
+			Window.WillClose += _WindowWillClose;
+			m_aModel.NotificationsChanged += _ModelNotificationsChanged;
+
+			ModelSession.Singleton = new ModelSession(aModel);
+			Shared = this;
+			RefreshModelNotifications();
+		}
+
+		/// <summary>The controller of the open wallet's window; null while none is open.</summary>
+		public static BankingMainWindowController Shared { get; private set; }
+
+		public NSWindow Window { get; }
+
+		/// <summary>Has the model make its notifications anew, which the window then shows.</summary>
+		public void RefreshModelNotifications()
+		{
+			m_aModel.ProduceNotifications();
+		}
+
+		private void _ModelNotificationsChanged(object sender, EventArgs e)
+		{
+			ModelNotification[] vNotifications = m_aModel.Notifications;
+			m_aNotifications.StringValue = vNotifications.Length == 0 ? Txt.Get("BankingMainWindowController_NoNotifications") : string.Join("\n", vNotifications.Select(aNotification => aNotification.Text));
+		}
+
+		private void _WindowWillClose(object sender, EventArgs e)
+		{
+			m_aModel.NotificationsChanged -= _ModelNotificationsChanged;
+			try
+			{
+				m_aModel.Save(m_aModel.FileName, m_sPassword);
+			}
+			catch (Exception aEx) when (aEx is IOException || aEx is UnauthorizedAccessException)
+			{
+				Txt.ShowError("BankingMainWindowController_SaveFailed", m_aModel.FileName, aEx.Message);
+			}
+			m_sPassword = null;
+			if (ModelSession.Singleton?.Model == m_aModel)
+			{
+				ModelSession.Singleton = null;
+			}
+			if (Shared == this)
+			{
+				Shared = null;
+			}
+		}
+	}
+}
