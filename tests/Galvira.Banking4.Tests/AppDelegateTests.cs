@@ -1,0 +1,259 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using AppKit;
+using Foundation;
+using Galvira.AppBase;
+using Galvira.FinModel;
+using Galvira.Forms;
+using Galvira.MacBackingShared;
+using StoreKitTest;
+using Xunit;
+
+namespace Galvira.Banking4.Tests
+{
+	public class AppDelegateTests
+	{
+		const string c_sPASSWORD = "Wallet-pw-1";
+
+		public AppDelegateTests()
+		{
+			Program.Init();
+		}
+
+		[Fact]
+		public void NibStartLocalisesTheEditMenuAndQuitEndsTheProgram()
+		{
+			string[] vsEdit = null, vsWindow = null;
+			_RunProgram(() =>
+			{
+				NSMenu aMain = NSApplication.SharedApplication.MainMenu;
+				NSMenuItem aEdit = aMain.Items[1];
+				vsEdit = new[] { aEdit.Title, aEdit.Submenu.Title }.Concat(aEdit.Submenu.Items.Where(aItem => !aItem.IsSeparatorItem).Select(aItem => aItem.Title)).ToArray();
+				vsWindow = NSApplication.SharedApplication.WindowsMenu.Items.Select(aItem => aItem.Title).ToArray();
+				Assert.IsType<AppDelegate>(NSApplication.SharedApplication.Delegate);
+				aMain.Items[0].Submenu.Items.Single(aItem => aItem.KeyEquivalent == "q").PerformAction();
+				Assert.False(NSApplication.SharedApplication.IsRunning);
+			});
+			string[] vsKeys = { "", "", "Undo", "Redo", "Cut", "Copy", "Paste", "Delete", "SelectAll" };
+			Assert.Equal(vsKeys.Select(sKey => Txt.Get("AppDelegate_MenuItemEdit" + sKey)), vsEdit);
+			Assert.Equal(new[] { "Lock Wallet", "Minimize" }, vsWindow);
+		}
+
+		[Fact]
+		public void OpenFileAndUrlOpenWalletsAsTheCommandLineDoes()
+		{
+			string sFirst = _NewWallet("First", aModel => aModel.Invoices.Add(new Invoice(aModel) { InvoiceNo = "R7", PayeeName = "Power Co", Amount = 80, CurrencyCode = "EUR", DueDate = new DateTime(2020, 3, 1) }));
+			string sSecond = _NewWallet("Second", null);
+
+			// The command line opens the wallet at once; the program stays until it is told to quit.
+			Process aProcess = _Launch("-Wallet", sFirst, "-Password", c_sPASSWORD);
+			string sLine = aProcess.StandardOutput.ReadLine();
+			Process.Start("kill", "-TERM " + aProcess.Id).WaitForExit();
+			Assert.True(aProcess.WaitForExit(30000));
+			Assert.Equal("Window opened: First" + Environment.NewLine + "Window closed: First", (sLine + Environment.NewLine + aProcess.StandardOutput.ReadToEnd()).Trim());
+			Assert.Equal(0, aProcess.ExitCode);
+
+			string sNotifications = null, sOpen = null;
+			string sOutput = Ui.Output(() => _RunProgram(() =>
+			{
+				// The same arguments in a URL.
+				_SendUrl("galvira-banking4://open?Wallet=" + Uri.EscapeDataString(sFirst) + "&Password=" + c_sPASSWORD);
+				sNotifications = Ui.Control<NSTextField>(Ui.Window("First"), "Notifications").StringValue;
+
+				// A file from the Finder: the start window asks its password.
+				Assert.True(NSApplication.SharedApplication.Delegate.OpenFile(NSApplication.SharedApplication, sSecond));
+				NSWindow aStart = Ui.Window("Open Wallet");
+				Assert.Equal(sSecond, Ui.Control<NSTextField>(aStart, "Wallet file").StringValue);
+				Ui.Control<NSSecureTextField>(aStart, "Password").TypeText("wrong-pw");
+				Ui.Button(aStart, "Open").PerformClick(null);
+				Assert.True(aStart.IsVisible);
+				Ui.Control<NSSecureTextField>(aStart, "Password").TypeText(c_sPASSWORD);
+				Ui.Button(aStart, "Open").PerformClick(null);
+				sOpen = ModelSession.Singleton.Model.FileName;
+			}));
+
+			Assert.Equal(sSecond, sOpen);
+			Assert.Contains("not licensed", sNotifications);
+			Assert.Contains("Invoice R7 to Power Co over 80.00 EUR was due on", sNotifications);
+			Assert.Equal(new[] { "Window opened: Open Wallet", "Window opened: First", "Window closed: Open Wallet", "Window opened: Open Wallet", "Alert: The wallet " + sSecond + " could not be opened. - The password is wrong.", "Window opened: Second", "Window closed: First", "Window closed: Open Wallet", "Window closed: Second" },
+				sOutput.Trim().Split(Environment.NewLine));
+		}
+
+		[Fact]
+		public void KeepAliveHoldsOffTheLock()
+		{
+			string sWallet = _NewWallet("Kept", null);
+			bool fOpenWhileKept = false, fOpenWhileStopped = false, fLocked = false;
+			_RunProgram(() =>
+			{
+				App.Singleton.Settings.SetValue("Swat.LockTimeoutSeconds", "1");
+				_SendUrl("galvira-banking4://open?Wallet=" + Uri.EscapeDataString(sWallet) + "&Password=" + c_sPASSWORD);
+				NSEvent aKey = NSEvent.KeyEvent(NSEventType.KeyDown, default, 0, 0, 0, null, "a", "a", false, 0);
+				NSTimer aTyping = NSTimer.CreateRepeatingScheduledTimer(0.1, aTimer => AppDelegate.Singleton.TryKeepAlive(aKey));
+				_Wait(2);
+				fOpenWhileKept = BankingMainWindowController.Shared != null;
+				aTyping.Invalidate();
+
+				AppDelegate.Singleton.StopTimeOut(true);
+				_Wait(1.5);
+				fOpenWhileStopped = BankingMainWindowController.Shared != null;
+
+				AppDelegate.Singleton.KeepAlive(true);
+				_Wait(2.5);
+				fLocked = BankingMainWindowController.Shared == null && ModelSession.Singleton == null && Ui.Window("Open Wallet").IsVisible;
+				App.Singleton.Settings.SetValue("Swat.LockTimeoutSeconds", null);
+			});
+			Assert.True(fOpenWhileKept);
+			Assert.True(fOpenWhileStopped);
+			Assert.True(fLocked);
+		}
+
+		[Fact]
+		public void ConsoleModeRoundTripsAWalletWithItsExitCodes()
+		{
+			string sWallet = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Cmd.gvw");
+			string[] vsOpen = { "-Cmd", "-Wallet", sWallet, "-Password", c_sPASSWORD };
+
+			Assert.Equal((0, "Wallet created: " + sWallet + "\nAccount added: Household", ""), _Cmd(vsOpen.Append("-AddAcct").Append("Household").ToArray()));
+			Assert.Equal((0, "Wallet opened: " + sWallet + "\nAccount added: Coins\nHousehold · Current Account · EUR\nCoins · Crypto Wallet · BTC", ""),
+				_Cmd(vsOpen.Concat(new[] { "-AddAcct", "Coins", "-AcctType", "crypto", "-Currency", "btc", "-ListAccts" }).ToArray()));
+			Assert.Equal(new[] { "Household", "Coins" }, Model.Open(sWallet, c_sPASSWORD).Accts.Select(aAcct => aAcct.AcctName));
+
+			Assert.Equal((2, "", "The password does not open the wallet " + sWallet + "."), _Cmd("-Cmd", "-Wallet", sWallet, "-Password", "wrong-pw", "-ListAccts"));
+			Assert.Equal(1, _Cmd(vsOpen.Concat(new[] { "-AddAcct", "Coins", "-AcctType", "crypto" }).ToArray()).Item1);
+			Assert.Equal(1, _Cmd("-Cmd", "-Wallet", sWallet).Item1);
+			Assert.Equal(3, _Cmd("-Cmd", "-Wallet", typeof(AppDelegate).Assembly.Location, "-Password", c_sPASSWORD).Item1);
+		}
+
+		[Fact]
+		public void AppStoreMakesALicenceOnlyFromAValidReceiptAndMigrateSharesIt()
+		{
+			const string c_sSKU = "com.galvira.Banking4.SingleLicense";
+			string sShared = "com.galvira.Banking4BANKINGB4MAC";
+			ModelLicense.Singleton = new ModelLicenseImpl();
+			AppLicenseFeature aFeature = App.Singleton.License.Policy.FindFeature("BANKING", null);
+			Banking4AppStore aStore = new Banking4AppStore();
+			SKTestSession aSession = new SKTestSession();
+			try
+			{
+				// Unpaid, declined, or another product: no licence.
+				aStore.OnChange(null, EventArgs.Empty);
+				aSession.FailTransactionsEnabled = true;
+				aSession.BuyProduct(c_sSKU);
+				aSession.FailTransactionsEnabled = false;
+				aSession.BuyProduct("com.galvira.Banking4.Other");
+				Assert.Null(aFeature.LicenseKey);
+				Assert.False(ModelLicense.Singleton.IsLicensed);
+
+				aSession.BuyProduct(c_sSKU);
+				Assert.True(ModelLicense.Singleton.IsLicensed);
+				Assert.Equal(StoreKit.SKPaymentQueue.DefaultQueue.Transactions.Last().TransactionIdentifier, aFeature.LicenseOwner);
+				Assert.Equal(aFeature.LicenseKey, MacGroupContainer.GetSharedContainerSetting(sShared + "LicenseKey"));
+
+				// Another program of the group, without a key, takes it from the group container.
+				string sKey = aFeature.LicenseKey, sOwner = aFeature.LicenseOwner;
+				aFeature.LicenseKey = null;
+				aFeature.LicenseOwner = null;
+				Program.Start();
+				Banking4AppStore.MigrateLicense();
+				aFeature = App.Singleton.License.Policy.FindFeature("BANKING", null);
+				Assert.Equal((sOwner, sKey), (aFeature.LicenseOwner, aFeature.LicenseKey));
+				Assert.True(ModelLicense.Singleton.IsLicensed);
+
+				// The licence code panel keeps only a key the program made.
+				aFeature.LicenseKey = null;
+				Ui.Next(() =>
+				{
+					NSWindow aWindow = Ui.Window("Licence");
+					Ui.Control<NSTextField>(aWindow, "Licence owner").TypeText(sOwner);
+					NSTextField aKey = Ui.Control<NSTextField>(aWindow, "Licence key");
+					aKey.TypeText(sKey.Substring(0, sKey.Length - 1) + (sKey.EndsWith("0") ? "1" : "0"));
+					Assert.Contains("This licence key is not valid.", Ui.Output(() => Ui.Button(aWindow, "OK").PerformClick(null)));
+					Assert.Null(aFeature.LicenseKey);
+					aKey.TypeText(sKey.ToLowerInvariant());
+					Ui.Button(aWindow, "OK").PerformClick(null);
+				});
+				aStore.StartLicenseCode(new FormHost(null));
+				Assert.Equal(sKey, aFeature.LicenseKey);
+			}
+			finally
+			{
+				aSession.ClearTransactions();
+				aFeature.LicenseKey = null;
+				aFeature.LicenseOwner = null;
+				MacGroupContainer.SetSharedContainerSetting(sShared + "LicenseKey", null);
+				MacGroupContainer.SetSharedContainerSetting(sShared + "LicenseOwner", null);
+			}
+		}
+
+		#region Helpers
+
+		/// <summary>Starts the window program as AppDelegate.Main does, runs fnSteps in its main loop, then quits it.</summary>
+		static void _RunProgram(Action fnSteps)
+		{
+			Exception aFailure = null;
+			Ui.Next(() =>
+			{
+				try
+				{
+					fnSteps();
+				}
+				catch (Exception aEx)
+				{
+					aFailure = aEx;
+				}
+				NSApplication.SharedApplication.Terminate(null);
+			});
+			typeof(AppDelegate).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] });
+			Program.Start();
+			if (aFailure != null)
+			{
+				ExceptionDispatchInfo.Throw(aFailure);
+			}
+		}
+
+		static void _SendUrl(string sUrl)
+		{
+			NSAppleEventDescriptor aEvent = NSAppleEventDescriptor.AppleEventWithEventClass(AEEventClass.Internet, AEEventID.GetUrl, null, 0, 0);
+			aEvent.SetParamDescriptorforKeyword(NSAppleEventDescriptor.DescriptorWithString(sUrl), 0x2D2D2D2D);
+			Assert.True(NSAppleEventManager.SharedAppleEventManager.DispatchRawAppleEvent(aEvent));
+		}
+
+		static void _Wait(double nSeconds) => NSRunLoop.Main.RunUntil(() => false, DateTime.UtcNow.AddSeconds(nSeconds));
+
+		static string _NewWallet(string sName, Action<Model> fnFill)
+		{
+			Model aModel = new Model();
+			fnFill?.Invoke(aModel);
+			string sFile = Path.Combine(Directory.CreateTempSubdirectory().FullName, sName + ".gvw");
+			aModel.Save(sFile, c_sPASSWORD);
+			return sFile;
+		}
+
+		/// <summary>The program started as a user starts it: dotnet Galvira.Banking4.dll with the arguments.</summary>
+		static Process _Launch(params string[] vsArgs)
+		{
+			ProcessStartInfo aStart = new ProcessStartInfo(Environment.ProcessPath) { RedirectStandardOutput = true, RedirectStandardError = true };
+			aStart.ArgumentList.Add(typeof(AppDelegate).Assembly.Location);
+			vsArgs.ToList().ForEach(aStart.ArgumentList.Add);
+			return Process.Start(aStart);
+		}
+
+		static (int, string, string) _Cmd(params string[] vsArgs)
+		{
+			Process aProcess = _Launch(vsArgs);
+			string sError = null;
+			aProcess.ErrorDataReceived += (sender, e) => sError += e.Data == null ? "" : e.Data + "\n";
+			aProcess.BeginErrorReadLine();
+			string sOut = aProcess.StandardOutput.ReadToEnd();
+			aProcess.WaitForExit();
+			return (aProcess.ExitCode, sOut.Trim().Replace(Environment.NewLine, "\n"), (sError ?? "").Trim());
+		}
+
+		#endregion
+	}
+}
