@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using AppKit;
 using CoreGraphics;
+using Galvira.BankingForms;
 using Galvira.FinModel;
 using Galvira.Forms;
 using Galvira.SuperWallet;
@@ -81,6 +82,20 @@ namespace Galvira.Banking4
 		public void RefreshModelNotifications()
 		{
 			m_aModel.ProduceNotifications();
+		}
+
+		/// <summary>
+		/// Runs an online script in the docket, a sheet over the wallet's window, and returns while
+		/// it runs; fnClosed is called once the user has closed the docket.
+		/// </summary>
+		public void RunOnlineScript(string sCaption, OnlineScript aScript, Action fnClosed)
+		{
+			NSWindow aSheet = new NSWindow(new CGRect(0, 0, 560, 420), NSWindowStyle.Titled | NSWindowStyle.Resizable, NSBackingStore.Buffered, false);
+			OnlineDocketViewController aDocket = new OnlineDocketViewController(new CGRect(0, 0, 560, 420), sCaption);
+			aDocket.Title = sCaption;
+			aSheet.ContentViewController = aDocket;
+			Window.BeginSheet(aSheet, nCode => { });
+			aDocket.RunScript(aScript, fnClosed);
 		}
 
 		private void _ModelNotificationsChanged(object sender, EventArgs e)

@@ -354,7 +354,12 @@ namespace AppKit
 			}
 			m_vModalResults.Push(null);
 			// Outside a running application no one can answer the window: what is queued runs, then it ends.
-			NSRunLoop.Main.RunUntil(() => m_vModalResults.Peek() != null || !m_fRunning, DateTime.MaxValue);
+			// A stop meant for a session inside this one returns here too: the loop goes on.
+			do
+			{
+				NSRunLoop.Main.RunUntil(() => m_vModalResults.Peek() != null || !m_fRunning, DateTime.MaxValue);
+			}
+			while (m_vModalResults.Peek() == null && m_fRunning);
 			nint nCode = m_vModalResults.Pop() ?? (nint)NSModalResponse.Abort;
 			ModalWindow = aOuter;
 			return nCode;
@@ -378,7 +383,11 @@ namespace AppKit
 		public void Run()
 		{
 			m_fRunning = true;
-			NSRunLoop.Main.RunUntil(() => !m_fRunning, DateTime.MaxValue);
+			// A stop meant for a modal session returns here too: the loop goes on until Terminate.
+			while (m_fRunning)
+			{
+				NSRunLoop.Main.RunUntil(() => !m_fRunning, DateTime.MaxValue);
+			}
 		}
 
 		public void Terminate(NSObject aSender)

@@ -134,7 +134,6 @@ namespace Galvira.FinModel
 				Prompt = "Enter the PIN of your online banking.",
 				SecretLabel = "PIN",
 				UserNameValue = m_aContact.UserID,
-				Flags = AuthCredentialFlags.SaveSecretOption,
 			};
 			m_fnCredentialDone = fSuccess =>
 			{
