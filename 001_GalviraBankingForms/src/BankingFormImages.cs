@@ -8,7 +8,6 @@ using Foundation;
 using Galvira.AppBase;
 using Galvira.Mac;
 using Galvira.FinModel;
-using Galvira.Sepa;
 using Galvira.World;
 using Galvira.Forms;
 

@@ -2,7 +2,6 @@ using System;
 using AppKit;
 using CoreGraphics;
 using Galvira.AppBase;
-using Galvira.AppTheme;
 using Galvira.Mac;
 using Galvira.FinModel;
 

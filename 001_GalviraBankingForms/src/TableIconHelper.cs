@@ -5,7 +5,6 @@ using Galvira.FinModelClient;
 using Galvira.Forms;
 using Galvira.Mac;
 using Galvira.AppBase;
-using Galvira.AppTheme;
 
 namespace Galvira.BankingForms
 {

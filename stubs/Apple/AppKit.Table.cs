@@ -93,7 +93,22 @@ namespace AppKit
 
 		public string Identifier { get; set; }
 		public string Title { get; set; } = string.Empty;
-		public NFloat Width { get; set; } = 100;
+		NFloat m_nWidth = 100;
+
+		/// <summary>A change of width in a table is told to the table's delegate.</summary>
+		public NFloat Width
+		{
+			get => m_nWidth;
+			set
+			{
+				if (m_nWidth != value)
+				{
+					m_nWidth = value;
+					TableView?.Delegate?.ColumnDidResize(new NSNotification("NSTableViewColumnDidResizeNotification", TableView));
+				}
+			}
+		}
+
 		public NFloat MinWidth { get; set; } = 10;
 		public NFloat MaxWidth { get; set; } = 100000;
 		public bool Hidden { get; set; }
@@ -112,6 +127,7 @@ namespace AppKit
 		public NSFont Font { get; set; }
 		public NSTextAlignment Alignment { get; set; }
 		public NSImage Image { get; set; }
+		public bool Enabled { get; set; } = true;
 		public NSAttributedString AttributedStringValue { get; set; }
 	}
 
@@ -196,6 +212,10 @@ namespace AppKit
 		{
 		}
 
+		public virtual void ColumnDidResize(NSNotification aNotification)
+		{
+		}
+
 		public virtual bool ShouldSelectRow(NSTableView aTableView, nint nRow) => true;
 	}
 
@@ -240,6 +260,7 @@ namespace AppKit
 		public NSTableViewSelectionHighlightStyle SelectionHighlightStyle { get; set; }
 		public NSTableViewStyle Style { get; set; }
 		public bool UsesAlternatingRowBackgroundColors { get; set; }
+		public NSFocusRingType FocusRingType { get; set; }
 		public override bool IsFlipped => true;
 
 		public NSTableHeaderView HeaderView
@@ -285,6 +306,9 @@ namespace AppKit
 			}
 			return null;
 		}
+
+		/// <summary>Fits the columns into the table's width: the last column takes what is left.</summary>
+		public override void SizeToFit() => SizeLastColumnToFit();
 
 		public void SizeLastColumnToFit()
 		{

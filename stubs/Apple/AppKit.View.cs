@@ -591,6 +591,26 @@ namespace AppKit
 		{
 		}
 
+		/// <summary>Shows the view's menu for the event, as a right click does.</summary>
+		public override void RightMouseDown(NSEvent aEvent)
+		{
+			NSMenu aMenu = MenuForEvent(aEvent);
+			if (aMenu != null)
+			{
+				NSMenu.PopUpContextMenu(aMenu, aEvent, this);
+			}
+			else
+			{
+				base.RightMouseDown(aEvent);
+			}
+		}
+
+		readonly List<NSTrackingArea> m_vTrackingAreas = new List<NSTrackingArea>();
+
+		public NSTrackingArea[] TrackingAreas() => m_vTrackingAreas.ToArray();
+		public void AddTrackingArea(NSTrackingArea aArea) => m_vTrackingAreas.Add(aArea);
+		public void RemoveTrackingArea(NSTrackingArea aArea) => m_vTrackingAreas.Remove(aArea);
+
 		public virtual void UpdateTrackingAreas()
 		{
 		}
@@ -649,7 +669,7 @@ namespace AppKit
 			return NSStringMetrics.Measure(StringValue, Font, fWraps ? tSize.Width : 0);
 		}
 
-		public void SizeToFit()
+		public virtual void SizeToFit()
 		{
 			SetFrameSize(SizeThatFits(new CGSize(0, 0)));
 		}
@@ -845,6 +865,24 @@ namespace AppKit
 		DeviceIndependentModifierFlagsMask = 4294901760,
 	}
 
+	[Flags]
+	public enum NSTrackingAreaOptions : ulong { MouseEnteredAndExited = 1, MouseMoved = 2, CursorUpdate = 4, ActiveWhenFirstResponder = 16, ActiveInKeyWindow = 32, ActiveInActiveApp = 64, ActiveAlways = 128, InVisibleRect = 512 }
+
+	/// <summary>A region of a view in which the owner is told of the mouse's moves.</summary>
+	public class NSTrackingArea : NSObject
+	{
+		public NSTrackingArea(CGRect tRect, NSTrackingAreaOptions nOptions, NSObject aOwner, NSDictionary aUserInfo)
+		{
+			Rect = tRect;
+			Options = nOptions;
+			Owner = aOwner;
+		}
+
+		public CGRect Rect { get; }
+		public NSTrackingAreaOptions Options { get; }
+		public NSObject Owner { get; }
+	}
+
 	public enum NSEventType : ulong { LeftMouseDown = 1, LeftMouseUp = 2, RightMouseDown = 3, RightMouseUp = 4, MouseMoved = 5, KeyDown = 10, KeyUp = 11, FlagsChanged = 12, ScrollWheel = 22 }
 
 	/// <summary>A keyboard or mouse event as the program is handed it.</summary>
@@ -859,6 +897,9 @@ namespace AppKit
 		public nint ClickCount { get; private set; }
 		public NSWindow Window { get; private set; }
 
+		/// <summary>Where the mouse is on the screen: where the last mouse event happened.</summary>
+		public static CGPoint CurrentMouseLocation { get; private set; }
+
 		public static NSEvent KeyEvent(NSEventType nType, CGPoint tLocation, NSEventModifierMask nFlags, double nTime, nint nWindowNumber, NSGraphicsContext aContext, string sCharacters, string sCharactersIgnoringModifiers, bool fRepeat, ushort nKeyCode)
 		{
 			return new NSEvent { Type = nType, LocationInWindow = tLocation, ModifierFlags = nFlags, Characters = sCharacters, CharactersIgnoringModifiers = sCharactersIgnoringModifiers, KeyCode = nKeyCode };
@@ -866,6 +907,7 @@ namespace AppKit
 
 		public static NSEvent MouseEvent(NSEventType nType, CGPoint tLocation, NSEventModifierMask nFlags, double nTime, nint nWindowNumber, NSGraphicsContext aContext, nint nEventNumber, nint nClickCount, float nPressure)
 		{
+			CurrentMouseLocation = tLocation;
 			return new NSEvent { Type = nType, LocationInWindow = tLocation, ModifierFlags = nFlags, ClickCount = nClickCount };
 		}
 	}

@@ -137,6 +137,8 @@ namespace AppKit
 		{
 		}
 
+		public CGRect ConvertRectFromScreen(CGRect tRect) => new CGRect(tRect.X - Frame.X, tRect.Y - Frame.Y, tRect.Width, tRect.Height);
+
 		/// <summary>Shows the window; the first time it is shown, its opening line is written.</summary>
 		internal void Show(string sKind)
 		{
@@ -424,9 +426,15 @@ namespace AppKit
 
 	public enum NSAlertStyle : ulong { Warning = 0, Informational = 1, Critical = 2 }
 
+	/// <summary>A menu's delegate: it gets menuWillOpen: and menuDidClose: if it exports them.</summary>
+	public interface INSMenuDelegate
+	{
+	}
+
 	public class NSMenu : NSObject
 	{
 		readonly List<NSMenuItem> m_vItems = new List<NSMenuItem>();
+		static NSMenu g_aTracking;
 
 		public NSMenu()
 		{
@@ -441,7 +449,79 @@ namespace AppKit
 		public NSMenuItem[] Items => m_vItems.ToArray();
 		public nint Count => m_vItems.Count;
 		public bool AutoEnablesItems { get; set; } = true;
+		public INSMenuDelegate Delegate { get; set; }
 		internal NSPopUpButton PopUpButton;
+
+		/// <summary>
+		/// Opens the menu at the event, as a right click does, until an item is picked or tracking is
+		/// cancelled; the user's steps queued before run meanwhile. Writes a line when it opens and closes.
+		/// </summary>
+		public static void PopUpContextMenu(NSMenu aMenu, NSEvent aEvent, NSView aView)
+		{
+			_EndTracking();
+			g_aTracking = aMenu;
+			Console.WriteLine("Menu opened: " + aMenu.Title);
+			(aMenu.Delegate as NSObject)?.SendMessage("menuWillOpen:", aMenu);
+			foreach (NSMenuItem aItem in aMenu.m_vItems)
+			{
+				aMenu._Validate(aItem);
+			}
+			NSRunLoop.Main.RunUntil(() => g_aTracking != aMenu || !NSApplication.SharedApplication.IsRunning, DateTime.MaxValue);
+			if (g_aTracking == aMenu)
+			{
+				_EndTracking();
+			}
+		}
+
+		public void CancelTracking()
+		{
+			if (g_aTracking == this)
+			{
+				_EndTracking();
+			}
+		}
+
+		internal static void _EndTracking()
+		{
+			NSMenu aMenu = g_aTracking;
+			if (aMenu != null)
+			{
+				g_aTracking = null;
+				(aMenu.Delegate as NSObject)?.SendMessage("menuDidClose:", aMenu);
+				Console.WriteLine("Menu closed: " + aMenu.Title);
+			}
+		}
+
+		/// <summary>An item with an action is enabled when its target has the action and, if it validates items, lets it.</summary>
+		void _Validate(NSMenuItem aItem)
+		{
+			if (AutoEnablesItems && aItem.Action != null && aItem.Target != null)
+			{
+				aItem.Enabled = aItem.Target.RespondsToSelector(aItem.Action) && (aItem.Target.SendMessage("validateMenuItem:", aItem) as bool? ?? true);
+			}
+		}
+
+		/// <summary>Runs the enabled item whose key equivalent and modifier keys the key event has.</summary>
+		public bool PerformKeyEquivalent(NSEvent aEvent)
+		{
+			foreach (NSMenuItem aItem in m_vItems)
+			{
+				if (aItem.Submenu != null && aItem.Submenu.PerformKeyEquivalent(aEvent))
+				{
+					return true;
+				}
+				if (aItem.KeyEquivalent.Length > 0 && aItem.KeyEquivalent == aEvent.CharactersIgnoringModifiers && (aEvent.ModifierFlags & NSEventModifierMask.DeviceIndependentModifierFlagsMask) == aItem.KeyEquivalentModifierMask)
+				{
+					_Validate(aItem);
+					if (aItem.Enabled)
+					{
+						aItem.PerformAction();
+						return true;
+					}
+				}
+			}
+			return false;
+		}
 
 		public void AddItem(NSMenuItem aItem) => InsertItem(aItem, m_vItems.Count);
 
@@ -532,6 +612,7 @@ namespace AppKit
 		public Selector Action { get; set; }
 		public NSObject Target { get; set; }
 		public string ToolTip { get; set; }
+		public string Identifier { get; set; }
 		public bool IsSeparatorItem { get; private set; }
 		public NSMenu Menu { get; internal set; }
 		public bool HasSubmenu => m_aSubmenu != null;
@@ -542,12 +623,20 @@ namespace AppKit
 			set => m_aSubmenu = value;
 		}
 
-		/// <summary>Runs the item's action, as a click on it does, when it is enabled.</summary>
+		/// <summary>
+		/// Runs the item's action, as a click on it does, when it is enabled: an open context menu
+		/// closes, then Activated is raised and the action is sent to the target.
+		/// </summary>
 		public void PerformAction()
 		{
 			if (Enabled && !Hidden)
 			{
+				NSMenu._EndTracking();
 				Activated?.Invoke(this, EventArgs.Empty);
+				if (Action != null)
+				{
+					Target?.SendMessage(Action.Name, this);
+				}
 			}
 		}
 	}

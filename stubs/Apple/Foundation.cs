@@ -4,6 +4,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using ObjCRuntime;
@@ -60,6 +61,17 @@ namespace Foundation
 				case IConvertible aNumber when !(aValue is DateTime): return new NSNumber(aNumber.ToDouble(null));
 				default: return new NSObjectValue(aValue);
 			}
+		}
+
+		/// <summary>Whether a method of this object is exported under the selector.</summary>
+		public bool RespondsToSelector(Selector aSelector) => _FindExport(aSelector?.Name) != null;
+
+		/// <summary>Sends a message as the Objective-C runtime does: to the method exported under the selector, if any.</summary>
+		internal object SendMessage(string sSelector, params object[] vArgs) => _FindExport(sSelector)?.Invoke(this, vArgs);
+
+		MethodInfo _FindExport(string sSelector)
+		{
+			return GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).FirstOrDefault(aMethod => aMethod.GetCustomAttribute<ExportAttribute>()?.Selector == sSelector);
 		}
 
 		public void Dispose()
@@ -143,6 +155,7 @@ namespace Foundation
 
 		public static NSNumber FromInt32(int nValue) => new NSNumber(nValue);
 		public static NSNumber FromBoolean(bool fValue) => new NSNumber(fValue ? 1 : 0);
+		public static NSNumber FromNFloat(NFloat nValue) => new NSNumber((double)nValue);
 
 		public override string ToString() => DoubleValue.ToString(System.Globalization.CultureInfo.InvariantCulture);
 	}
@@ -272,6 +285,7 @@ namespace Foundation
 		static Thread g_aMainThread = Thread.CurrentThread;
 
 		public static NSThread MainThread { get; } = new NSThread();
+		public static NSThread Current => IsMain ? MainThread : new NSThread();
 		public static bool IsMain => Thread.CurrentThread == g_aMainThread;
 
 		/// <summary>Makes the calling thread the main thread (NSApplication.Init does).</summary>

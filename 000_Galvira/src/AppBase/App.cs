@@ -62,6 +62,14 @@ namespace Galvira.AppBase
 			get { return m_aSettings; }
 		}
 
+		public AppThemeImplBase<AppKit.NSColor> Theme
+		{
+			get { return AppThemeImplBase.Singleton; }
+		}
+
+		/// <summary>The system's clipboard, which the platform part sets.</summary>
+		public AppClipboard Clipboard { get; protected set; }
+
 		#endregion
 
 		#region Platform

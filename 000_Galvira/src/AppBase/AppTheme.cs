@@ -45,6 +45,12 @@ namespace Galvira.AppBase
 			get { return AppThemeImplBase.Singleton as AppThemeImplBase<TColor>; }
 		}
 
+		/// <summary>A size made for the standard 13-point system font, scaled to the font the system has.</summary>
+		public nfloat ScaleToFontScale(nfloat nValue)
+		{
+			return nValue * NSFont.SystemFontSize / 13;
+		}
+
 		public TColor GetColor(AppThemeColors nColor)
 		{
 			switch (nColor)

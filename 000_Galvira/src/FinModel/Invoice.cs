@@ -5,7 +5,7 @@ namespace Galvira.FinModel
 	#region Invoice
 
 	/// <summary>An invoice to pay.</summary>
-	public class Invoice : ModelObject
+	public partial class Invoice : ModelObject
 	{
 		private string m_sInvoiceNo;
 		private string m_sPayeeName;

@@ -11,12 +11,14 @@ namespace Galvira.FinModel
 	#region ModelObject
 
 	/// <summary>Base of every object of the model: knows its model and the list that holds it.</summary>
-	public abstract class ModelObject
+	public abstract partial class ModelObject
 	{
 		/// <summary>A list that wants to hear when one of its objects changed.</summary>
 		internal interface IOwnerList
 		{
 			void OnItemChanged(ModelObject aObject);
+
+			bool RemoveItem(ModelObject aObject);
 		}
 
 		private readonly Model m_aModel;
@@ -128,6 +130,11 @@ namespace Galvira.FinModel
 		void ModelObject.IOwnerList.OnItemChanged(ModelObject aObject)
 		{
 			_RaiseChanged();
+		}
+
+		bool ModelObject.IOwnerList.RemoveItem(ModelObject aObject)
+		{
+			return Remove((T)aObject);
 		}
 
 		private void _RaiseChanged()

@@ -11,6 +11,7 @@ namespace Galvira.AppBase.Apple
 		public AppImpl()
 		{
 			AppThemeImplBase.Singleton = new AppThemeImpl();
+			Clipboard = new AppClipboardImpl();
 		}
 
 		protected override string GetAppDataFolder()
