@@ -61,13 +61,11 @@ namespace Galvira.Csv
 	{
 		private readonly string[] m_vsValues;
 
+		/// <summary>nCount empty values for a line of aFile.</summary>
 		public CsvValues(CsvFile aFile, int nCount)
 		{
-			File = aFile;
 			m_vsValues = new string[nCount];
 		}
-
-		public CsvFile File { get; }
 
 		public int Count => m_vsValues.Length;
 

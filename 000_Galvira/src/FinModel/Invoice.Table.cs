@@ -17,7 +17,7 @@ namespace Galvira.FinModel
 		};
 
 		/// <summary>Its due date has passed.</summary>
-		public bool IsOverdue => DueDate != default && DueDate.Date < DateTime.Today;
+		private bool IsOverdue => DueDate != default && DueDate.Date < DateTime.Today;
 
 		public override object GetTableValue(string sTag)
 		{
