@@ -176,6 +176,8 @@ namespace AppKit
 			}
 		}
 
+		public void SetFill() => Set();
+
 		public override bool Equals(object aOther) => aOther is NSColor c && c.RedComponent == RedComponent && c.GreenComponent == GreenComponent && c.BlueComponent == BlueComponent && c.AlphaComponent == AlphaComponent;
 		public override int GetHashCode() => HashCode.Combine(RedComponent, GreenComponent, BlueComponent, AlphaComponent);
 	}
@@ -296,6 +298,11 @@ namespace AppKit
 		public CGImage CGImage { get; }
 		public bool Template { get; set; }
 		public string Name { get; set; }
+
+		public void Draw(CGRect tDestination, CGRect tSource, NSCompositingOperation nOperation, NFloat nFraction)
+		{
+			// The stand-in draws nothing.
+		}
 	}
 
 	public class NSLayoutConstraint : NSObject
@@ -340,6 +347,7 @@ namespace AppKit
 		public virtual void KeyDown(NSEvent aEvent) => NextResponder?.KeyDown(aEvent);
 		public virtual bool PerformKeyEquivalent(NSEvent aEvent) => false;
 		public virtual void MouseDown(NSEvent aEvent) => NextResponder?.MouseDown(aEvent);
+		public virtual void MouseUp(NSEvent aEvent) => NextResponder?.MouseUp(aEvent);
 		public virtual void RightMouseDown(NSEvent aEvent) => NextResponder?.RightMouseDown(aEvent);
 		public virtual void MouseMoved(NSEvent aEvent)
 		{
@@ -527,6 +535,7 @@ namespace AppKit
 		#region State
 
 		public virtual bool Hidden { get; set; }
+		public virtual bool CanBecomeKeyView => AcceptsFirstResponder() && !Hidden;
 		public string Identifier { get; set; }
 		public nint Tag { get; set; }
 		public NSView NextKeyView { get; set; }
@@ -669,7 +678,31 @@ namespace AppKit
 		{
 		}
 
+		NSTextFieldCell m_aCell;
+		NSTextView m_aFieldEditor;
+
+		/// <summary>Raised with the notification as sender, as AppKit's delegate gives it: its UserInfo holds the field editor as "NSFieldEditor".</summary>
 		public event EventHandler Changed;
+		public event EventHandler EditingEnded;
+
+		public NSControlCommand DoCommandBySelector { get; set; }
+		public NSTextFieldCell Cell => m_aCell ??= new NSTextFieldCell(this);
+
+		/// <summary>The field editor while the field is its window's first responder, else null.</summary>
+		public NSText CurrentEditor => Window != null && Window.FirstResponder == this ? FieldEditor : null;
+
+		NSTextView FieldEditor
+		{
+			get
+			{
+				if (m_aFieldEditor == null)
+				{
+					m_aFieldEditor = new NSTextView(this);
+					AddSubview(m_aFieldEditor);
+				}
+				return m_aFieldEditor;
+			}
+		}
 
 		public NSColor TextColor { get; set; }
 		public NSColor BackgroundColor { get; set; }
@@ -686,8 +719,37 @@ namespace AppKit
 		/// <summary>Types the text into the field as a user does: the value changes and Changed is raised.</summary>
 		public void TypeText(string sText)
 		{
+			Window?.MakeFirstResponder(this);
 			StringValue = sText;
-			Changed?.Invoke(this, EventArgs.Empty);
+			FieldEditor.SelectedRange = new NSRange(StringValue.Length, 0);
+			NSDictionary aUserInfo = NSDictionary.FromObjectsAndKeys(new NSObject[] { FieldEditor }, new NSObject[] { new NSString("NSFieldEditor") });
+			Changed?.Invoke(new NSNotification("NSControlTextDidChangeNotification", this, aUserInfo), EventArgs.Empty);
+		}
+
+		/// <summary>
+		/// The user presses the key of a field editor command (down "moveDown:", up "moveUp:",
+		/// Return "insertNewline:"): the delegate gets it first; what it does not take, the field
+		/// editor does.
+		/// </summary>
+		public void PerformKeyCommand(string sCommand)
+		{
+			Selector aSelector = new Selector(sCommand);
+			if (DoCommandBySelector?.Invoke(this, FieldEditor, aSelector) != true)
+			{
+				FieldEditor.PerformSelector(aSelector, null, 0);
+			}
+		}
+
+		/// <summary>Starts editing with the whole text selected.</summary>
+		public void SelectText(NSObject aSender)
+		{
+			Window?.MakeFirstResponder(this);
+			FieldEditor.SelectedRange = new NSRange(0, StringValue.Length);
+		}
+
+		internal void EndEditing()
+		{
+			EditingEnded?.Invoke(new NSNotification("NSControlTextDidEndEditingNotification", this), EventArgs.Empty);
 		}
 	}
 
@@ -808,6 +870,10 @@ namespace AppKit
 		}
 
 		public virtual void ViewDidLoad()
+		{
+		}
+
+		public virtual void ViewDidLayout()
 		{
 		}
 

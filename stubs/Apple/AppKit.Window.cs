@@ -184,9 +184,15 @@ namespace AppKit
 
 		public void MakeKeyWindow() => BecomeKeyWindow();
 
+		/// <summary>A text field that loses the focus ends its editing.</summary>
 		public bool MakeFirstResponder(NSResponder aResponder)
 		{
+			NSResponder aPrevious = FirstResponder;
 			FirstResponder = aResponder;
+			if (aPrevious != aResponder && aPrevious is NSTextField aField)
+			{
+				aField.EndEditing();
+			}
 			return true;
 		}
 
@@ -466,6 +472,18 @@ namespace AppKit
 			m_vItems.Clear();
 		}
 
+		/// <summary>The user moves onto the item in the open menu (pointer or arrow key): it alone is highlighted.</summary>
+		public void HighlightItem(NSMenuItem aHighlighted)
+		{
+			foreach (NSMenuItem aItem in m_vItems)
+			{
+				aItem.Highlighted = aItem == aHighlighted;
+			}
+		}
+
+		/// <summary>Closes the open menu: no item stays highlighted.</summary>
+		public void CancelTracking() => HighlightItem(null);
+
 		public NSMenuItem ItemAt(nint nIndex) => nIndex >= 0 && nIndex < m_vItems.Count ? m_vItems[(int)nIndex] : null;
 		public nint IndexOf(NSMenuItem aItem) => m_vItems.IndexOf(aItem);
 		public NSMenuItem ItemWithTitle(string sTitle) => m_vItems.FirstOrDefault(aItem => aItem.Title == sTitle);
@@ -533,6 +551,7 @@ namespace AppKit
 		public NSObject Target { get; set; }
 		public string ToolTip { get; set; }
 		public bool IsSeparatorItem { get; private set; }
+		public bool Highlighted { get; internal set; }
 		public NSMenu Menu { get; internal set; }
 		public bool HasSubmenu => m_aSubmenu != null;
 

@@ -111,6 +111,8 @@ namespace CoreGraphics
 		public NFloat[] Components { get; }
 		public NFloat Alpha => Components[3];
 
+		public override string ToString() => "{" + string.Join(", ", Components) + "}";
+
 		public void Dispose()
 		{
 		}

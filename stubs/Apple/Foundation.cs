@@ -162,6 +162,7 @@ namespace Foundation
 		}
 
 		public NSObject this[NSObject aKey] => m_vValues.TryGetValue(aKey, out NSObject aValue) ? aValue : null;
+		public NSObject ObjectForKey(NSObject aKey) => this[aKey];
 		public nuint Count => (nuint)m_vValues.Count;
 	}
 
@@ -223,14 +224,16 @@ namespace Foundation
 
 	public class NSNotification : NSObject
 	{
-		public NSNotification(string sName, NSObject aObject = null)
+		public NSNotification(string sName, NSObject aObject = null, NSDictionary aUserInfo = null)
 		{
 			Name = sName;
 			Object = aObject;
+			UserInfo = aUserInfo;
 		}
 
 		public string Name { get; }
 		public NSObject Object { get; }
+		public NSDictionary UserInfo { get; }
 	}
 
 	public class NSNotificationEventArgs : EventArgs

@@ -1,0 +1,174 @@
+// Stand-in for Apple's AppKit and CoreFoundation (macOS only): popovers (shown in a window of their
+// own, which writes its line like other windows), the field editor of text fields and its key
+// commands, the workspace, the general pasteboard, simple drawing calls and the main dispatch queue.
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using CoreGraphics;
+using Foundation;
+using ObjCRuntime;
+
+namespace AppKit
+{
+	public enum NSPopoverBehavior : long { ApplicationDefined = 0, Transient = 1, Semitransient = 2 }
+	public enum NSRectEdge : ulong { MinXEdge = 0, MinYEdge = 1, MaxXEdge = 2, MaxYEdge = 3 }
+	public enum NSCompositingOperation : ulong { Clear = 0, Copy = 1, SourceOver = 2 }
+
+	/// <summary>What the delegate of a text field does with a key command of its field editor; true when it took it.</summary>
+	public delegate bool NSControlCommand(NSControl aControl, NSTextView aFieldEditor, Selector aCommandSelector);
+
+	/// <summary>A popover: its content is shown in a window of its own beside the positioning view.</summary>
+	public class NSPopover : NSResponder
+	{
+		NSWindow m_aWindow;
+
+		public CGSize ContentSize { get; set; }
+		public NSViewController ContentViewController { get; set; }
+		public NSPopoverBehavior Behavior { get; set; }
+		public NSView PositioningView { get; private set; }
+		public bool Shown => m_aWindow != null && m_aWindow.IsVisible;
+
+		/// <summary>Opens the popover at aView; it writes "Popover opened: " and its controller's title (or class).</summary>
+		public void Show(CGRect tRelativeToRect, NSView aView, NSRectEdge nPreferredEdge)
+		{
+			if (!Shown)
+			{
+				PositioningView = aView;
+				m_aWindow = new NSWindow(new CGRect(CGPoint.Empty, ContentSize), NSWindowStyle.Borderless, NSBackingStore.Buffered, false);
+				m_aWindow.ContentViewController = ContentViewController;
+				m_aWindow.Show("Popover");
+			}
+		}
+
+		public void Close()
+		{
+			if (Shown)
+			{
+				m_aWindow.Hide("Popover");
+			}
+		}
+	}
+
+	public class NSTextFieldCell : NSObject
+	{
+		readonly NSTextField m_aField;
+
+		internal NSTextFieldCell(NSTextField aField)
+		{
+			m_aField = aField;
+		}
+
+		public bool UsesSingleLineMode { get => m_aField.UsesSingleLineMode; set => m_aField.UsesSingleLineMode = value; }
+		public NSAttributedString PlaceholderAttributedString { get; set; }
+	}
+
+	public class NSText : NSView
+	{
+		internal readonly NSTextField m_aField;
+
+		internal NSText(NSTextField aField)
+		{
+			m_aField = aField;
+		}
+
+		/// <summary>The text being edited: the field's.</summary>
+		public string Value
+		{
+			get => m_aField.StringValue;
+			set => m_aField.StringValue = value;
+		}
+
+		public NSRange SelectedRange { get; set; }
+	}
+
+	/// <summary>The field editor of a text field: it does the key commands the field's delegate leaves to it.</summary>
+	public class NSTextView : NSText
+	{
+		internal NSTextView(NSTextField aField) : base(aField)
+		{
+		}
+
+		public bool RespondsToSelector(Selector aSelector) => aSelector.Name is "insertNewline:" or "moveUp:" or "moveDown:";
+
+		/// <summary>Return ends the editing and sends the field's action; up and down move the caret to the start or end.</summary>
+		public bool PerformSelector(Selector aSelector, NSObject aArgument, double nDelay)
+		{
+			switch (aSelector.Name)
+			{
+				case "insertNewline:":
+					m_aField.EndEditing();
+					m_aField.PerformClick(this);
+					return true;
+				case "moveUp:":
+					SelectedRange = new NSRange(0, 0);
+					return true;
+				case "moveDown:":
+					SelectedRange = new NSRange(Value.Length, 0);
+					return true;
+				default:
+					return false;
+			}
+		}
+	}
+
+	public class NSWorkspace : NSObject
+	{
+		public static NSWorkspace SharedWorkspace { get; } = new NSWorkspace();
+
+		/// <summary>No screen reader runs here unless a test's own call says so.</summary>
+		public bool VoiceOverEnabled { get; set; }
+	}
+
+	/// <summary>The pasteboard: strings by type, put there by the program or a test's own call.</summary>
+	public class NSPasteboard : NSObject
+	{
+		readonly Dictionary<string, string> m_vStrings = new Dictionary<string, string>();
+
+		public static readonly NSString NSPasteboardTypeString = new NSString("public.utf8-plain-text");
+		public static NSPasteboard GeneralPasteboard { get; } = new NSPasteboard();
+
+		public nint ClearContents()
+		{
+			m_vStrings.Clear();
+			return 0;
+		}
+
+		public bool SetStringForType(string sValue, string sType)
+		{
+			m_vStrings[sType] = sValue;
+			return true;
+		}
+
+		public string GetStringForType(string sType) => m_vStrings.TryGetValue(sType, out string sValue) ? sValue : null;
+	}
+
+	public static class NSAccessibilityRoles
+	{
+		public static readonly NSString MenuItemRole = new NSString("AXMenuItem");
+	}
+
+	public static class NSGraphics
+	{
+		/// <summary>Fills the rectangle of the current context with its fill colour.</summary>
+		public static void RectFill(CGRect tRect)
+		{
+			NSGraphicsContext.CurrentContext?.GraphicsPort.FillRect(tRect);
+		}
+	}
+}
+
+namespace CoreFoundation
+{
+	/// <summary>The main queue: what is dispatched to it runs on the main run loop.</summary>
+	public class DispatchQueue
+	{
+		public static DispatchQueue MainQueue { get; } = new DispatchQueue();
+
+		/// <summary>Queues the action and returns this queue.</summary>
+		public DispatchQueue DispatchAsync(Action aAction)
+		{
+			NSRunLoop.Main.Enqueue(aAction);
+			return this;
+		}
+	}
+}
