@@ -31,6 +31,18 @@ namespace Galvira.Forms
 			return aLabel;
 		}
 
+		public static NSPopUpButton CreateNSPopUpButton() => FormComponentFactoryImpl.CreateNSPopUpButton();
+
+		/// <summary>A label with room for an image left of its text.</summary>
+		public static TextFieldImage CreateImageTextField()
+		{
+			TextFieldImage aField = new TextFieldImage();
+			aField.Editable = false;
+			aField.Bordered = false;
+			aField.DrawsBackground = false;
+			return aField;
+		}
+
 		/// <summary>
 		/// A push button as wide as its title needs, at least 80 points.
 		/// </summary>

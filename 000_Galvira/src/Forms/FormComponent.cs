@@ -22,7 +22,7 @@ namespace Galvira.Forms
 		private bool m_fMandatory;
 		private bool m_fEnabled = true;
 		private bool m_fVisible = true;
-		private NSView m_aComponentView;
+		private FormComponentRowView m_aComponentView;
 		private NSView m_aControl;
 		private NSButton m_aMandatoryButton;
 		private NSView m_aReadOnlyView;
@@ -48,7 +48,7 @@ namespace Galvira.Forms
 
 		public int MinLength { get; set; }
 
-		public NSView FormComponentView => m_aComponentView;
+		public FormComponentRowView FormComponentView => m_aComponentView;
 
 		protected AppThemeImpl AppTheme => AppThemeImpl.Singleton;
 
@@ -154,6 +154,9 @@ namespace Galvira.Forms
 
 		public virtual NSView GetKeyView() => GetControl();
 
+		/// <summary>The button beside the control that opens a helper or a choice; null for none.</summary>
+		public virtual NSButton GetAccessoryButton() => null;
+
 		public virtual void SetNextKeyView(NSView aView)
 		{
 			if (GetKeyView() != null)
@@ -249,10 +252,18 @@ namespace Galvira.Forms
 			return aButton;
 		}
 
-		/// <summary>The marker shows while a mandatory value is missing.</summary>
+		/// <summary>The marker shows while a mandatory value is missing; a click on it shows why in a popover.</summary>
 		public void SetUpMandatoryButton(NSButton aButton)
 		{
 			m_aMandatoryButton = aButton;
+			aButton.Activated += (sender, e) =>
+			{
+				string sError = ErrorText;
+				if (sError != null)
+				{
+					PopoverHelper.GetMandatoryPopover(sError).Show(new CGRect(), aButton, NSRectEdge.MaxXEdge);
+				}
+			};
 			_UpdateMandatoryButton();
 		}
 
@@ -355,14 +366,24 @@ namespace Galvira.Forms
 			if (m_aReadOnlyView != null && m_aControl != null)
 			{
 				bool fReadOnly = !EffectiveEnabled && HasReadOnlyView;
-				m_aControl.Hidden = fReadOnly;
-				m_aReadOnlyView.Hidden = !fReadOnly;
+				m_aComponentView.SetReadOnlyMode(fReadOnly);
 				if (fReadOnly)
 				{
 					SetReadOnlyValue(m_aReadOnlyView);
 				}
 			}
 			_UpdateMandatoryButton();
+		}
+
+		internal NSView ReadOnlyView => m_aReadOnlyView;
+
+		internal NSView Control => m_aControl;
+
+		internal void SetReadOnlyView(NSView aReadOnlyView)
+		{
+			m_aReadOnlyView = aReadOnlyView;
+			m_aComponentView.AddSubview(aReadOnlyView);
+			_ShowReadOnly();
 		}
 
 		#endregion
@@ -386,6 +407,21 @@ namespace Galvira.Forms
 		}
 
 		public FormComponent Component { get; }
+
+		/// <summary>What the row shows in place of the control while the component is disabled.</summary>
+		public NSView ReadOnlyView => Component.ReadOnlyView;
+
+		public void SetReadOnlyView(NSView aReadOnlyView) => Component.SetReadOnlyView(aReadOnlyView);
+
+		/// <summary>Shows the read-only view in place of the control, or the control again.</summary>
+		public void SetReadOnlyMode(bool fReadOnly)
+		{
+			if (ReadOnlyView != null && Component.Control != null)
+			{
+				Component.Control.Hidden = fReadOnly;
+				ReadOnlyView.Hidden = !fReadOnly;
+			}
+		}
 
 		public override bool IsFlipped => true;
 	}

@@ -39,6 +39,12 @@ namespace Galvira.Forms
 			SetComponentView(m_aLabel, null);
 		}
 
+		/// <summary>A text set later replaces the label's.</summary>
+		protected override void SetInput(string sInputText)
+		{
+			m_aLabel.StringValue = sInputText ?? string.Empty;
+		}
+
 		public override NSView GetControl() => m_aLabel;
 
 		public override NFloat GetComponentHeight() => m_aLabel.SizeThatFits(new CGSize(Form.GetContentWidth(), 0)).Height;

@@ -44,6 +44,9 @@ namespace Galvira.Forms
 
 		public NSView View => m_aView;
 
+		/// <summary>The form with what its host put around it (the buttons), once it is shown.</summary>
+		public NSView FullView => m_aView.Superview ?? m_aView;
+
 		public IFormHost Host => m_aHost;
 
 		public FormMode Mode => m_nMode;
