@@ -167,12 +167,14 @@ namespace Galvira.FinModel
 
 	#region Model
 
-	/// <summary>The wallet: accounts, invoices and online contacts, saved encrypted with a password.</summary>
+	/// <summary>The wallet: accounts, invoices, online contacts, payees and payers, saved encrypted with a password.</summary>
 	public class Model
 	{
 		private readonly ModelObjectList<Acct> m_vAccts = new ModelObjectList<Acct>();
 		private readonly ModelObjectList<Invoice> m_vInvoices = new ModelObjectList<Invoice>();
 		private readonly ModelObjectList<OnlineContact> m_vOnlineContacts = new ModelObjectList<OnlineContact>();
+		private readonly ModelObjectList<Payee> m_vPayees = new ModelObjectList<Payee>();
+		private readonly ModelObjectList<Payer> m_vPayers = new ModelObjectList<Payer>();
 		private string m_sFileName;
 
 		public Model()
@@ -192,6 +194,16 @@ namespace Galvira.FinModel
 		public ModelObjectList<OnlineContact> OnlineContacts
 		{
 			get { return m_vOnlineContacts; }
+		}
+
+		public ModelObjectList<Payee> Payees
+		{
+			get { return m_vPayees; }
+		}
+
+		public ModelObjectList<Payer> Payers
+		{
+			get { return m_vPayers; }
 		}
 
 		/// <summary>The file last saved to or opened from; null for a new model.</summary>
@@ -219,6 +231,14 @@ namespace Galvira.FinModel
 			foreach (OnlineContact aContact in m_vOnlineContacts)
 			{
 				aData.OnlineContacts.Add(new ContactData { ContactName = aContact.ContactName, UserID = aContact.UserID, EncryptedKeys = aContact.EncryptedKeys, ExternalKeyFile = aContact.ExternalKeyFile });
+			}
+			foreach (Payee aPayee in m_vPayees)
+			{
+				aData.Payees.Add(new PartyData { Name = aPayee.Name, Iban = aPayee.Iban, PayeeType = aPayee.PayeeType });
+			}
+			foreach (Payer aPayer in m_vPayers)
+			{
+				aData.Payers.Add(new PartyData { Name = aPayer.Name, Iban = aPayer.Iban });
 			}
 
 			byte[] vbFile = ModelCrypto.Encrypt(JsonSerializer.SerializeToUtf8Bytes(aData), sPassword);
@@ -279,6 +299,18 @@ namespace Galvira.FinModel
 				aContact.RestoreKeys(aItem.EncryptedKeys, aItem.ExternalKeyFile);
 				aModel.m_vOnlineContacts.Add(aContact);
 			}
+			foreach (PartyData aItem in aData.Payees ?? new List<PartyData>())
+			{
+				if (!Enum.IsDefined(aItem.PayeeType))
+				{
+					throw new InvalidDataException("The wallet holds an unknown payee type.");
+				}
+				aModel.m_vPayees.Add(new Payee(aModel) { Name = aItem.Name, Iban = aItem.Iban, PayeeType = aItem.PayeeType });
+			}
+			foreach (PartyData aItem in aData.Payers ?? new List<PartyData>())
+			{
+				aModel.m_vPayers.Add(new Payer(aModel) { Name = aItem.Name, Iban = aItem.Iban });
+			}
 			aModel.m_sFileName = sFullName;
 			return aModel;
 		}
@@ -292,6 +324,15 @@ namespace Galvira.FinModel
 			public List<AcctData> Accts { get; set; } = new List<AcctData>();
 			public List<InvoiceData> Invoices { get; set; } = new List<InvoiceData>();
 			public List<ContactData> OnlineContacts { get; set; } = new List<ContactData>();
+			public List<PartyData> Payees { get; set; } = new List<PartyData>();
+			public List<PartyData> Payers { get; set; } = new List<PartyData>();
+		}
+
+		private sealed class PartyData
+		{
+			public string Name { get; set; }
+			public string Iban { get; set; }
+			public PayeeTypes PayeeType { get; set; }
 		}
 
 		private sealed class AcctData
