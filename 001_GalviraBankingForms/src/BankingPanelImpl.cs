@@ -11,14 +11,24 @@ namespace Galvira.BankingForms
 	/// <summary>
 	/// A form on the model of the wallet.
 	/// </summary>
-	public class BankingPanelImpl : FormPanelImpl
+	public abstract class BankingPanel : FormPanelImpl
 	{
-		public BankingPanelImpl(Model aModel)
+		protected BankingPanel(Model aModel)
 		{
 			Model = aModel;
 		}
 
 		public Model Model { get; }
+	}
+
+	/// <summary>
+	/// A form on the model of the wallet, with the banking components at hand.
+	/// </summary>
+	public class BankingPanelImpl : BankingPanel
+	{
+		public BankingPanelImpl(Model aModel) : base(aModel)
+		{
+		}
 
 		public CurrencySelectorComponent AddCurrencySelectorComponent(string sLabel) => new CurrencySelectorComponent(this) { Label = sLabel };
 	}
