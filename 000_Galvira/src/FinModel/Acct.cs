@@ -81,40 +81,19 @@ namespace Galvira.FinModel
 		public string AcctName
 		{
 			get { return m_sAcctName; }
-			set
-			{
-				if (m_sAcctName != value)
-				{
-					m_sAcctName = value;
-					OnChanged();
-				}
-			}
+			set { SetValue(ref m_sAcctName, value); }
 		}
 
 		public string CurrencyCode
 		{
 			get { return m_sCurrencyCode; }
-			set
-			{
-				if (m_sCurrencyCode != value)
-				{
-					m_sCurrencyCode = value;
-					OnChanged();
-				}
-			}
+			set { SetValue(ref m_sCurrencyCode, value); }
 		}
 
 		public BankingMethods BankingMethod
 		{
 			get { return m_nBankingMethod; }
-			set
-			{
-				if (m_nBankingMethod != value)
-				{
-					m_nBankingMethod = value;
-					OnChanged();
-				}
-			}
+			set { SetValue(ref m_nBankingMethod, value); }
 		}
 
 		/// <summary>"name · type name · currency"; parts that are not set are left out.</summary>

@@ -20,66 +20,31 @@ namespace Galvira.FinModel
 		public string InvoiceNo
 		{
 			get { return m_sInvoiceNo; }
-			set
-			{
-				if (m_sInvoiceNo != value)
-				{
-					m_sInvoiceNo = value;
-					OnChanged();
-				}
-			}
+			set { SetValue(ref m_sInvoiceNo, value); }
 		}
 
 		public string PayeeName
 		{
 			get { return m_sPayeeName; }
-			set
-			{
-				if (m_sPayeeName != value)
-				{
-					m_sPayeeName = value;
-					OnChanged();
-				}
-			}
+			set { SetValue(ref m_sPayeeName, value); }
 		}
 
 		public decimal Amount
 		{
 			get { return m_dAmount; }
-			set
-			{
-				if (m_dAmount != value)
-				{
-					m_dAmount = value;
-					OnChanged();
-				}
-			}
+			set { SetValue(ref m_dAmount, value); }
 		}
 
 		public string CurrencyCode
 		{
 			get { return m_sCurrencyCode; }
-			set
-			{
-				if (m_sCurrencyCode != value)
-				{
-					m_sCurrencyCode = value;
-					OnChanged();
-				}
-			}
+			set { SetValue(ref m_sCurrencyCode, value); }
 		}
 
 		public DateTime DueDate
 		{
 			get { return m_tDueDate; }
-			set
-			{
-				if (m_tDueDate != value)
-				{
-					m_tDueDate = value;
-					OnChanged();
-				}
-			}
+			set { SetValue(ref m_tDueDate, value); }
 		}
 	}
 

@@ -35,6 +35,16 @@ namespace Galvira.FinModel
 		}
 
 		/// <summary>Tells the owning list, if there is one, that this object changed.</summary>
+		/// <summary>Sets the field to a new value and tells the owning list that the object changed.</summary>
+		protected void SetValue<TValue>(ref TValue aField, TValue aValue)
+		{
+			if (!EqualityComparer<TValue>.Default.Equals(aField, aValue))
+			{
+				aField = aValue;
+				OnChanged();
+			}
+		}
+
 		protected void OnChanged()
 		{
 			m_aOwnerList?.OnItemChanged(this);

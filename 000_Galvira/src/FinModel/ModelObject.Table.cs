@@ -167,14 +167,7 @@ namespace Galvira.FinModel
 		public AcctStoState State
 		{
 			get { return m_nState; }
-			set
-			{
-				if (m_nState != value)
-				{
-					m_nState = value;
-					OnChanged();
-				}
-			}
+			set { SetValue(ref m_nState, value); }
 		}
 	}
 

@@ -36,27 +36,13 @@ namespace Galvira.FinModel
 		public string ContactName
 		{
 			get { return m_sContactName; }
-			set
-			{
-				if (m_sContactName != value)
-				{
-					m_sContactName = value;
-					OnChanged();
-				}
-			}
+			set { SetValue(ref m_sContactName, value); }
 		}
 
 		public string UserID
 		{
 			get { return m_sUserID; }
-			set
-			{
-				if (m_sUserID != value)
-				{
-					m_sUserID = value;
-					OnChanged();
-				}
-			}
+			set { SetValue(ref m_sUserID, value); }
 		}
 
 		/// <summary>Full path of the adopted external key file, or null.</summary>

@@ -35,41 +35,20 @@ namespace Galvira.FinModel
 		public string Name
 		{
 			get { return m_sName; }
-			set
-			{
-				if (m_sName != value)
-				{
-					m_sName = value;
-					OnChanged();
-				}
-			}
+			set { SetValue(ref m_sName, value); }
 		}
 
 		public PayeeTypes PayeeType
 		{
 			get { return m_nPayeeType; }
-			set
-			{
-				if (m_nPayeeType != value)
-				{
-					m_nPayeeType = value;
-					OnChanged();
-				}
-			}
+			set { SetValue(ref m_nPayeeType, value); }
 		}
 
 		/// <summary>The IBAN the payee is paid to; null when not known.</summary>
 		public string Iban
 		{
 			get { return m_sIban; }
-			set
-			{
-				if (m_sIban != value)
-				{
-					m_sIban = value;
-					OnChanged();
-				}
-			}
+			set { SetValue(ref m_sIban, value); }
 		}
 
 		/// <summary>The first letters of the first and the last word of the name, e.g. "JD" for "Jane Doe".</summary>
@@ -112,28 +91,14 @@ namespace Galvira.FinModel
 		public string Name
 		{
 			get { return m_sName; }
-			set
-			{
-				if (m_sName != value)
-				{
-					m_sName = value;
-					OnChanged();
-				}
-			}
+			set { SetValue(ref m_sName, value); }
 		}
 
 		/// <summary>The IBAN the payer pays from; null when not known.</summary>
 		public string Iban
 		{
 			get { return m_sIban; }
-			set
-			{
-				if (m_sIban != value)
-				{
-					m_sIban = value;
-					OnChanged();
-				}
-			}
+			set { SetValue(ref m_sIban, value); }
 		}
 	}
 
