@@ -20,20 +20,10 @@ namespace Galvira.FinModel
 	/// <summary>Names and currency kinds of the account types.</summary>
 	public static class AcctType
 	{
-		/// <summary>The English name of the account type.</summary>
+		/// <summary>The name of the account type.</summary>
 		public static string GetName(AcctTypes nType)
 		{
-			switch (nType)
-			{
-				case AcctTypes.Giro: return "Current Account";
-				case AcctTypes.Savings: return "Savings Account";
-				case AcctTypes.CreditCard: return "Credit Card";
-				case AcctTypes.Depot: return "Securities Account";
-				case AcctTypes.Cash: return "Cash Account";
-				case AcctTypes.Loan: return "Loan Account";
-				case AcctTypes.Crypto: return "Crypto Wallet";
-				default: throw new ArgumentOutOfRangeException(nameof(nType), nType, null);
-			}
+			return Banking4.Txt.Get("AcctType_" + nType);
 		}
 
 		/// <summary>The kinds of currency an account of this type may hold.</summary>

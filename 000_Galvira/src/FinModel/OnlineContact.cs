@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Security.Cryptography;
 
 namespace Galvira.FinModel
 {
@@ -108,14 +107,10 @@ namespace Galvira.FinModel
 		/// </summary>
 		public string ExternalizeKeyFile(string sFilePath, string sPassword, string sFilePassword, bool fAdoptKeyFile)
 		{
-			if (m_vbEncryptedKeys == null)
-			{
-				return "The contact has no keys in the wallet.";
-			}
 			byte[] vbKeys = GetKeys(sPassword);
 			if (vbKeys == null)
 			{
-				return "The contact password is wrong.";
+				return Banking4.Txt.Get("OnlineContact_WrongPassword");
 			}
 			try
 			{
@@ -129,13 +124,9 @@ namespace Galvira.FinModel
 				}
 				return null;
 			}
-			catch (Exception aEx) when (aEx is IOException || aEx is UnauthorizedAccessException || aEx is ArgumentException || aEx is NotSupportedException)
+			catch (Exception aEx) when (aEx is IOException || aEx is UnauthorizedAccessException)
 			{
 				return aEx.Message;
-			}
-			finally
-			{
-				CryptographicOperations.ZeroMemory(vbKeys);
 			}
 		}
 
@@ -145,14 +136,9 @@ namespace Galvira.FinModel
 		/// </summary>
 		public string InternalizeKeyFile(string sFilePassword)
 		{
-			if (m_sExternalKeyFile == null)
-			{
-				return "The contact has no external key file.";
-			}
-			byte[] vbKeys = null;
 			try
 			{
-				vbKeys = ModelCrypto.Decrypt(File.ReadAllBytes(m_sExternalKeyFile), sFilePassword);
+				byte[] vbKeys = ModelCrypto.Decrypt(File.ReadAllBytes(m_sExternalKeyFile), sFilePassword);
 				m_vbEncryptedKeys = ModelCrypto.Encrypt(vbKeys, sFilePassword);
 				m_sExternalKeyFile = null;
 				OnChanged();
@@ -160,30 +146,15 @@ namespace Galvira.FinModel
 			}
 			catch (WalletPasswordException)
 			{
-				return "The key file password is wrong.";
-			}
-			catch (FileNotFoundException)
-			{
-				return "The key file " + m_sExternalKeyFile + " was not found.";
-			}
-			catch (DirectoryNotFoundException)
-			{
-				return "The key file " + m_sExternalKeyFile + " was not found.";
+				return Banking4.Txt.Get("OnlineContact_WrongFilePassword");
 			}
 			catch (InvalidDataException)
 			{
-				return "The file " + m_sExternalKeyFile + " is not a key file.";
+				return Banking4.Txt.Format("OnlineContact_NotKeyFile", m_sExternalKeyFile);
 			}
 			catch (Exception aEx) when (aEx is IOException || aEx is UnauthorizedAccessException)
 			{
 				return aEx.Message;
-			}
-			finally
-			{
-				if (vbKeys != null)
-				{
-					CryptographicOperations.ZeroMemory(vbKeys);
-				}
 			}
 		}
 
