@@ -233,6 +233,9 @@ namespace AppKit
 
 		public static NSWorkspace SharedWorkspace { get; } = new NSWorkspace();
 
+		/// <summary>No screen reader runs here unless a test's own call says so.</summary>
+		public bool VoiceOverEnabled { get; set; }
+
 		/// <summary>The workspace's own centre, where the system posts sleep and power-off.</summary>
 		public NSNotificationCenter NotificationCenter { get; } = new NSNotificationCenter();
 

@@ -1,5 +1,5 @@
-// Stand-in for Apple's AppKit (macOS only): tab views and text views. A tab view shows the view of
-// its selected item as its subview; selecting an item, as a click on its tab does, raises DidSelect.
+// Stand-in for Apple's AppKit (macOS only): tab views. A tab view shows the view of its selected
+// item as its subview; selecting an item, as a click on its tab does, raises DidSelect.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -100,28 +100,6 @@ namespace AppKit
 				AddSubview(Selected.View);
 			}
 			DidSelect?.Invoke(this, new NSTabViewItemEventArgs(Selected));
-		}
-	}
-
-	public class NSTextContainer : NSObject
-	{
-	}
-
-	/// <summary>A view of text, wrapped at its width.</summary>
-	public class NSTextView : NSView
-	{
-		public NSColor BackgroundColor { get; set; }
-		public NSColor TextColor { get; set; }
-		public NSFont Font { get; set; } = NSFont.SystemFontOfSize(NSFont.SystemFontSize);
-		public bool Editable { get; set; } = true;
-		public bool Selectable { get; set; } = true;
-		public string Value { get; set; } = string.Empty;
-		public NSLayoutManager LayoutManager { get; } = new NSLayoutManager();
-
-		/// <summary>Keeps the width and takes the height the text needs at it.</summary>
-		public void SizeToFit()
-		{
-			SetFrameSize(new CGSize(Frame.Width, NSStringMetrics.Measure(Value, Font, Frame.Width).Height));
 		}
 	}
 }

@@ -121,6 +121,10 @@ namespace AppKit
 		}
 	}
 
+	public class NSTextContainer : NSObject
+	{
+	}
+
 	public class NSLayoutManager : NSObject
 	{
 		public NFloat GetDefaultLineHeight(NSFont aFont) => NSStringMetrics.LineHeight(aFont);
@@ -177,6 +181,8 @@ namespace AppKit
 				NSGraphicsContext.CurrentContext.GraphicsPort.SetFillColor(CGColor);
 			}
 		}
+
+		public void SetFill() => Set();
 
 		public override bool Equals(object aOther) => aOther is NSColor c && c.RedComponent == RedComponent && c.GreenComponent == GreenComponent && c.BlueComponent == BlueComponent && c.AlphaComponent == AlphaComponent;
 		public override int GetHashCode() => HashCode.Combine(RedComponent, GreenComponent, BlueComponent, AlphaComponent);
@@ -298,6 +304,11 @@ namespace AppKit
 		public CGImage CGImage { get; }
 		public bool Template { get; set; }
 		public string Name { get; set; }
+
+		public void Draw(CGRect tDestination, CGRect tSource, NSCompositingOperation nOperation, NFloat nFraction)
+		{
+			// The stand-in draws nothing.
+		}
 	}
 
 	public class NSLayoutConstraint : NSObject
@@ -342,6 +353,7 @@ namespace AppKit
 		public virtual void KeyDown(NSEvent aEvent) => NextResponder?.KeyDown(aEvent);
 		public virtual bool PerformKeyEquivalent(NSEvent aEvent) => false;
 		public virtual void MouseDown(NSEvent aEvent) => NextResponder?.MouseDown(aEvent);
+		public virtual void MouseUp(NSEvent aEvent) => NextResponder?.MouseUp(aEvent);
 		public virtual void RightMouseDown(NSEvent aEvent) => NextResponder?.RightMouseDown(aEvent);
 		public virtual void MouseMoved(NSEvent aEvent)
 		{
@@ -544,6 +556,7 @@ namespace AppKit
 		#region State
 
 		public virtual bool Hidden { get; set; }
+		public virtual bool CanBecomeKeyView => AcceptsFirstResponder() && !Hidden;
 		public string Identifier { get; set; }
 		public nint Tag { get; set; }
 		public NSView NextKeyView { get; set; }
@@ -608,6 +621,26 @@ namespace AppKit
 		{
 		}
 
+		/// <summary>Shows the view's menu for the event, as a right click does.</summary>
+		public override void RightMouseDown(NSEvent aEvent)
+		{
+			NSMenu aMenu = MenuForEvent(aEvent);
+			if (aMenu != null)
+			{
+				NSMenu.PopUpContextMenu(aMenu, aEvent, this);
+			}
+			else
+			{
+				base.RightMouseDown(aEvent);
+			}
+		}
+
+		readonly List<NSTrackingArea> m_vTrackingAreas = new List<NSTrackingArea>();
+
+		public NSTrackingArea[] TrackingAreas() => m_vTrackingAreas.ToArray();
+		public void AddTrackingArea(NSTrackingArea aArea) => m_vTrackingAreas.Add(aArea);
+		public void RemoveTrackingArea(NSTrackingArea aArea) => m_vTrackingAreas.Remove(aArea);
+
 		public virtual void UpdateTrackingAreas()
 		{
 		}
@@ -666,7 +699,7 @@ namespace AppKit
 			return NSStringMetrics.Measure(StringValue, Font, fWraps ? tSize.Width : 0);
 		}
 
-		public void SizeToFit()
+		public virtual void SizeToFit()
 		{
 			SetFrameSize(SizeThatFits(new CGSize(0, 0)));
 		}
@@ -686,7 +719,31 @@ namespace AppKit
 		{
 		}
 
+		NSTextFieldCell m_aCell;
+		NSTextView m_aFieldEditor;
+
+		/// <summary>Raised with the notification as sender, as AppKit's delegate gives it: its UserInfo holds the field editor as "NSFieldEditor".</summary>
 		public event EventHandler Changed;
+		public event EventHandler EditingEnded;
+
+		public NSControlCommand DoCommandBySelector { get; set; }
+		public NSTextFieldCell Cell => m_aCell ??= new NSTextFieldCell(this);
+
+		/// <summary>The field editor while the field is its window's first responder, else null.</summary>
+		public NSText CurrentEditor => Window != null && Window.FirstResponder == this ? FieldEditor : null;
+
+		NSTextView FieldEditor
+		{
+			get
+			{
+				if (m_aFieldEditor == null)
+				{
+					m_aFieldEditor = new NSTextView(this);
+					AddSubview(m_aFieldEditor);
+				}
+				return m_aFieldEditor;
+			}
+		}
 
 		public NSColor TextColor { get; set; }
 		public NSColor BackgroundColor { get; set; }
@@ -700,17 +757,40 @@ namespace AppKit
 		public nint MaximumNumberOfLines { get; set; }
 		public NFloat PreferredMaxLayoutWidth { get; set; }
 
-		/// <summary>Selects the field's text for the user's next typing, which replaces it.</summary>
-		public void SelectText(NSObject aSender)
-		{
-			Window?.MakeFirstResponder(this);
-		}
-
 		/// <summary>Types the text into the field as a user does: the value changes and Changed is raised.</summary>
 		public void TypeText(string sText)
 		{
+			Window?.MakeFirstResponder(this);
 			StringValue = sText;
-			Changed?.Invoke(this, EventArgs.Empty);
+			FieldEditor.SelectedRange = new NSRange(StringValue.Length, 0);
+			NSDictionary aUserInfo = NSDictionary.FromObjectsAndKeys(new NSObject[] { FieldEditor }, new NSObject[] { new NSString("NSFieldEditor") });
+			Changed?.Invoke(new NSNotification("NSControlTextDidChangeNotification", this, aUserInfo), EventArgs.Empty);
+		}
+
+		/// <summary>
+		/// The user presses the key of a field editor command (down "moveDown:", up "moveUp:",
+		/// Return "insertNewline:"): the delegate gets it first; what it does not take, the field
+		/// editor does.
+		/// </summary>
+		public void PerformKeyCommand(string sCommand)
+		{
+			Selector aSelector = new Selector(sCommand);
+			if (DoCommandBySelector?.Invoke(this, FieldEditor, aSelector) != true)
+			{
+				FieldEditor.PerformSelector(aSelector, null, 0);
+			}
+		}
+
+		/// <summary>Starts editing with the whole text selected.</summary>
+		public void SelectText(NSObject aSender)
+		{
+			Window?.MakeFirstResponder(this);
+			FieldEditor.SelectedRange = new NSRange(0, StringValue.Length);
+		}
+
+		internal void EndEditing()
+		{
+			EditingEnded?.Invoke(new NSNotification("NSControlTextDidEndEditingNotification", this), EventArgs.Empty);
 		}
 	}
 
@@ -835,6 +915,10 @@ namespace AppKit
 		{
 		}
 
+		public virtual void ViewDidLayout()
+		{
+		}
+
 		public virtual void ViewWillAppear()
 		{
 		}
@@ -869,6 +953,24 @@ namespace AppKit
 		DeviceIndependentModifierFlagsMask = 4294901760,
 	}
 
+	[Flags]
+	public enum NSTrackingAreaOptions : ulong { MouseEnteredAndExited = 1, MouseMoved = 2, CursorUpdate = 4, ActiveWhenFirstResponder = 16, ActiveInKeyWindow = 32, ActiveInActiveApp = 64, ActiveAlways = 128, InVisibleRect = 512 }
+
+	/// <summary>A region of a view in which the owner is told of the mouse's moves.</summary>
+	public class NSTrackingArea : NSObject
+	{
+		public NSTrackingArea(CGRect tRect, NSTrackingAreaOptions nOptions, NSObject aOwner, NSDictionary aUserInfo)
+		{
+			Rect = tRect;
+			Options = nOptions;
+			Owner = aOwner;
+		}
+
+		public CGRect Rect { get; }
+		public NSTrackingAreaOptions Options { get; }
+		public NSObject Owner { get; }
+	}
+
 	public enum NSEventType : ulong { LeftMouseDown = 1, LeftMouseUp = 2, RightMouseDown = 3, RightMouseUp = 4, MouseMoved = 5, KeyDown = 10, KeyUp = 11, FlagsChanged = 12, ScrollWheel = 22 }
 
 	/// <summary>A keyboard or mouse event as the program is handed it.</summary>
@@ -883,6 +985,9 @@ namespace AppKit
 		public nint ClickCount { get; private set; }
 		public NSWindow Window { get; private set; }
 
+		/// <summary>Where the mouse is on the screen: where the last mouse event happened.</summary>
+		public static CGPoint CurrentMouseLocation { get; private set; }
+
 		public static NSEvent KeyEvent(NSEventType nType, CGPoint tLocation, NSEventModifierMask nFlags, double nTime, nint nWindowNumber, NSGraphicsContext aContext, string sCharacters, string sCharactersIgnoringModifiers, bool fRepeat, ushort nKeyCode)
 		{
 			return new NSEvent { Type = nType, LocationInWindow = tLocation, ModifierFlags = nFlags, Characters = sCharacters, CharactersIgnoringModifiers = sCharactersIgnoringModifiers, KeyCode = nKeyCode };
@@ -890,6 +995,7 @@ namespace AppKit
 
 		public static NSEvent MouseEvent(NSEventType nType, CGPoint tLocation, NSEventModifierMask nFlags, double nTime, nint nWindowNumber, NSGraphicsContext aContext, nint nEventNumber, nint nClickCount, float nPressure)
 		{
+			CurrentMouseLocation = tLocation;
 			return new NSEvent { Type = nType, LocationInWindow = tLocation, ModifierFlags = nFlags, ClickCount = nClickCount };
 		}
 	}

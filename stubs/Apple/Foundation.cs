@@ -4,6 +4,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using ObjCRuntime;
@@ -60,6 +61,17 @@ namespace Foundation
 				case IConvertible aNumber when !(aValue is DateTime): return new NSNumber(aNumber.ToDouble(null));
 				default: return new NSObjectValue(aValue);
 			}
+		}
+
+		/// <summary>Whether a method of this object is exported under the selector.</summary>
+		public bool RespondsToSelector(Selector aSelector) => _FindExport(aSelector?.Name) != null;
+
+		/// <summary>Sends a message as the Objective-C runtime does: to the method exported under the selector, if any.</summary>
+		internal object SendMessage(string sSelector, params object[] vArgs) => _FindExport(sSelector)?.Invoke(this, vArgs);
+
+		MethodInfo _FindExport(string sSelector)
+		{
+			return GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).FirstOrDefault(aMethod => aMethod.GetCustomAttribute<ExportAttribute>()?.Selector == sSelector);
 		}
 
 		public void Dispose()
@@ -143,6 +155,7 @@ namespace Foundation
 
 		public static NSNumber FromInt32(int nValue) => new NSNumber(nValue);
 		public static NSNumber FromBoolean(bool fValue) => new NSNumber(fValue ? 1 : 0);
+		public static NSNumber FromNFloat(NFloat nValue) => new NSNumber((double)nValue);
 
 		public override string ToString() => DoubleValue.ToString(System.Globalization.CultureInfo.InvariantCulture);
 	}
@@ -162,6 +175,7 @@ namespace Foundation
 		}
 
 		public NSObject this[NSObject aKey] => m_vValues.TryGetValue(aKey, out NSObject aValue) ? aValue : null;
+		public NSObject ObjectForKey(NSObject aKey) => this[aKey];
 		public nuint Count => (nuint)m_vValues.Count;
 	}
 
@@ -223,14 +237,16 @@ namespace Foundation
 
 	public class NSNotification : NSObject
 	{
-		public NSNotification(string sName, NSObject aObject = null)
+		public NSNotification(string sName, NSObject aObject = null, NSDictionary aUserInfo = null)
 		{
 			Name = sName;
 			Object = aObject;
+			UserInfo = aUserInfo;
 		}
 
 		public string Name { get; }
 		public NSObject Object { get; }
+		public NSDictionary UserInfo { get; }
 	}
 
 	public class NSNotificationEventArgs : EventArgs

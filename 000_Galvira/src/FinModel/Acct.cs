@@ -20,20 +20,10 @@ namespace Galvira.FinModel
 	/// <summary>Names and currency kinds of the account types.</summary>
 	public static class AcctType
 	{
-		/// <summary>The English name of the account type.</summary>
+		/// <summary>The name of the account type.</summary>
 		public static string GetName(AcctTypes nType)
 		{
-			switch (nType)
-			{
-				case AcctTypes.Giro: return "Current Account";
-				case AcctTypes.Savings: return "Savings Account";
-				case AcctTypes.CreditCard: return "Credit Card";
-				case AcctTypes.Depot: return "Securities Account";
-				case AcctTypes.Cash: return "Cash Account";
-				case AcctTypes.Loan: return "Loan Account";
-				case AcctTypes.Crypto: return "Crypto Wallet";
-				default: throw new ArgumentOutOfRangeException(nameof(nType), nType, null);
-			}
+			return Banking4.Txt.Get("AcctType_" + nType);
 		}
 
 		/// <summary>The kinds of currency an account of this type may hold.</summary>
@@ -81,40 +71,19 @@ namespace Galvira.FinModel
 		public string AcctName
 		{
 			get { return m_sAcctName; }
-			set
-			{
-				if (m_sAcctName != value)
-				{
-					m_sAcctName = value;
-					OnChanged();
-				}
-			}
+			set { SetValue(ref m_sAcctName, value); }
 		}
 
 		public string CurrencyCode
 		{
 			get { return m_sCurrencyCode; }
-			set
-			{
-				if (m_sCurrencyCode != value)
-				{
-					m_sCurrencyCode = value;
-					OnChanged();
-				}
-			}
+			set { SetValue(ref m_sCurrencyCode, value); }
 		}
 
 		public BankingMethods BankingMethod
 		{
 			get { return m_nBankingMethod; }
-			set
-			{
-				if (m_nBankingMethod != value)
-				{
-					m_nBankingMethod = value;
-					OnChanged();
-				}
-			}
+			set { SetValue(ref m_nBankingMethod, value); }
 		}
 
 		/// <summary>"name · type name · currency"; parts that are not set are left out.</summary>

@@ -31,6 +31,18 @@ namespace Galvira.Forms
 			return aLabel;
 		}
 
+		public static NSPopUpButton CreateNSPopUpButton() => FormComponentFactoryImpl.CreateNSPopUpButton();
+
+		/// <summary>A label with room for an image left of its text.</summary>
+		public static TextFieldImage CreateImageTextField()
+		{
+			TextFieldImage aField = new TextFieldImage();
+			aField.Editable = false;
+			aField.Bordered = false;
+			aField.DrawsBackground = false;
+			return aField;
+		}
+
 		/// <summary>A label in the header font; a null font is the bold system font.</summary>
 		public static NSTextField CreateHeader(string sText, NSFont aFont)
 		{
