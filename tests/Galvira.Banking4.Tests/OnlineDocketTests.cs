@@ -7,6 +7,7 @@ using AppKit;
 using Foundation;
 using Galvira.BankingForms;
 using Galvira.FinModel;
+using Galvira.FinTS.HHD;
 using Xunit;
 
 namespace Galvira.Banking4.Tests
@@ -34,10 +35,9 @@ namespace Galvira.Banking4.Tests
 					aPin =>
 					{
 						fClosedWhileRunning = !Ui.Button(aPin.SheetParent, "Close").Enabled && Ui.Button(aPin.SheetParent, "Cancel").Enabled;
-						Ui.Control<NSSecureTextField>(aPin, "PIN").TypeText("1234");
-						Ui.Button(aPin, "OK").PerformClick(null);
+						_Enter("PIN", "1234")(aPin);
 					},
-					aMethod => Ui.Button(aMethod, "OK").PerformClick(null),
+					g_fnOk,
 					aPayee =>
 					{
 						vsPayeeCheck = Ui.All(aPayee.ContentView).OfType<NSTextField>().Select(aText => aText.StringValue).Where(s => s.Length > 0).ToArray();
@@ -51,8 +51,7 @@ namespace Galvira.Banking4.Tests
 						aTabs.Select(aTabs.Items[1].Identifier);
 						byte[] vbPixels = Ui.All(aTabs).OfType<NSImageView>().Single().Image.CGImage.Pixels;
 						fQrDrawn = vbPixels.Length == 400 * 400 * 4 && vbPixels.Contains((byte)0) && vbPixels.Contains((byte)255);
-						Ui.Control<NSSecureTextField>(aTan, "TAN").TypeText("123456");
-						Ui.Button(aTan, "OK").PerformClick(null);
+						_Enter("TAN", "123456")(aTan);
 					});
 				vsLines = _Lines(aDocket);
 				Assert.False(Ui.Button(aDocket, "Cancel").Enabled);
@@ -77,14 +76,7 @@ namespace Galvira.Banking4.Tests
 			string[] vsLines = null;
 			string sOutput = Ui.Output(() => _RunProgram(aMain =>
 			{
-				NSWindow aDocket = _RunScript(aMain, c_sMAX, "Max Mustermann", null,
-					aPin =>
-					{
-						Ui.Control<NSSecureTextField>(aPin, "PIN").TypeText("1234");
-						Ui.Button(aPin, "OK").PerformClick(null);
-					},
-					_PickApp);
-				vsLines = _Lines(aDocket);
+				vsLines = _Lines(_RunScript(aMain, c_sMAX, "Max Mustermann", null, _Enter("PIN", "1234"), _PickApp));
 			}));
 
 			Assert.Equal(new[] { "Success: The payee's name matches the account holder.", "Info: Open your banking app and approve the transfer to Max Mustermann.", "Success: The transfer to Max Mustermann was sent." }, vsLines.Skip(4).SkipLast(1));
@@ -95,24 +87,16 @@ namespace Galvira.Banking4.Tests
 		[Fact]
 		public void CancelsRefusalsAndBadAnswersEndTheScript()
 		{
-			Action<NSWindow> fnPin = aPin =>
-			{
-				Ui.Control<NSSecureTextField>(aPin, "PIN").TypeText("1234");
-				Ui.Button(aPin, "OK").PerformClick(null);
-			};
+			Action<NSWindow> fnPin = _Enter("PIN", "1234");
 			Action<NSWindow> fnCancel = aWindow => Ui.Button(aWindow, "Cancel").PerformClick(null);
 			string[] vsLast = new string[6];
 			_RunProgram(aMain =>
 			{
 				vsLast[0] = _Lines(_RunScript(aMain, c_sMAX, "Max Mustermann", null, fnCancel)).SkipLast(1).Last();
-				vsLast[1] = _Lines(_RunScript(aMain, c_sMAX, "Max Mustermann", null, aPin => Ui.Button(aPin, "OK").PerformClick(null))).SkipLast(1).Last();
+				vsLast[1] = _Lines(_RunScript(aMain, c_sMAX, "Max Mustermann", null, g_fnOk)).SkipLast(1).Last();
 				vsLast[2] = _Lines(_RunScript(aMain, c_sMAX, "Max Mustermann", null, fnPin, fnCancel)).SkipLast(1).Last();
-				vsLast[3] = _Lines(_RunScript(aMain, c_sMAX, "John Doe", null, fnPin, aMethod => Ui.Button(aMethod, "OK").PerformClick(null), aPayee => Ui.Button(aPayee, "Close").PerformClick(null))).SkipLast(1).Last();
-				vsLast[4] = _Lines(_RunScript(aMain, "DE75512108001245126199", "Jane Roe", null, fnPin, aMethod => Ui.Button(aMethod, "OK").PerformClick(null), aPayee => Ui.Button(aPayee, "Send Anyway").PerformClick(null), aTan =>
-				{
-					Ui.Control<NSSecureTextField>(aTan, "TAN").TypeText("12ab56");
-					Ui.Button(aTan, "OK").PerformClick(null);
-				})).SkipLast(1).Last();
+				vsLast[3] = _Lines(_RunScript(aMain, c_sMAX, "John Doe", null, fnPin, g_fnOk, aPayee => Ui.Button(aPayee, "Close").PerformClick(null))).SkipLast(1).Last();
+				vsLast[4] = _Lines(_RunScript(aMain, "DE75512108001245126199", "Jane Roe", null, fnPin, g_fnOk, aPayee => Ui.Button(aPayee, "Send Anyway").PerformClick(null), _Enter("TAN", "12ab56"))).SkipLast(1).Last();
 				NSWindow aDocket = _RunScript(aMain, c_sMAX, "Max Mustermann", null, fnPin, aMethod =>
 				{
 					_PickApp(aMethod);
@@ -132,12 +116,42 @@ namespace Galvira.Banking4.Tests
 			}, vsLast);
 		}
 
+		[Fact]
+		public void UsbCardReaderMakesTheTanThatClosesTheDialog()
+		{
+			string[] vsLines = null;
+			FinHHDUSB.Reader = aChallenge => aChallenge != null ? "654321" : null;
+			try
+			{
+				_RunProgram(aMain => vsLines = _Lines(_RunScript(aMain, c_sMAX, "Max Mustermann", null, _Enter("PIN", "1234"), g_fnOk, aTan =>
+				{
+					NSTabView aTabs = Ui.All(aTan.ContentView).OfType<NSTabView>().Single();
+					aTabs.Select(aTabs.Items.Single(aItem => aItem.Label == "USB").Identifier);
+					Ui.Button(aTan, "Generate TAN").PerformClick(null);
+				})));
+			}
+			finally
+			{
+				FinHHDUSB.Reader = null;
+			}
+			Assert.Equal("Success: The transfer to Max Mustermann was sent.", vsLines[^2]);
+		}
+
 		#region Helpers
+
+		static readonly Action<NSWindow> g_fnOk = aWindow => Ui.Button(aWindow, "OK").PerformClick(null);
+
+		/// <summary>Types sSecret into the field labelled sLabel and clicks OK.</summary>
+		static Action<NSWindow> _Enter(string sLabel, string sSecret) => aWindow =>
+		{
+			Ui.Control<NSSecureTextField>(aWindow, sLabel).TypeText(sSecret);
+			g_fnOk(aWindow);
+		};
 
 		static void _PickApp(NSWindow aMethod)
 		{
 			Ui.All(aMethod.ContentView).OfType<NSButton>().Single(aButton => aButton.AttributedTitle?.Value == OnlineScript.TanMethodApp).PerformClick(null);
-			Ui.Button(aMethod, "OK").PerformClick(null);
+			g_fnOk(aMethod);
 		}
 
 		/// <summary>
