@@ -117,7 +117,7 @@ namespace Galvira.Banking4.Tests
 		}
 
 		[Fact]
-		public void UsbCardReaderMakesTheTanThatClosesTheDialog()
+		public void UsbTanReaderMakesTheTanThatClosesTheDialog()
 		{
 			string[] vsLines = null;
 			FinHHDUSB.Reader = aChallenge => aChallenge != null ? "654321" : null;
