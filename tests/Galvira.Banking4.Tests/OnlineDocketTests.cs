@@ -26,7 +26,8 @@ namespace Galvira.Banking4.Tests
 		public void ChipTanTransferAsksPinMethodPayeeAndTanInTheDocket()
 		{
 			string[] vsTabs = null, vsPayeeCheck = null;
-			bool fClosedWhileRunning = false, fBeamerRunning = false, fQrDrawn = false, fDocketClosed = false;
+			int nWidth = 0;
+			bool fClosedWhileRunning = false, fBeamerRunsAndGrows = false, fQrDrawn = false, fDocketClosed = false;
 			NSWindow aDocket = null;
 			string[] vsLines = null;
 			string sOutput = Ui.Output(() => _RunProgram(aMain =>
@@ -47,7 +48,11 @@ namespace Galvira.Banking4.Tests
 					{
 						NSTabView aTabs = Ui.All(aTan.ContentView).OfType<NSTabView>().Single();
 						vsTabs = aTabs.Items.Select(aItem => aItem.Label).ToArray();
-						fBeamerRunning = Ui.All(aTabs).OfType<FinTanBeamerControl>().Single().IsRunning;
+						aTabs.Select(aTabs.Items[0].Identifier);
+						FinTanBeamerControl aBeamer = Ui.All(aTabs).OfType<FinTanBeamerControl>().Single();
+						nWidth = BankingFormSettings.TanBeamerControlWidth;
+						Ui.Button(aTan, "+").PerformClick(null);
+						fBeamerRunsAndGrows = aBeamer.IsRunning && aBeamer.Frame.Width == nWidth + 10 && BankingFormSettings.TanBeamerControlWidth == nWidth + 10;
 						aTabs.Select(aTabs.Items[1].Identifier);
 						byte[] vbPixels = Ui.All(aTabs).OfType<NSImageView>().Single().Image.CGImage.Pixels;
 						fQrDrawn = vbPixels.Length == 400 * 400 * 4 && vbPixels.Contains((byte)0) && vbPixels.Contains((byte)255);
@@ -63,7 +68,7 @@ namespace Galvira.Banking4.Tests
 			Assert.Contains("The payee's name is close to that of the account holder.", vsPayeeCheck);
 			Assert.Contains("The account holder's name is: Erika Mustermann", vsPayeeCheck);
 			Assert.Equal(new[] { "Flicker code", "QR code" }, vsTabs);
-			Assert.True(fBeamerRunning);
+			Assert.True(fBeamerRunsAndGrows);
 			Assert.True(fQrDrawn);
 			Assert.True(fDocketClosed);
 			Assert.Contains("Sound: Glass", sOutput);
