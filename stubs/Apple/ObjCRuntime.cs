@@ -5,15 +5,6 @@ namespace ObjCRuntime
 {
 	public readonly struct NativeHandle
 	{
-		public static readonly NativeHandle Zero = new NativeHandle(IntPtr.Zero);
-		readonly IntPtr m_nHandle;
-
-		public NativeHandle(IntPtr nHandle)
-		{
-			m_nHandle = nHandle;
-		}
-
-		public IntPtr Handle => m_nHandle;
 	}
 
 	public class Selector
