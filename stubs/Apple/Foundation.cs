@@ -19,10 +19,7 @@ namespace Foundation
 
 		public NSObject(NativeHandle aHandle)
 		{
-			Handle = aHandle;
 		}
-
-		public NativeHandle Handle { get; }
 
 		public virtual void AwakeFromNib()
 		{
@@ -133,11 +130,9 @@ namespace Foundation
 		public NSAttributedString(string sValue, NSDictionary aAttributes = null)
 		{
 			Value = sValue ?? string.Empty;
-			Attributes = aAttributes;
 		}
 
 		public string Value { get; }
-		public NSDictionary Attributes { get; }
 
 		public override string ToString() => Value;
 	}
@@ -151,10 +146,7 @@ namespace Foundation
 
 		public double DoubleValue { get; }
 		public int Int32Value => (int)DoubleValue;
-		public bool BoolValue => DoubleValue != 0;
 
-		public static NSNumber FromInt32(int nValue) => new NSNumber(nValue);
-		public static NSNumber FromBoolean(bool fValue) => new NSNumber(fValue ? 1 : 0);
 		public static NSNumber FromNFloat(NFloat nValue) => new NSNumber((double)nValue);
 
 		public override string ToString() => DoubleValue.ToString(System.Globalization.CultureInfo.InvariantCulture);
@@ -176,7 +168,6 @@ namespace Foundation
 
 		public NSObject this[NSObject aKey] => m_vValues.TryGetValue(aKey, out NSObject aValue) ? aValue : null;
 		public NSObject ObjectForKey(NSObject aKey) => this[aKey];
-		public nuint Count => (nuint)m_vValues.Count;
 	}
 
 	public class NSData : NSObject
@@ -187,10 +178,8 @@ namespace Foundation
 		}
 
 		public byte[] Bytes { get; }
-		public nuint Length => (nuint)Bytes.Length;
 
 		public static NSData FromArray(byte[] vbData) => new NSData((byte[])vbData.Clone());
-		public byte[] ToArray() => (byte[])Bytes.Clone();
 	}
 
 	public class NSDate : NSObject
@@ -203,8 +192,6 @@ namespace Foundation
 		public DateTime Value { get; }
 
 		public static NSDate Now => new NSDate(DateTime.UtcNow);
-		public static NSDate DistantFuture => new NSDate(DateTime.MaxValue);
-		public static NSDate FromTimeIntervalSinceNow(double nSeconds) => new NSDate(DateTime.UtcNow.AddSeconds(nSeconds));
 
 		public static explicit operator DateTime(NSDate aDate) => aDate.Value;
 		public static explicit operator NSDate(DateTime tDate) => new NSDate(tDate.ToUniversalTime());
@@ -239,12 +226,10 @@ namespace Foundation
 	{
 		public NSNotification(string sName, NSObject aObject = null, NSDictionary aUserInfo = null)
 		{
-			Name = sName;
 			Object = aObject;
 			UserInfo = aUserInfo;
 		}
 
-		public string Name { get; }
 		public NSObject Object { get; }
 		public NSDictionary UserInfo { get; }
 	}
@@ -253,10 +238,7 @@ namespace Foundation
 	{
 		public NSNotificationEventArgs(NSNotification aNotification)
 		{
-			Notification = aNotification;
 		}
-
-		public NSNotification Notification { get; }
 	}
 
 	public class NSProcessInfo : NSObject
@@ -298,9 +280,7 @@ namespace Foundation
 	public enum NSRunLoopMode
 	{
 		Default,
-		Common,
 		ModalPanel,
-		EventTracking,
 	}
 
 	/// <summary>
