@@ -17,10 +17,6 @@ namespace CoreGraphics
 			Y = y;
 		}
 
-		public CGPoint(double x, double y) : this((NFloat)x, (NFloat)y)
-		{
-		}
-
 		public static readonly CGPoint Empty = new CGPoint(0, 0);
 
 		public override string ToString() => $"{{{X}, {Y}}}";
@@ -35,10 +31,6 @@ namespace CoreGraphics
 		{
 			Width = nWidth;
 			Height = nHeight;
-		}
-
-		public CGSize(double nWidth, double nHeight) : this((NFloat)nWidth, (NFloat)nHeight)
-		{
 		}
 
 		public static readonly CGSize Empty = new CGSize(0, 0);
@@ -72,24 +64,12 @@ namespace CoreGraphics
 		public NFloat Width { get => Size.Width; set => Size.Width = value; }
 		public NFloat Height { get => Size.Height; set => Size.Height = value; }
 		public NFloat Left => X;
-		public NFloat Top => Y;
 		public NFloat Right => X + Width;
 		public NFloat Bottom => Y + Height;
-		public NFloat GetMinX() => X;
-		public NFloat GetMinY() => Y;
-		public NFloat GetMaxX() => X + Width;
-		public NFloat GetMaxY() => Y + Height;
-		public NFloat GetMidX() => X + Width / 2;
-		public NFloat GetMidY() => Y + Height / 2;
 
 		public bool Contains(CGPoint tPoint)
 		{
 			return tPoint.X >= X && tPoint.X < Right && tPoint.Y >= Y && tPoint.Y < Bottom;
-		}
-
-		public CGRect Inset(NFloat dx, NFloat dy)
-		{
-			return new CGRect(X + dx, Y + dy, Width - 2 * dx, Height - 2 * dy);
 		}
 
 		public static implicit operator CGRect(System.Drawing.RectangleF tRect)
@@ -109,7 +89,6 @@ namespace CoreGraphics
 		}
 
 		public NFloat[] Components { get; }
-		public NFloat Alpha => Components[3];
 
 		public override string ToString() => "{" + string.Join(", ", Components) + "}";
 
@@ -129,13 +108,8 @@ namespace CoreGraphics
 
 	public enum CGImageAlphaInfo
 	{
-		None,
-		PremultipliedLast,
-		PremultipliedFirst,
-		Last,
-		First,
-		NoneSkipLast,
-		NoneSkipFirst,
+		PremultipliedLast = 1,
+		NoneSkipLast = 5,
 	}
 
 	/// <summary>A bitmap of RGBA pixels, rows from the top.</summary>
