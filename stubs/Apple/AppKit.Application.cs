@@ -258,17 +258,13 @@ namespace Foundation
 	{
 		readonly List<(string, Action<NSNotification>, NSObject)> m_vObservers = new List<(string, Action<NSNotification>, NSObject)>();
 
-		public static NSNotificationCenter DefaultCenter { get; } = new NSNotificationCenter();
-
-		/// <summary>Calls aAction for each notification of that name; the object returned removes it again.</summary>
+		/// <summary>Calls aAction for each notification of that name.</summary>
 		public NSObject AddObserver(NSString sName, Action<NSNotification> aAction)
 		{
 			NSObject aToken = new NSObject();
 			m_vObservers.Add((sName, aAction, aToken));
 			return aToken;
 		}
-
-		public void RemoveObserver(NSObject aToken) => m_vObservers.RemoveAll(tObserver => tObserver.Item3 == aToken);
 
 		public void PostNotificationName(string sName, NSObject aObject)
 		{
@@ -295,8 +291,6 @@ namespace Foundation
 		}
 
 		public static NSBundle MainBundle { get; } = new NSBundle(AppContext.BaseDirectory);
-
-		public string BundlePath => m_sFolder;
 
 		/// <summary>Info.plist: its top-level dictionary of strings, booleans and dictionaries.</summary>
 		public NSDictionary InfoDictionary
