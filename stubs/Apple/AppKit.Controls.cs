@@ -16,11 +16,6 @@ namespace AppKit
 		NSMenu m_aMenu;
 		nint m_nSelected = -1;
 
-		public NSPopUpButton()
-		{
-			Menu = new NSMenu();
-		}
-
 		public NSPopUpButton(CGRect tFrame, bool fPullsDown) : base(tFrame)
 		{
 			PullsDown = fPullsDown;
@@ -40,7 +35,6 @@ namespace AppKit
 			}
 		}
 
-		public nint ItemCount => m_aMenu.Count;
 		public NSMenuItem[] Items() => m_aMenu.Items;
 		public nint IndexOfSelectedItem => m_nSelected < m_aMenu.Count ? m_nSelected : -1;
 		public NSMenuItem SelectedItem => m_aMenu.ItemAt(IndexOfSelectedItem);
@@ -69,21 +63,9 @@ namespace AppKit
 			m_nSelected = -1;
 		}
 
-		public NSMenuItem ItemAtIndex(nint nIndex) => m_aMenu.ItemAt(nIndex);
-
 		public void SelectItem(nint nIndex)
 		{
 			m_nSelected = nIndex;
-		}
-
-		public void SelectItem(NSMenuItem aItem)
-		{
-			m_nSelected = m_aMenu.IndexOf(aItem);
-		}
-
-		public void SelectItemWithTitle(string sTitle)
-		{
-			m_nSelected = m_aMenu.IndexOf(m_aMenu.ItemWithTitle(sTitle));
 		}
 
 		public override string Title
@@ -108,33 +90,23 @@ namespace AppKit
 
 	public class NSSecureTextField : NSTextField
 	{
-		public NSSecureTextField()
-		{
-		}
-
 		public NSSecureTextField(CGRect tFrame) : base(tFrame)
 		{
 		}
 	}
 
 	[Flags]
-	public enum NSDatePickerElementFlags : ulong { HourMinute = 12, HourMinuteSecond = 14, TimeZone = 16, YearMonthDate = 224, YearMonthDateDay = 192, Era = 256 }
-	public enum NSDatePickerStyle : ulong { TextFieldAndStepper = 0, ClockAndCalendar = 1, TextField = 2 }
+	public enum NSDatePickerElementFlags : ulong { YearMonthDate = 224 }
 
 	public class NSDatePicker : NSControl
 	{
 		NSDate m_aDateValue = NSDate.Now;
-
-		public NSDatePicker()
-		{
-		}
 
 		public NSDatePicker(CGRect tFrame) : base(tFrame)
 		{
 		}
 
 		public NSDatePickerElementFlags DatePickerElements { get; set; }
-		public NSDatePickerStyle DatePickerStyle { get; set; }
 
 		public NSDate DateValue
 		{
@@ -152,7 +124,7 @@ namespace AppKit
 
 	/// <summary>
 	/// The save panel: RunModal runs a modal session in which the user (a queued action here)
-	/// names the file and presses Ok or Cancel.
+	/// names the file and presses Ok.
 	/// </summary>
 	public class NSSavePanel : NSPanel
 	{
@@ -160,9 +132,6 @@ namespace AppKit
 
 		public string NameFieldStringValue { get; set; } = string.Empty;
 		public NSUrl DirectoryUrl { get; set; } = NSUrl.FromFilename(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile, Environment.SpecialFolderOption.DoNotVerify));
-		public string[] AllowedFileTypes { get; set; }
-		public string Message { get; set; }
-		public bool CanCreateDirectories { get; set; }
 
 		public NSUrl Url => NSUrl.FromFilename(Path.Combine(DirectoryUrl.Path, NameFieldStringValue));
 
@@ -174,12 +143,6 @@ namespace AppKit
 		public void Ok(NSObject aSender)
 		{
 			NSApplication.SharedApplication.StopModalWithCode((nint)NSModalResponse.OK);
-			OrderOut(aSender);
-		}
-
-		public void Cancel(NSObject aSender)
-		{
-			NSApplication.SharedApplication.StopModalWithCode((nint)NSModalResponse.Cancel);
 			OrderOut(aSender);
 		}
 	}
