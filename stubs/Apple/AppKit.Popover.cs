@@ -10,9 +10,9 @@ using ObjCRuntime;
 
 namespace AppKit
 {
-	public enum NSPopoverBehavior : long { ApplicationDefined = 0, Transient = 1, Semitransient = 2 }
-	public enum NSRectEdge : ulong { MinXEdge = 0, MinYEdge = 1, MaxXEdge = 2, MaxYEdge = 3 }
-	public enum NSCompositingOperation : ulong { Clear = 0, Copy = 1, SourceOver = 2 }
+	public enum NSPopoverBehavior : long { Transient = 1, Semitransient = 2 }
+	public enum NSRectEdge : ulong { MaxXEdge = 2, MaxYEdge = 3 }
+	public enum NSCompositingOperation : ulong { SourceOver = 2 }
 
 	/// <summary>What the delegate of a text field does with a key command of its field editor; true when it took it.</summary>
 	public delegate bool NSControlCommand(NSControl aControl, NSTextView aFieldEditor, Selector aCommandSelector);
@@ -25,7 +25,6 @@ namespace AppKit
 		public CGSize ContentSize { get; set; }
 		public NSViewController ContentViewController { get; set; }
 		public NSPopoverBehavior Behavior { get; set; }
-		public NSView PositioningView { get; private set; }
 		public bool Shown => m_aWindow != null && m_aWindow.IsVisible;
 
 		/// <summary>Opens the popover at aView; it writes "Popover opened: " and its controller's title (or class).</summary>
@@ -33,7 +32,6 @@ namespace AppKit
 		{
 			if (!Shown)
 			{
-				PositioningView = aView;
 				m_aWindow = new NSWindow(new CGRect(CGPoint.Empty, ContentSize), NSWindowStyle.Borderless, NSBackingStore.Buffered, false);
 				m_aWindow.ContentViewController = ContentViewController;
 				m_aWindow.Show("Popover");

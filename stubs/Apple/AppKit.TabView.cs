@@ -9,7 +9,7 @@ using Foundation;
 
 namespace AppKit
 {
-	public enum NSTabViewType : ulong { NSTopTabsBezelBorder = 0, NSLeftTabsBezelBorder, NSBottomTabsBezelBorder, NSRightTabsBezelBorder, NSNoTabsBezelBorder, NSNoTabsLineBorder, NSNoTabsNoBorder }
+	public enum NSTabViewType : ulong { NSNoTabsNoBorder = 6 }
 
 	public class NSTabViewItemEventArgs : EventArgs
 	{
@@ -31,16 +31,11 @@ namespace AppKit
 		public NSObject Identifier { get; set; }
 		public string Label { get; set; } = string.Empty;
 		public NSView View { get; set; }
-		public NSTabView TabView { get; internal set; }
 	}
 
 	public class NSTabView : NSView
 	{
 		readonly List<NSTabViewItem> m_vItems = new List<NSTabViewItem>();
-
-		public NSTabView()
-		{
-		}
 
 		public NSTabView(CGRect tFrame) : base(tFrame)
 		{
@@ -58,7 +53,6 @@ namespace AppKit
 		public void Add(NSTabViewItem aItem)
 		{
 			m_vItems.Add(aItem);
-			aItem.TabView = this;
 			if (Selected == null)
 			{
 				Select(aItem.Identifier);
@@ -68,7 +62,6 @@ namespace AppKit
 		public void Remove(NSTabViewItem aItem)
 		{
 			m_vItems.Remove(aItem);
-			aItem.TabView = null;
 			if (Selected == aItem)
 			{
 				aItem.View?.RemoveFromSuperview();
