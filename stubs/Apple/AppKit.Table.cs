@@ -38,7 +38,6 @@ namespace Foundation
 
 		public nuint Count => (nuint)m_vIndexes.Count;
 		public nuint FirstIndex => m_vIndexes.Count > 0 ? m_vIndexes.Min : nuint.MaxValue;
-		public nuint LastIndex => m_vIndexes.Count > 0 ? m_vIndexes.Max : nuint.MaxValue;
 		public bool Contains(nuint nIndex) => m_vIndexes.Contains(nIndex);
 		public nuint[] ToArray() => m_vIndexes.ToArray();
 
@@ -54,7 +53,6 @@ namespace Foundation
 
 		public void Add(nuint nIndex) => m_vIndexes.Add(nIndex);
 		public void Remove(nuint nIndex) => m_vIndexes.Remove(nIndex);
-		public void Clear() => m_vIndexes.Clear();
 	}
 
 	public class NSSortDescriptor : NSObject
@@ -74,19 +72,15 @@ namespace Foundation
 namespace AppKit
 {
 	[Flags]
-	public enum NSTableColumnResizing : ulong { None = 0, Autoresizing = 1, UserResizingMask = 2 }
-	public enum NSTableViewColumnAutoresizingStyle : ulong { None = 0, Uniform, Sequential, ReverseSequential, LastColumnOnly, FirstColumnOnly }
-	public enum NSTableViewSelectionHighlightStyle : long { None = -1, Regular = 0, SourceList = 1 }
-	public enum NSTableViewStyle : long { Automatic = 0, FullWidth, Inset, SourceList, Plain }
+	public enum NSTableColumnResizing : ulong { Autoresizing = 1, UserResizingMask = 2 }
+	public enum NSTableViewColumnAutoresizingStyle : ulong { LastColumnOnly = 4 }
+	public enum NSTableViewSelectionHighlightStyle : long { None = -1 }
+	public enum NSTableViewStyle : long { Inset = 2 }
 	[Flags]
-	public enum NSTableViewAnimation : ulong { None = 0, Fade = 1, Gap = 2, SlideUp = 16, SlideDown = 32, SlideLeft = 48, SlideRight = 64 }
+	public enum NSTableViewAnimation : ulong { Fade = 1 }
 
 	public class NSTableColumn : NSObject
 	{
-		public NSTableColumn()
-		{
-		}
-
 		public NSTableColumn(string sIdentifier)
 		{
 			Identifier = sIdentifier;
@@ -97,7 +91,6 @@ namespace AppKit
 		}
 
 		public string Identifier { get; set; }
-		public string Title { get; set; } = string.Empty;
 		NFloat m_nWidth = 100;
 
 		/// <summary>A change of width in a table is told to the table's delegate.</summary>
@@ -115,9 +108,7 @@ namespace AppKit
 		}
 
 		public NFloat MinWidth { get; set; } = 10;
-		public NFloat MaxWidth { get; set; } = 100000;
 		public bool Hidden { get; set; }
-		public bool Editable { get; set; }
 		public string HeaderToolTip { get; set; }
 		public NSTableColumnResizing ResizingMask { get; set; } = NSTableColumnResizing.Autoresizing | NSTableColumnResizing.UserResizingMask;
 		public NSSortDescriptor SortDescriptorPrototype { get; set; }
@@ -128,21 +119,15 @@ namespace AppKit
 	public class NSTableHeaderCell : NSObject
 	{
 		public string Title { get; set; } = string.Empty;
-		public string StringValue { get => Title; set => Title = value; }
 		public NSFont Font { get; set; }
 		public NSTextAlignment Alignment { get; set; }
 		public NSImage Image { get; set; }
 		public bool Enabled { get; set; } = true;
-		public NSAttributedString AttributedStringValue { get; set; }
 	}
 
 	/// <summary>The header of a table: a mouse-down over a column sorts the table by it.</summary>
 	public class NSTableHeaderView : NSView
 	{
-		public NSTableHeaderView()
-		{
-		}
-
 		public NSTableHeaderView(CGRect tFrame) : base(tFrame)
 		{
 		}
@@ -166,23 +151,6 @@ namespace AppKit
 		public NSColor BackgroundColor { get; set; }
 		public bool Selected { get; set; }
 		public NSTableViewSelectionHighlightStyle SelectionHighlightStyle { get; set; }
-		public bool Emphasized { get; set; }
-		public NSView[] Cells => Subviews;
-	}
-
-	public class NSTableCellView : NSView
-	{
-		public NSTableCellView()
-		{
-		}
-
-		public NSTableCellView(CGRect tFrame) : base(tFrame)
-		{
-		}
-
-		public NSTextField TextField { get; set; }
-		public NSImageView ImageView { get; set; }
-		public NSObject ObjectValue { get; set; }
 	}
 
 	public class NSTableViewDataSource : NSObject
@@ -259,12 +227,9 @@ namespace AppKit
 		public NFloat RowHeight { get; set; } = 17;
 		public CGSize IntercellSpacing { get; set; } = new CGSize(3, 2);
 		public bool AllowsMultipleSelection { get; set; }
-		public bool AllowsEmptySelection { get; set; } = true;
 		public NSColor BackgroundColor { get; set; }
 		public NSTableViewColumnAutoresizingStyle ColumnAutoresizingStyle { get; set; }
-		public NSTableViewSelectionHighlightStyle SelectionHighlightStyle { get; set; }
 		public NSTableViewStyle Style { get; set; }
-		public bool UsesAlternatingRowBackgroundColors { get; set; }
 		public NSFocusRingType FocusRingType { get; set; }
 		public override bool IsFlipped => true;
 
@@ -465,16 +430,6 @@ namespace AppKit
 			}
 		}
 
-		public void DeselectRow(nint nRow)
-		{
-			NSMutableIndexSet vSelected = new NSMutableIndexSet();
-			foreach (nuint n in m_vSelected.Where(n => (nint)n != nRow))
-			{
-				vSelected.Add(n);
-			}
-			_SetSelection(vSelected);
-		}
-
 		void _SetSelection(NSMutableIndexSet vSelected)
 		{
 			if (vSelected.SequenceEqual(m_vSelected))
@@ -497,8 +452,6 @@ namespace AppKit
 			SelectRow(nRow, false);
 			DoubleClick?.Invoke(this, EventArgs.Empty);
 		}
-
-		public nint ClickedRow => SelectedRow;
 
 		#endregion
 
@@ -524,10 +477,7 @@ namespace AppKit
 
 	public class NSScroller : NSView
 	{
-		public NSScrollerStyle ScrollerStyle { get; set; }
 	}
-
-	public enum NSScrollerStyle : long { Legacy = 0, Overlay = 1 }
 
 	public class NSScrollView : NSView
 	{
@@ -560,9 +510,7 @@ namespace AppKit
 		public bool HasHorizontalRuler { get; set; }
 		public bool AutohidesScrollers { get; set; }
 		public bool DrawsBackground { get; set; } = true;
-		public NSColor BackgroundColor { get; set; }
 		public NFloat VerticalLineScroll { get; set; }
-		public NSScrollerStyle ScrollerStyle { get; set; }
 
 		public NSView DocumentView
 		{
