@@ -15,10 +15,7 @@ namespace CoreAnimation
 	public class CALayer : NSObject
 	{
 		public CGColor BackgroundColor { get; set; }
-		public CGColor BorderColor { get; set; }
-		public NFloat BorderWidth { get; set; }
 		public NFloat CornerRadius { get; set; }
-		public bool MasksToBounds { get; set; }
 	}
 }
 
@@ -27,7 +24,6 @@ namespace AppKit
 	[Flags]
 	public enum NSViewResizingMask : ulong
 	{
-		NotSizable = 0,
 		MinXMargin = 1,
 		WidthSizable = 2,
 		MaxXMargin = 4,
@@ -36,30 +32,25 @@ namespace AppKit
 		MaxYMargin = 32,
 	}
 
-	public enum NSTextAlignment : ulong { Left = 0, Right = 1, Center = 2, Justified = 3, Natural = 4 }
-	public enum NSLineBreakMode : ulong { ByWordWrapping = 0, CharWrapping = 1, Clipping = 2, TruncatingHead = 3, TruncatingTail = 4, TruncatingMiddle = 5 }
-	public enum NSImageAlignment : ulong { Center = 0, Top, TopLeft, TopRight, Left, Bottom, BottomLeft, BottomRight, Right }
-	public enum NSImageScale : ulong { ProportionallyDown = 0, AxesIndependently, None, ProportionallyUpOrDown }
-	public enum NSFocusRingType : ulong { Default = 0, None = 1, Exterior = 2 }
-	public enum NSCellStateValue : long { Mixed = -1, Off = 0, On = 1 }
-	public enum NSButtonType : ulong { MomentaryLightButton = 0, PushOnPushOff, Toggle, Switch, Radio, MomentaryChange, OnOff, MomentaryPushIn }
-	public enum NSLayoutConstraintOrientation : long { Horizontal = 0, Vertical = 1 }
-	public enum NSLayoutRelation : long { LessThanOrEqual = -1, Equal = 0, GreaterThanOrEqual = 1 }
-	public enum NSLayoutAttribute : long { NoAttribute = 0, Left = 1, Right, Top, Bottom, Leading, Trailing, Width, Height, CenterX, CenterY, LastBaseline, FirstBaseline = 12 }
+	public enum NSTextAlignment : ulong { Left = 0, Right = 1, Center = 2 }
+	public enum NSLineBreakMode : ulong { ByWordWrapping = 0, CharWrapping = 1, Clipping = 2 }
+	public enum NSImageAlignment : ulong { Center = 0, Top }
+	public enum NSImageScale : ulong { None = 2, ProportionallyUpOrDown }
+	public enum NSFocusRingType : ulong { None = 1, Exterior = 2 }
+	public enum NSCellStateValue : long { Off = 0, On = 1 }
+	public enum NSButtonType : ulong { PushOnPushOff = 1, Toggle, Switch, Radio, OnOff = 6 }
+	public enum NSLayoutConstraintOrientation : long { Horizontal = 0 }
+	public enum NSLayoutRelation : long { Equal = 0 }
+	public enum NSLayoutAttribute : long { NoAttribute = 0, Left = 1, Right, Top, Bottom, Width = 7, Height, CenterY = 10 }
 	[Flags]
-	public enum NSStringDrawingOptions : ulong { UsesLineFragmentOrigin = 1, UsesFontLeading = 2, DisableScreenFontSubstitution = 4, UsesDeviceMetrics = 8, OneShot = 16, TruncatesLastVisibleLine = 32 }
+	public enum NSStringDrawingOptions : ulong { UsesLineFragmentOrigin = 1 }
 
 	public static class NSFontWeight
 	{
-		public static readonly NFloat UltraLight = -0.8f;
-		public static readonly NFloat Thin = -0.6f;
 		public static readonly NFloat Light = -0.4f;
 		public static readonly NFloat Regular = 0;
 		public static readonly NFloat Medium = 0.23f;
-		public static readonly NFloat Semibold = 0.3f;
 		public static readonly NFloat Bold = 0.4f;
-		public static readonly NFloat Heavy = 0.56f;
-		public static readonly NFloat Black = 0.62f;
 	}
 
 	public class NSFont : NSObject
@@ -75,12 +66,10 @@ namespace AppKit
 
 		public static NFloat SystemFontSize => 13;
 		public static NFloat SmallSystemFontSize => 11;
-		public static NFloat LabelFontSize => 10;
 
 		public static NSFont SystemFontOfSize(NFloat nSize) => new NSFont(nSize, NSFontWeight.Regular);
 		public static NSFont SystemFontOfSize(NFloat nSize, NFloat nWeight) => new NSFont(nSize, nWeight);
 		public static NSFont BoldSystemFontOfSize(NFloat nSize) => new NSFont(nSize, NSFontWeight.Bold);
-		public static NSFont MonospacedDigitSystemFontOfSize(NFloat nSize, NFloat nWeight) => new NSFont(nSize, nWeight);
 	}
 
 	/// <summary>
@@ -149,20 +138,10 @@ namespace AppKit
 
 		public CGColor CGColor => new CGColor(RedComponent, GreenComponent, BlueComponent, AlphaComponent);
 
-		public static NSColor FromRgba(NFloat r, NFloat g, NFloat b, NFloat a) => new NSColor(r, g, b, a);
-		public static NSColor FromRgb(NFloat r, NFloat g, NFloat b) => new NSColor(r, g, b, 1);
 		public static NSColor FromRgba(byte r, byte g, byte b, byte a) => new NSColor(r / 255f, g / 255f, b / 255f, a / 255f);
-		public static NSColor FromRgb(byte r, byte g, byte b) => FromRgba(r, g, b, (byte)255);
-		public static NSColor FromCalibratedRgba(NFloat r, NFloat g, NFloat b, NFloat a) => new NSColor(r, g, b, a);
-		public static NSColor FromWhite(NFloat w, NFloat a) => new NSColor(w, w, w, a);
 
 		public static NSColor Clear => new NSColor(0, 0, 0, 0);
 		public static NSColor Black => new NSColor(0, 0, 0, 1);
-		public static NSColor White => new NSColor(1, 1, 1, 1);
-		public static NSColor Red => new NSColor(1, 0, 0, 1);
-		public static NSColor Gray => new NSColor(0.5f, 0.5f, 0.5f, 1);
-		public static NSColor ControlText => Black;
-		public static NSColor SecondaryLabelColor => new NSColor(0, 0, 0, 0.5f);
 
 		public NSColor ColorWithAlphaComponent(NFloat nAlpha) => new NSColor(RedComponent, GreenComponent, BlueComponent, nAlpha);
 
@@ -198,7 +177,6 @@ namespace AppKit
 	public class NSParagraphStyle : NSObject
 	{
 		public NSLineBreakMode LineBreakMode { get; set; }
-		public NSTextAlignment Alignment { get; set; }
 	}
 
 	public class NSMutableParagraphStyle : NSParagraphStyle
@@ -215,9 +193,7 @@ namespace AppKit
 		public string Name { get; }
 
 		public static readonly string NameAqua = "NSAppearanceNameAqua";
-		public static readonly string NameDarkAqua = "NSAppearanceNameDarkAqua";
 		public static readonly string NameVibrantDark = "NSAppearanceNameVibrantDark";
-		public static readonly string NameVibrantLight = "NSAppearanceNameVibrantLight";
 
 		public static NSAppearance GetAppearance(string sName) => new NSAppearance(sName);
 	}
@@ -260,17 +236,6 @@ namespace AppKit
 
 		public void Stroke()
 		{
-		}
-
-		public void Fill()
-		{
-		}
-
-		public static NSBezierPath FromRoundedRect(CGRect tRect, NFloat nXRadius, NFloat nYRadius)
-		{
-			NSBezierPath aPath = new NSBezierPath();
-			aPath.MoveTo(tRect.Location);
-			return aPath;
 		}
 	}
 
@@ -320,7 +285,6 @@ namespace AppKit
 		public NSLayoutAttribute SecondAttribute { get; private set; }
 		public NFloat Multiplier { get; private set; }
 		public NFloat Constant { get; set; }
-		public bool Active { get; set; } = true;
 
 		public static NSLayoutConstraint Create(NSObject aView1, NSLayoutAttribute nAttribute1, NSLayoutRelation nRelation, NSObject aView2, NSLayoutAttribute nAttribute2, NFloat nMultiplier, NFloat nConstant)
 		{
@@ -497,8 +461,6 @@ namespace AppKit
 		public bool TranslatesAutoresizingMaskIntoConstraints { get; set; } = true;
 
 		public void AddConstraint(NSLayoutConstraint aConstraint) => m_vConstraints.Add(aConstraint);
-		public void AddConstraints(NSLayoutConstraint[] vConstraints) => m_vConstraints.AddRange(vConstraints);
-		public NSLayoutConstraint[] Constraints => m_vConstraints.ToArray();
 
 		public void SetContentCompressionResistancePriority(float nPriority, NSLayoutConstraintOrientation nOrientation)
 		{
@@ -525,11 +487,6 @@ namespace AppKit
 			aView.NextResponder = this;
 		}
 
-		public void AddSubview(NSView aView, NSWindowOrderingMode nPlace, NSView aOther)
-		{
-			AddSubview(aView);
-		}
-
 		public virtual void RemoveFromSuperview()
 		{
 			if (Superview != null)
@@ -537,18 +494,6 @@ namespace AppKit
 				Superview.m_vSubviews.Remove(this);
 				Superview = null;
 			}
-		}
-
-		public bool IsDescendantOf(NSView aView)
-		{
-			for (NSView aNext = this; aNext != null; aNext = aNext.Superview)
-			{
-				if (aNext == aView)
-				{
-					return true;
-				}
-			}
-			return false;
 		}
 
 		#endregion
@@ -560,9 +505,7 @@ namespace AppKit
 		public string Identifier { get; set; }
 		public nint Tag { get; set; }
 		public NSView NextKeyView { get; set; }
-		public NSAppearance Appearance { get; set; }
 		public string ToolTip { get; set; }
-		public NFloat AlphaValue { get; set; } = 1;
 
 		public bool WantsLayer { get; set; }
 
@@ -637,13 +580,8 @@ namespace AppKit
 
 		readonly List<NSTrackingArea> m_vTrackingAreas = new List<NSTrackingArea>();
 
-		public NSTrackingArea[] TrackingAreas() => m_vTrackingAreas.ToArray();
 		public void AddTrackingArea(NSTrackingArea aArea) => m_vTrackingAreas.Add(aArea);
 		public void RemoveTrackingArea(NSTrackingArea aArea) => m_vTrackingAreas.Remove(aArea);
-
-		public virtual void UpdateTrackingAreas()
-		{
-		}
 
 		#endregion
 	}
@@ -676,7 +614,6 @@ namespace AppKit
 		public NSFont Font { get; set; } = NSFont.SystemFontOfSize(NSFont.SystemFontSize);
 		public NSTextAlignment Alignment { get; set; }
 		public NSLineBreakMode LineBreakMode { get; set; } = NSLineBreakMode.Clipping;
-		public NSAttributedString AttributedStringValue { get; set; }
 
 		/// <summary>Sends the control's action, as a click or Return does.</summary>
 		public virtual void PerformClick(NSObject aSender)
@@ -715,10 +652,6 @@ namespace AppKit
 		{
 		}
 
-		public NSTextField(NativeHandle aHandle) : base(aHandle)
-		{
-		}
-
 		NSTextFieldCell m_aCell;
 		NSTextView m_aFieldEditor;
 
@@ -752,10 +685,7 @@ namespace AppKit
 		public bool Editable { get; set; } = true;
 		public bool Bordered { get; set; } = true;
 		public bool Bezeled { get; set; } = true;
-		public string PlaceholderString { get; set; }
 		public bool UsesSingleLineMode { get; set; }
-		public nint MaximumNumberOfLines { get; set; }
-		public NFloat PreferredMaxLayoutWidth { get; set; }
 
 		/// <summary>Types the text into the field as a user does: the value changes and Changed is raised.</summary>
 		public void TypeText(string sText)
@@ -806,10 +736,6 @@ namespace AppKit
 		{
 		}
 
-		public NSButton(NativeHandle aHandle) : base(aHandle)
-		{
-		}
-
 		public virtual string Title { get; set; } = string.Empty;
 		public NSAttributedString AttributedTitle { get; set; }
 		public NSCellStateValue State { get; set; }
@@ -818,7 +744,6 @@ namespace AppKit
 		public NSImage Image { get; set; }
 		public bool Bordered { get; set; } = true;
 		public bool IgnoresMultiClick { get; set; }
-		public NSButtonType ButtonType => m_nType;
 
 		public void SetButtonType(NSButtonType nType)
 		{
@@ -883,10 +808,6 @@ namespace AppKit
 		{
 		}
 
-		public NSViewController(NativeHandle aHandle) : base(aHandle)
-		{
-		}
-
 		public virtual NSView View
 		{
 			get
@@ -905,7 +826,6 @@ namespace AppKit
 		}
 
 		public string Title { get; set; }
-		public NSViewController PresentingViewController { get; internal set; }
 
 		public virtual void LoadView()
 		{
@@ -942,7 +862,6 @@ namespace AppKit
 	[Flags]
 	public enum NSEventModifierMask : ulong
 	{
-		AlphaShiftKeyMask = 65536,
 		ShiftKeyMask = 131072,
 		ControlKeyMask = 262144,
 		AlternateKeyMask = 524288,
@@ -954,7 +873,7 @@ namespace AppKit
 	}
 
 	[Flags]
-	public enum NSTrackingAreaOptions : ulong { MouseEnteredAndExited = 1, MouseMoved = 2, CursorUpdate = 4, ActiveWhenFirstResponder = 16, ActiveInKeyWindow = 32, ActiveInActiveApp = 64, ActiveAlways = 128, InVisibleRect = 512 }
+	public enum NSTrackingAreaOptions : ulong { MouseEnteredAndExited = 1, MouseMoved = 2, ActiveInActiveApp = 64 }
 
 	/// <summary>A region of a view in which the owner is told of the mouse's moves.</summary>
 	public class NSTrackingArea : NSObject
@@ -971,7 +890,7 @@ namespace AppKit
 		public NSObject Owner { get; }
 	}
 
-	public enum NSEventType : ulong { LeftMouseDown = 1, LeftMouseUp = 2, RightMouseDown = 3, RightMouseUp = 4, MouseMoved = 5, KeyDown = 10, KeyUp = 11, FlagsChanged = 12, ScrollWheel = 22 }
+	public enum NSEventType : ulong { LeftMouseDown = 1, RightMouseDown = 3, KeyDown = 10, ScrollWheel = 22 }
 
 	/// <summary>A keyboard or mouse event as the program is handed it.</summary>
 	public class NSEvent : NSObject
@@ -983,7 +902,6 @@ namespace AppKit
 		public string CharactersIgnoringModifiers { get; private set; } = string.Empty;
 		public ushort KeyCode { get; private set; }
 		public nint ClickCount { get; private set; }
-		public NSWindow Window { get; private set; }
 
 		/// <summary>Where the mouse is on the screen: where the last mouse event happened.</summary>
 		public static CGPoint CurrentMouseLocation { get; private set; }
