@@ -58,11 +58,9 @@ namespace AppKit
 		NSFont(NFloat nPointSize, NFloat nWeight)
 		{
 			PointSize = nPointSize;
-			Weight = nWeight;
 		}
 
 		public NFloat PointSize { get; }
-		public NFloat Weight { get; }
 
 		public static NFloat SystemFontSize => 13;
 		public static NFloat SmallSystemFontSize => 11;
@@ -187,10 +185,7 @@ namespace AppKit
 	{
 		NSAppearance(string sName)
 		{
-			Name = sName;
 		}
-
-		public string Name { get; }
 
 		public static readonly string NameAqua = "NSAppearanceNameAqua";
 		public static readonly string NameVibrantDark = "NSAppearanceNameVibrantDark";
@@ -204,12 +199,10 @@ namespace AppKit
 		public NSGraphicsContext(CGContext aContext)
 		{
 			GraphicsPort = aContext;
-			CGContext = aContext;
 		}
 
 		public static NSGraphicsContext CurrentContext { get; set; }
 		public CGContext GraphicsPort { get; }
-		public CGContext CGContext { get; }
 
 		public void SaveGraphicsState()
 		{
@@ -252,7 +245,6 @@ namespace AppKit
 
 		public NSImage(NSData aData)
 		{
-			Data = aData;
 		}
 
 		public NSImage(CGImage aImage, CGSize tSize)
@@ -265,7 +257,6 @@ namespace AppKit
 		public static NSImage ImageNamed(string sName) => string.IsNullOrEmpty(sName) ? null : new NSImage(new CGSize(16, 16)) { Name = sName };
 
 		public CGSize Size { get; set; }
-		public NSData Data { get; }
 		public CGImage CGImage { get; }
 		public bool Template { get; set; }
 		public string Name { get; set; }
@@ -278,17 +269,9 @@ namespace AppKit
 
 	public class NSLayoutConstraint : NSObject
 	{
-		public NSObject FirstItem { get; private set; }
-		public NSLayoutAttribute FirstAttribute { get; private set; }
-		public NSLayoutRelation Relation { get; private set; }
-		public NSObject SecondItem { get; private set; }
-		public NSLayoutAttribute SecondAttribute { get; private set; }
-		public NFloat Multiplier { get; private set; }
-		public NFloat Constant { get; set; }
-
 		public static NSLayoutConstraint Create(NSObject aView1, NSLayoutAttribute nAttribute1, NSLayoutRelation nRelation, NSObject aView2, NSLayoutAttribute nAttribute2, NFloat nMultiplier, NFloat nConstant)
 		{
-			return new NSLayoutConstraint { FirstItem = aView1, FirstAttribute = nAttribute1, Relation = nRelation, SecondItem = aView2, SecondAttribute = nAttribute2, Multiplier = nMultiplier, Constant = nConstant };
+			return new NSLayoutConstraint();
 		}
 
 		public static NSLayoutConstraint Create(NSObject aView1, NSLayoutAttribute nAttribute1, NSLayoutRelation nRelation, NFloat nMultiplier, NFloat nConstant)
@@ -880,14 +863,7 @@ namespace AppKit
 	{
 		public NSTrackingArea(CGRect tRect, NSTrackingAreaOptions nOptions, NSObject aOwner, NSDictionary aUserInfo)
 		{
-			Rect = tRect;
-			Options = nOptions;
-			Owner = aOwner;
 		}
-
-		public CGRect Rect { get; }
-		public NSTrackingAreaOptions Options { get; }
-		public NSObject Owner { get; }
 	}
 
 	public enum NSEventType : ulong { LeftMouseDown = 1, RightMouseDown = 3, KeyDown = 10, ScrollWheel = 22 }
@@ -901,7 +877,6 @@ namespace AppKit
 		public string Characters { get; private set; } = string.Empty;
 		public string CharactersIgnoringModifiers { get; private set; } = string.Empty;
 		public ushort KeyCode { get; private set; }
-		public nint ClickCount { get; private set; }
 
 		/// <summary>Where the mouse is on the screen: where the last mouse event happened.</summary>
 		public static CGPoint CurrentMouseLocation { get; private set; }
@@ -914,7 +889,7 @@ namespace AppKit
 		public static NSEvent MouseEvent(NSEventType nType, CGPoint tLocation, NSEventModifierMask nFlags, double nTime, nint nWindowNumber, NSGraphicsContext aContext, nint nEventNumber, nint nClickCount, float nPressure)
 		{
 			CurrentMouseLocation = tLocation;
-			return new NSEvent { Type = nType, LocationInWindow = tLocation, ModifierFlags = nFlags, ClickCount = nClickCount };
+			return new NSEvent { Type = nType, LocationInWindow = tLocation, ModifierFlags = nFlags };
 		}
 	}
 }
