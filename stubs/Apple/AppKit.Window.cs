@@ -12,11 +12,11 @@ using ObjCRuntime;
 namespace AppKit
 {
 	[Flags]
-	public enum NSWindowStyle : ulong { Borderless = 0, Titled = 1, Closable = 2, Miniaturizable = 4, Resizable = 8, Utility = 16, DocModal = 64, NonactivatingPanel = 128, FullSizeContentView = 32768 }
-	public enum NSBackingStore : ulong { Retained = 0, Nonretained = 1, Buffered = 2 }
-	public enum NSWindowOrderingMode : long { Below = -1, Out = 0, Above = 1 }
+	public enum NSWindowStyle : ulong { Borderless = 0, Titled = 1, Closable = 2, Miniaturizable = 4, Resizable = 8, Utility = 16 }
+	public enum NSBackingStore : ulong { Buffered = 2 }
+	public enum NSWindowOrderingMode : long { Above = 1 }
 
-	public enum NSModalResponse : long { Abort = -1001, Cancel = 0, Continue = -1002, OK = 1, Stop = -1000 }
+	public enum NSModalResponse : long { Abort = -1001, Cancel = 0, OK = 1, Stop = -1000 }
 
 	public class NSWindow : NSResponder
 	{
@@ -37,11 +37,6 @@ namespace AppKit
 			ContentView = new NSView(new CGRect(CGPoint.Empty, tContentRect.Size));
 		}
 
-		public NSWindow(NativeHandle aHandle) : base(aHandle)
-		{
-			ContentView = new NSView();
-		}
-
 		public event EventHandler WillClose;
 		public event EventHandler DidResize;
 
@@ -60,11 +55,7 @@ namespace AppKit
 		public bool IsSheet { get; internal set; }
 		public NSWindow AttachedSheet { get; internal set; }
 		public NSWindow SheetParent { get; internal set; }
-		public NSWindow ParentWindow { get; private set; }
-		public NSWindow[] ChildWindows => m_vChildWindows.ToArray();
 		public NSResponder FirstResponder { get; private set; }
-		public NSObject WindowController { get; set; }
-		public bool ReleasedWhenClosed { get; set; }
 		internal Action<nint> SheetHandler;
 
 		public NSView ContentView
@@ -122,19 +113,9 @@ namespace AppKit
 			DidResize?.Invoke(this, EventArgs.Empty);
 		}
 
-		public void SetFrame(CGRect tFrame, bool fDisplay)
-		{
-			SetContentSize(tFrame.Size);
-			Frame = tFrame;
-		}
-
 		public void SetFrameOrigin(CGPoint tPoint)
 		{
 			Frame = new CGRect(tPoint, Frame.Size);
-		}
-
-		public void Center()
-		{
 		}
 
 		public CGRect ConvertRectFromScreen(CGRect tRect) => new CGRect(tRect.X - Frame.X, tRect.Y - Frame.Y, tRect.Width, tRect.Height);
@@ -184,8 +165,6 @@ namespace AppKit
 			NSApplication.SharedApplication.KeyWindow = this;
 		}
 
-		public void MakeKeyWindow() => BecomeKeyWindow();
-
 		/// <summary>A text field that loses the focus ends its editing.</summary>
 		public bool MakeFirstResponder(NSResponder aResponder)
 		{
@@ -210,18 +189,9 @@ namespace AppKit
 			NSApplication.SharedApplication.WindowClosed();
 		}
 
-		public void PerformClose(NSObject aSender) => Close();
-
 		public void AddChildWindow(NSWindow aChild, NSWindowOrderingMode nPlace)
 		{
 			m_vChildWindows.Add(aChild);
-			aChild.ParentWindow = this;
-		}
-
-		public void RemoveChildWindow(NSWindow aChild)
-		{
-			m_vChildWindows.Remove(aChild);
-			aChild.ParentWindow = null;
 		}
 
 		/// <summary>Runs aSheet as a sheet on this window; the handler gets the code EndSheet passes.</summary>
@@ -230,8 +200,6 @@ namespace AppKit
 			NSApplication.SharedApplication.BeginSheet(aSheet, this, aHandler);
 		}
 
-		public void EndSheet(NSWindow aSheet) => NSApplication.SharedApplication.EndSheet(aSheet);
-		public void EndSheet(NSWindow aSheet, nint nCode) => NSApplication.SharedApplication.EndSheet(aSheet, nCode);
 		public void EndSheet(NSWindow aSheet, NSModalResponse nCode) => NSApplication.SharedApplication.EndSheet(aSheet, (nint)nCode);
 	}
 
@@ -276,7 +244,6 @@ namespace AppKit
 
 		public NSApplicationDelegate Delegate { get; set; }
 		public NSWindow KeyWindow { get; internal set; }
-		public NSWindow MainWindow => KeyWindow;
 		public NSWindow[] Windows => m_vWindows.ToArray();
 		public NSMenu MainMenu { get; set; }
 		public NSMenu WindowsMenu { get; set; }
@@ -385,8 +352,6 @@ namespace AppKit
 			NSRunLoop.Main.Stop();
 		}
 
-		public void AbortModal() => StopModalWithCode((nint)NSModalResponse.Abort);
-
 		/// <summary>Runs the main loop until Terminate.</summary>
 		public void Run()
 		{
@@ -407,10 +372,6 @@ namespace AppKit
 				NSRunLoop.Main.Stop();
 			}
 		}
-
-		public void ActivateIgnoringOtherApps(bool fFlag)
-		{
-		}
 	}
 
 	public class NSAlert : NSObject
@@ -421,7 +382,6 @@ namespace AppKit
 		public string MessageText { get; set; } = string.Empty;
 		public string InformativeText { get; set; } = string.Empty;
 		public NSAlertStyle AlertStyle { get; set; }
-		public NSButton[] Buttons => m_vButtons.ToArray();
 
 		public NSButton AddButton(string sTitle)
 		{
@@ -611,7 +571,6 @@ namespace AppKit
 		public NSMenuItem ItemAt(nint nIndex) => nIndex >= 0 && nIndex < m_vItems.Count ? m_vItems[(int)nIndex] : null;
 		public nint IndexOf(NSMenuItem aItem) => m_vItems.IndexOf(aItem);
 		public NSMenuItem ItemWithTitle(string sTitle) => m_vItems.FirstOrDefault(aItem => aItem.Title == sTitle);
-		public NSMenuItem ItemWithTag(nint nTag) => m_vItems.FirstOrDefault(aItem => aItem.Tag == nTag);
 
 		/// <summary>Picks the item at nIndex as a click does: its action runs when it is enabled.</summary>
 		public void PerformActionForItem(nint nIndex)
@@ -650,35 +609,23 @@ namespace AppKit
 			KeyEquivalent = sKeyEquivalent;
 		}
 
-		public NSMenuItem(string sTitle, Selector aAction, string sKeyEquivalent) : this(sTitle)
-		{
-			Action = aAction;
-			KeyEquivalent = sKeyEquivalent;
-		}
-
 		public event EventHandler Activated;
 
 		public static NSMenuItem SeparatorItem => new NSMenuItem { IsSeparatorItem = true };
 
 		public string Title { get; set; } = string.Empty;
-		public NSAttributedString AttributedTitle { get; set; }
 		public string KeyEquivalent { get; set; } = string.Empty;
 		public NSEventModifierMask KeyEquivalentModifierMask { get; set; }
 		public bool Enabled { get; set; } = true;
 		public bool Hidden { get; set; }
-		public nint Tag { get; set; }
-		public NSCellStateValue State { get; set; }
 		public NSImage Image { get; set; }
 		public NSView View { get; set; }
-		public NSObject RepresentedObject { get; set; }
 		public Selector Action { get; set; }
 		public NSObject Target { get; set; }
-		public string ToolTip { get; set; }
 		public string Identifier { get; set; }
 		public bool IsSeparatorItem { get; private set; }
 		public bool Highlighted { get; internal set; }
 		public NSMenu Menu { get; internal set; }
-		public bool HasSubmenu => m_aSubmenu != null;
 
 		public NSMenu Submenu
 		{
