@@ -8,7 +8,7 @@ using StoreKit;
 
 namespace StoreKit
 {
-	public enum SKPaymentTransactionState : long { Purchasing = 0, Purchased = 1, Failed = 2, Restored = 3, Deferred = 4 }
+	public enum SKPaymentTransactionState : long { Purchased = 1, Failed = 2, Restored = 3 }
 
 	public class SKPayment : NSObject
 	{
@@ -21,7 +21,6 @@ namespace StoreKit
 		public string TransactionIdentifier { get; internal set; }
 		public SKPaymentTransactionState TransactionState { get; internal set; }
 		public SKPaymentTransaction OriginalTransaction { get; internal set; }
-		public NSDate TransactionDate { get; internal set; }
 	}
 
 	public abstract class SKPaymentTransactionObserver : NSObject
@@ -45,11 +44,6 @@ namespace StoreKit
 		public void AddTransactionObserver(SKPaymentTransactionObserver aObserver)
 		{
 			lock (m_vObservers) m_vObservers.Add(aObserver);
-		}
-
-		public void RemoveTransactionObserver(SKPaymentTransactionObserver aObserver)
-		{
-			lock (m_vObservers) m_vObservers.Remove(aObserver);
 		}
 
 		internal void Update(SKPaymentTransaction aTransaction)
@@ -90,7 +84,6 @@ namespace StoreKitTest
 				Payment = new SKPayment { ProductIdentifier = sProductIdentifier },
 				TransactionIdentifier = Guid.NewGuid().ToString("N"),
 				TransactionState = FailTransactionsEnabled ? SKPaymentTransactionState.Failed : SKPaymentTransactionState.Purchased,
-				TransactionDate = NSDate.Now,
 			});
 		}
 
