@@ -3,11 +3,8 @@
 // the action.
 using System;
 using System.IO;
-using System.Linq;
-using System.Runtime.InteropServices;
 using CoreGraphics;
 using Foundation;
-using ObjCRuntime;
 
 namespace AppKit
 {

@@ -1,6 +1,5 @@
 // Stand-in for Apple's AppKit pasteboard (macOS only): the general pasteboard holds its strings by
 // type in this process.
-using System;
 using System.Collections.Generic;
 using Foundation;
 

@@ -2,8 +2,6 @@
 // own, which writes its line like other windows), the field editor of text fields and its key
 // commands, the workspace, the general pasteboard, simple drawing calls and the main dispatch queue.
 using System;
-using System.Collections.Generic;
-using System.Runtime.InteropServices;
 using CoreGraphics;
 using Foundation;
 using ObjCRuntime;

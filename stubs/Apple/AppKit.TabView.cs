@@ -2,8 +2,6 @@
 // item as its subview; selecting an item, as a click on its tab does, raises DidSelect.
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Runtime.InteropServices;
 using CoreGraphics;
 using Foundation;
 

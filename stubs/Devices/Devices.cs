@@ -1,6 +1,5 @@
 // Stand-ins for the Mac's devices, compiled into the program: the Touch ID sensor (LocalAuthentication)
 // and the camera (AVFoundation, Vision). This machine has neither, so none is present.
-using System;
 
 namespace Galvira.Biometric
 {

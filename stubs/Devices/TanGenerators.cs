@@ -4,7 +4,6 @@
 // on the main thread's loop, as a device's would.
 using System;
 using Foundation;
-using Galvira.FinTS;
 
 namespace Galvira.BluetoothHHD
 {
