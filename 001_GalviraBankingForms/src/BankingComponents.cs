@@ -31,12 +31,6 @@ namespace Galvira.BankingForms
 		{
 		}
 
-		public event EventHandler ValueChanged;
-		public event EventHandler CurrencyChanged;
-		public event EventHandler DateChanged;
-		public event EventHandler PayeeNameChanged;
-		public event EventHandler TextLinesChanged;
-
 		/// <summary>The amount: below zero paid out, else paid in.</summary>
 		public decimal Value
 		{
@@ -108,15 +102,25 @@ namespace Galvira.BankingForms
 		/// <summary>The date written out in the user's format; empty without a date.</summary>
 		public string DateText => m_tDate?.ToString("D") ?? string.Empty;
 
-		protected virtual void OnValueChanged(EventArgs e) => ValueChanged?.Invoke(this, e);
+		protected virtual void OnValueChanged(EventArgs e)
+		{
+		}
 
-		protected virtual void OnCurrencyChanged(EventArgs e) => CurrencyChanged?.Invoke(this, e);
+		protected virtual void OnCurrencyChanged(EventArgs e)
+		{
+		}
 
-		protected virtual void OnDateChanged(EventArgs e) => DateChanged?.Invoke(this, e);
+		protected virtual void OnDateChanged(EventArgs e)
+		{
+		}
 
-		protected virtual void OnPayeeNameChanged(EventArgs e) => PayeeNameChanged?.Invoke(this, e);
+		protected virtual void OnPayeeNameChanged(EventArgs e)
+		{
+		}
 
-		protected virtual void OnTextLinesChanged(EventArgs e) => TextLinesChanged?.Invoke(this, e);
+		protected virtual void OnTextLinesChanged(EventArgs e)
+		{
+		}
 	}
 
 	/// <summary>
@@ -132,16 +136,13 @@ namespace Galvira.BankingForms
 			Text = new AcctStmtEntryFlagItem(m_nSelectedFlag).Description;
 		}
 
-		public event EventHandler AllFlagItemsChanged;
-		public event EventHandler SelectedFlagChanged;
-
 		/// <summary>The flags offered, in order; every flag unless set.</summary>
 		public AcctStmtEntryFlagItem[] AllFlagItems
 		{
 			get { return m_vAllFlagItems; }
 			set
 			{
-				m_vAllFlagItems = value ?? new AcctStmtEntryFlagItem[0];
+				m_vAllFlagItems = value;
 				OnAllFlagItemsChanged(EventArgs.Empty);
 			}
 		}
@@ -160,9 +161,13 @@ namespace Galvira.BankingForms
 			}
 		}
 
-		protected virtual void OnAllFlagItemsChanged(EventArgs e) => AllFlagItemsChanged?.Invoke(this, e);
+		protected virtual void OnAllFlagItemsChanged(EventArgs e)
+		{
+		}
 
-		protected virtual void OnSelectedFlagChanged(EventArgs e) => SelectedFlagChanged?.Invoke(this, e);
+		protected virtual void OnSelectedFlagChanged(EventArgs e)
+		{
+		}
 	}
 
 	/// <summary>
@@ -208,15 +213,12 @@ namespace Galvira.BankingForms
 		{
 		}
 
-		public event EventHandler IconsChanged;
-		public event EventHandler SelectedIconChanged;
-
 		public CategoryIcon[] Icons
 		{
 			get { return m_vIcons; }
 			set
 			{
-				m_vIcons = value ?? new CategoryIcon[0];
+				m_vIcons = value;
 				OnIconsChanged(EventArgs.Empty);
 			}
 		}
@@ -238,8 +240,12 @@ namespace Galvira.BankingForms
 
 		public override bool IsEmpty => m_aSelectedIcon == null;
 
-		protected virtual void OnIconsChanged(EventArgs e) => IconsChanged?.Invoke(this, e);
+		protected virtual void OnIconsChanged(EventArgs e)
+		{
+		}
 
-		protected virtual void OnSelectedIconChanged(EventArgs e) => SelectedIconChanged?.Invoke(this, e);
+		protected virtual void OnSelectedIconChanged(EventArgs e)
+		{
+		}
 	}
 }

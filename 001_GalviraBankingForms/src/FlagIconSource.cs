@@ -11,7 +11,7 @@ namespace Galvira.BankingForms
 
 		public NSImage GetImage(string sName)
 		{
-			return sName != null && sName.StartsWith("Flag", StringComparison.Ordinal) ? Mac.Image.LoadImage(sName) : null;
+			return sName.StartsWith("Flag", StringComparison.Ordinal) ? Mac.Image.LoadImage(sName) : null;
 		}
 	}
 }

@@ -10,7 +10,6 @@ namespace Galvira.BankingForms
 	[Flags]
 	public enum PayeeComponentOptions
 	{
-		None = 0,
 		AllowCreatePayee = 1,
 	}
 
@@ -86,8 +85,6 @@ namespace Galvira.BankingForms
 		{
 		}
 
-		public event EventHandler<PayeeEventArgs> PayeeSelected;
-
 		public PayeeComponentOptions Options { get; set; }
 
 		/// <summary>The kind of payee created.</summary>
@@ -115,7 +112,6 @@ namespace Galvira.BankingForms
 			e.Payee.Model.Payees.Add(e.Payee);
 			m_aSelectedPayee = e.Payee;
 			Text = e.Payee.Name;
-			PayeeSelected?.Invoke(this, e);
 		}
 
 		/// <summary>Takes what the user typed as the text (see PartyText.Clean); a payee picked before is let go unless the text still names it.</summary>

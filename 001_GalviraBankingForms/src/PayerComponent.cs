@@ -46,8 +46,6 @@ namespace Galvira.BankingForms
 		{
 		}
 
-		public event EventHandler<PayerEventArgs> PayerSelected;
-
 		public Payer[] Payers
 		{
 			get { return m_vPayers ?? (Form as BankingPanel)?.Model?.Payers.ToArray(); }
@@ -67,7 +65,6 @@ namespace Galvira.BankingForms
 		{
 			m_aSelectedPayer = e.Payer;
 			Text = e.Payer.Name;
-			PayerSelected?.Invoke(this, e);
 		}
 
 		/// <summary>Takes what the user typed as the text; a payer picked before is let go unless the text still names it.</summary>

@@ -42,11 +42,6 @@ namespace Galvira.AppBase
 
 		#region Properties
 
-		public Assembly Assembly
-		{
-			get { return m_vAssembly; }
-		}
-
 		public string ProductName
 		{
 			get { return m_vAssembly.GetName().Name; }
@@ -94,10 +89,6 @@ namespace Galvira.AppBase
 			m_vsArgs = vsArgs;
 		}
 
-		public string[] Args
-		{
-			get { return m_vsArgs; }
-		}
 
 		public bool GetBoolOption(string sOption)
 		{

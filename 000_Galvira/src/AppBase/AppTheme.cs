@@ -18,11 +18,8 @@ namespace Galvira.AppBase
 	/// <summary>The named colours of the theme.</summary>
 	public enum AppThemeColors
 	{
-		Secondary,
-		Success,
 		Warning,
 		Error,
-		Branding,
 	}
 
 	/// <summary>
@@ -53,14 +50,7 @@ namespace Galvira.AppBase
 
 		public TColor GetColor(AppThemeColors nColor)
 		{
-			switch (nColor)
-			{
-				case AppThemeColors.Success: return ShinyColorTextPlusAmount;
-				case AppThemeColors.Error: return ShinyColorTextMinusAmount;
-				case AppThemeColors.Warning: return _Color(0xE65100FF, 0xFFB74DFF);
-				case AppThemeColors.Branding: return ShinyColorBranding;
-				default: return ShinyColorTextSecondary;
-			}
+			return nColor == AppThemeColors.Error ? ShinyColorTextMinusAmount : _Color(0xE65100FF, 0xFFB74DFF);
 		}
 
 		#region Colours

@@ -5,7 +5,6 @@ namespace Galvira.AuthUI
 	[Flags]
 	public enum AuthCredentialFlags
 	{
-		None = 0,
 		/// <summary>The user may change the user name.</summary>
 		EditableUsername = 1,
 		/// <summary>The user may have the secret saved.</summary>

@@ -41,9 +41,7 @@ namespace Galvira.FinModel
 	public enum BankingMethods
 	{
 		None,
-		FinTS,
 		Email,
-		Offline,
 	}
 
 	#endregion

@@ -17,7 +17,7 @@ namespace Galvira.FinModel
 		};
 
 		/// <summary>Its due date has passed.</summary>
-		private bool IsOverdue => DueDate != default && DueDate.Date < DateTime.Today;
+		internal bool IsOverdue => DueDate != default && DueDate.Date < DateTime.Today;
 
 		public override object GetTableValue(string sTag)
 		{

@@ -26,7 +26,7 @@ namespace Galvira.FinModel
 
 		protected ModelObject(Model aModel)
 		{
-			m_aModel = aModel ?? throw new ArgumentNullException(nameof(aModel));
+			m_aModel = aModel;
 		}
 
 		public Model Model
@@ -34,7 +34,6 @@ namespace Galvira.FinModel
 			get { return m_aModel; }
 		}
 
-		/// <summary>Tells the owning list, if there is one, that this object changed.</summary>
 		/// <summary>Sets the field to a new value and tells the owning list that the object changed.</summary>
 		protected void SetValue<TValue>(ref TValue aField, TValue aValue)
 		{
@@ -78,10 +77,6 @@ namespace Galvira.FinModel
 		/// <summary>Adds the object and takes it over from any list that held it; an object already here stays once.</summary>
 		public void Add(T aItem)
 		{
-			if (aItem == null)
-			{
-				throw new ArgumentNullException(nameof(aItem));
-			}
 			if (aItem.m_aOwnerList == this)
 			{
 				return;
@@ -94,7 +89,7 @@ namespace Galvira.FinModel
 		/// <summary>Removes the object; returns false when it was not in the list.</summary>
 		public bool Remove(T aItem)
 		{
-			if (aItem == null || !m_vItems.Remove(aItem))
+			if (!m_vItems.Remove(aItem))
 			{
 				return false;
 			}
@@ -115,10 +110,6 @@ namespace Galvira.FinModel
 		/// <summary>Ends an update; the last one raises Changed once if anything changed meanwhile.</summary>
 		public void EndUpdate()
 		{
-			if (m_nUpdateCount == 0)
-			{
-				throw new InvalidOperationException("EndUpdate without BeginUpdate.");
-			}
 			m_nUpdateCount--;
 			if (m_nUpdateCount == 0 && m_fChangePending)
 			{
@@ -167,14 +158,6 @@ namespace Galvira.FinModel
 	/// <summary>The password does not open the wallet (or the encrypted data).</summary>
 	public class WalletPasswordException : Exception
 	{
-		public WalletPasswordException() : base("The wallet password is wrong.")
-		{
-		}
-
-		public WalletPasswordException(string sMessage) : base(sMessage)
-		{
-		}
-
 		public WalletPasswordException(string sMessage, Exception aInner) : base(sMessage, aInner)
 		{
 		}
@@ -193,10 +176,6 @@ namespace Galvira.FinModel
 		private readonly ModelObjectList<Payee> m_vPayees = new ModelObjectList<Payee>();
 		private readonly ModelObjectList<Payer> m_vPayers = new ModelObjectList<Payer>();
 		private string m_sFileName;
-
-		public Model()
-		{
-		}
 
 		public ModelObjectList<Acct> Accts
 		{
@@ -232,10 +211,6 @@ namespace Galvira.FinModel
 		/// <summary>Writes the whole model encrypted with the password (via a temporary file) and remembers the file name.</summary>
 		public void Save(string sFileName, string sPassword)
 		{
-			if (string.IsNullOrEmpty(sFileName))
-			{
-				throw new ArgumentException("No file name.", nameof(sFileName));
-			}
 			WalletData aData = new WalletData { Version = WalletData.CurrentVersion };
 			foreach (Acct aAcct in m_vAccts)
 			{
@@ -271,34 +246,22 @@ namespace Galvira.FinModel
 		{
 			string sFullName = Path.GetFullPath(sFileName);
 			byte[] vbJson = ModelCrypto.Decrypt(File.ReadAllBytes(sFullName), sPassword);
-			WalletData aData;
-			try
-			{
-				aData = JsonSerializer.Deserialize<WalletData>(vbJson);
-			}
-			catch (JsonException aEx)
-			{
-				throw new InvalidDataException("The wallet contents are damaged.", aEx);
-			}
-			if (aData == null || aData.Version < 1 || aData.Version > WalletData.CurrentVersion)
+			WalletData aData = JsonSerializer.Deserialize<WalletData>(vbJson);
+			if (aData.Version < 1 || aData.Version > WalletData.CurrentVersion)
 			{
 				throw new InvalidDataException("The wallet has an unknown format version.");
 			}
 
 			Model aModel = new Model();
-			foreach (AcctData aItem in aData.Accts ?? new List<AcctData>())
+			foreach (AcctData aItem in aData.Accts)
 			{
-				if (!Enum.IsDefined(aItem.AcctType) || !Enum.IsDefined(aItem.BankingMethod))
-				{
-					throw new InvalidDataException("The wallet holds an unknown account type or banking method.");
-				}
 				Acct aAcct = new Acct(aModel, aItem.AcctType);
 				aAcct.AcctName = aItem.AcctName;
 				aAcct.CurrencyCode = aItem.CurrencyCode;
 				aAcct.BankingMethod = aItem.BankingMethod;
 				aModel.m_vAccts.Add(aAcct);
 			}
-			foreach (InvoiceData aItem in aData.Invoices ?? new List<InvoiceData>())
+			foreach (InvoiceData aItem in aData.Invoices)
 			{
 				Invoice aInvoice = new Invoice(aModel);
 				aInvoice.InvoiceNo = aItem.InvoiceNo;
@@ -308,7 +271,7 @@ namespace Galvira.FinModel
 				aInvoice.DueDate = aItem.DueDate;
 				aModel.m_vInvoices.Add(aInvoice);
 			}
-			foreach (ContactData aItem in aData.OnlineContacts ?? new List<ContactData>())
+			foreach (ContactData aItem in aData.OnlineContacts)
 			{
 				OnlineContact aContact = new OnlineContact(aModel);
 				aContact.ContactName = aItem.ContactName;
@@ -316,15 +279,11 @@ namespace Galvira.FinModel
 				aContact.RestoreKeys(aItem.EncryptedKeys, aItem.ExternalKeyFile);
 				aModel.m_vOnlineContacts.Add(aContact);
 			}
-			foreach (PartyData aItem in aData.Payees ?? new List<PartyData>())
+			foreach (PartyData aItem in aData.Payees)
 			{
-				if (!Enum.IsDefined(aItem.PayeeType))
-				{
-					throw new InvalidDataException("The wallet holds an unknown payee type.");
-				}
 				aModel.m_vPayees.Add(new Payee(aModel) { Name = aItem.Name, Iban = aItem.Iban, PayeeType = aItem.PayeeType });
 			}
-			foreach (PartyData aItem in aData.Payers ?? new List<PartyData>())
+			foreach (PartyData aItem in aData.Payers)
 			{
 				aModel.m_vPayers.Add(new Payer(aModel) { Name = aItem.Name, Iban = aItem.Iban });
 			}
@@ -400,10 +359,6 @@ namespace Galvira.FinModel
 
 		public static byte[] Encrypt(byte[] vbData, string sPassword)
 		{
-			if (vbData == null)
-			{
-				throw new ArgumentNullException(nameof(vbData));
-			}
 			byte[] vbResult = new byte[HeaderSize + vbData.Length];
 			Span<byte> vbSalt = vbResult.AsSpan(4, SaltSize);
 			Span<byte> vbNonce = vbResult.AsSpan(4 + SaltSize, NonceSize);
@@ -428,7 +383,8 @@ namespace Galvira.FinModel
 		/// <summary>Throws InvalidDataException for data not in this format, WalletPasswordException for a wrong password.</summary>
 		public static byte[] Decrypt(byte[] vbData, string sPassword)
 		{
-			if (vbData == null || vbData.Length < HeaderSize || !vbData.AsSpan(0, 4).SequenceEqual(g_vbMagic))
+			if (vbData.Length < HeaderSize
+ || !vbData.AsSpan(0, 4).SequenceEqual(g_vbMagic))
 			{
 				throw new InvalidDataException("The data is not a Galvira wallet or key file.");
 			}

@@ -47,7 +47,7 @@ namespace Galvira.FinModel
 			}
 			foreach (Invoice aInvoice in m_vInvoices)
 			{
-				if (aInvoice.DueDate != default && aInvoice.DueDate.Date < DateTime.Today)
+				if (aInvoice.IsOverdue)
 				{
 					vNotifications.Add(new ModelNotification(Txt.Format("Model_InvoicePastDue", aInvoice.InvoiceNo, aInvoice.PayeeName, aInvoice.Amount, aInvoice.CurrencyCode, aInvoice.DueDate)));
 				}

@@ -90,21 +90,13 @@ namespace Galvira.FinModel
 		None,
 		Warn,
 		Cancel,
-		Success,
-		Sync,
 	}
 
 	public static class ModelIconOverlayExtensions
 	{
 		public static AppThemeColors GetOverlayColor(this ModelIconOverlay nOverlay)
 		{
-			switch (nOverlay)
-			{
-				case ModelIconOverlay.Warn: return AppThemeColors.Warning;
-				case ModelIconOverlay.Cancel: return AppThemeColors.Error;
-				case ModelIconOverlay.Success: return AppThemeColors.Success;
-				default: return AppThemeColors.Branding;
-			}
+			return nOverlay == ModelIconOverlay.Cancel ? AppThemeColors.Error : AppThemeColors.Warning;
 		}
 
 		/// <summary>The mask that clears the icon under the overlay; the cancel sign has its own.</summary>
@@ -149,10 +141,6 @@ namespace Galvira.FinModel
 	/// <summary>The state of a standing order in the low 16 bits of its State; bits above are flags.</summary>
 	public enum AcctStoState
 	{
-		New = 0,
-		Active = 1,
-		Suspended = 2,
-		Ended = 3,
 	}
 
 	/// <summary>A standing order of an account.</summary>

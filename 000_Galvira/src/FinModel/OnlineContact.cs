@@ -75,10 +75,6 @@ namespace Galvira.FinModel
 		/// <summary>Keeps the keys in the wallet, encrypted under the contact password, and forgets any external key file.</summary>
 		public void SetKeys(byte[] vbKeys, string sPassword)
 		{
-			if (vbKeys == null)
-			{
-				throw new ArgumentNullException(nameof(vbKeys));
-			}
 			m_vbEncryptedKeys = ModelCrypto.Encrypt(vbKeys, sPassword);
 			m_sExternalKeyFile = null;
 			OnChanged();

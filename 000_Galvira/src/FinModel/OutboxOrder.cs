@@ -17,6 +17,5 @@ namespace Galvira.FinModel
 
 		public string CurrencyCode { get; set; }
 
-		public string Purpose { get; set; }
 	}
 }

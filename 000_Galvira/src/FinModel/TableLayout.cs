@@ -38,7 +38,6 @@ namespace Galvira.FinModel
 	public enum TableScrollPosition
 	{
 		MaintainPosition,
-		Top,
 		Bottom,
 	}
 

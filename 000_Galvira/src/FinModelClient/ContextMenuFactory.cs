@@ -46,7 +46,7 @@ namespace Galvira.FinModelClient
 
 		private sealed class Work : IDisposable
 		{
-			private IFormHost m_aHost;
+			private readonly IFormHost m_aHost;
 
 			public Work(IFormHost aHost)
 			{
@@ -57,11 +57,10 @@ namespace Galvira.FinModelClient
 			{
 				lock (g_vRunning)
 				{
-					if (m_aHost != null && --g_vRunning[m_aHost] == 0)
+					if (--g_vRunning[m_aHost] == 0)
 					{
 						g_vRunning.Remove(m_aHost);
 					}
-					m_aHost = null;
 				}
 			}
 		}

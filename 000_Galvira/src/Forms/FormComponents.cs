@@ -68,8 +68,6 @@ namespace Galvira.Forms
 			SetUpMandatoryButton(aMandatoryButton);
 		}
 
-		public FormTextInputMode InputMode { get; set; }
-
 		public int MinMultipleLines { get; set; }
 
 		protected override void SetInput(string sInputText)

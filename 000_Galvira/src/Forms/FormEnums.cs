@@ -28,7 +28,5 @@ namespace Galvira.Forms
 	public enum FormTextInputMode
 	{
 		PlainText,
-		Number,
-		Email,
 	}
 }

@@ -52,11 +52,7 @@ namespace Galvira.Forms
 
 		public IFormHost Host => m_aHost;
 
-		public FormMode Mode => m_nMode;
-
 		public bool ReadOnly => m_nMode == FormMode.Read;
-
-		public FormComponent[] Components => m_vComponents.ToArray();
 
 		/// <summary>The button that submits the form, enabled while the form is acceptable; its title follows FormSubmitButtonText.</summary>
 		public NSButton SubmitButton
@@ -148,7 +144,6 @@ namespace Galvira.Forms
 			OnFormReadOut(m_aObject);
 		}
 
-		public bool IsAcceptable => OnFormAcceptable();
 
 		public void UpdateAcceptable()
 		{
@@ -220,7 +215,7 @@ namespace Galvira.Forms
 
 		public FormTextComponent AddTextComponent(string sLabel, FormTextInputMode nInputMode, FormAccessory nAccessory)
 		{
-			FormTextComponent aComponent = new FormTextComponent(this) { Label = sLabel, InputMode = nInputMode };
+			FormTextComponent aComponent = new FormTextComponent(this) { Label = sLabel };
 			if (nAccessory != FormAccessory.None)
 			{
 				aComponent.FormComponentView.AddSubview(aComponent.CreateAccessoryButton(nAccessory));

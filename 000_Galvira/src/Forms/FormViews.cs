@@ -52,10 +52,6 @@ namespace Galvira.Forms
 	public enum BorderSides
 	{
 		None = 0,
-		Top = 1,
-		Bottom = 2,
-		Left = 4,
-		Right = 8,
 	}
 
 	/// <summary>

@@ -32,7 +32,7 @@ namespace Galvira.Forms
 			get { return m_vModelObjects; }
 			set
 			{
-				m_vModelObjects = value ?? new ModelObjectList();
+				m_vModelObjects = value;
 				OnModelObjectsChanged(EventArgs.Empty);
 			}
 		}

@@ -24,7 +24,7 @@ namespace Galvira.Mac
 		/// <summary>The image with the overlay drawn over it where the mask leaves room.</summary>
 		public static NSImage CombineImages(NSImage aImage, NSImage aMask, NSImage aOverlay)
 		{
-			return new NSImage(aImage.Size) { Name = aImage.Name + "+" + aOverlay?.Name };
+			return new NSImage(aImage.Size) { Name = aImage.Name + "+" + aOverlay.Name };
 		}
 
 		public static NSImage Resize(NSImage aImage, CGSize tSize)

@@ -10,9 +10,7 @@ namespace Galvira.SmartCard
 	/// </summary>
 	public enum SCardContextScope
 	{
-		User = 0,
-		Terminal = 1,
-		System = 2
+		User = 0
 	}
 
 	/// <summary>

@@ -23,7 +23,7 @@ namespace Galvira.StartForms
 			FormTitle = Txt.Get("StartWalletPanel_FormTitle");
 		}
 
-		public override string FormSubmitButtonText => Txt.Get(File.Exists(m_aFileName?.Text ?? string.Empty) ? "StartWalletPanel_Open" : "StartWalletPanel_Create");
+		public override string FormSubmitButtonText => Txt.Get(File.Exists(m_aFileName?.Text) ? "StartWalletPanel_Open" : "StartWalletPanel_Create");
 
 		/// <summary>The wallet file the window names; setting it clears the password.</summary>
 		public string FileName

@@ -68,9 +68,6 @@ namespace Galvira.SuperWallet
 
 		public NSMenuItem EditMenu { get; set; }
 
-		/// <summary>The main window of the open wallet; null while none is open.</summary>
-		public NSWindow WalletWindow => m_aWalletWindow;
-
 		#endregion
 
 		#region Application

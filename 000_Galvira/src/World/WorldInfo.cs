@@ -26,8 +26,8 @@ namespace Galvira.World
 
 		public CurrencyInfo(string sCode, string sName, CurrencyTypes nType)
 		{
-			m_sCode = sCode ?? throw new ArgumentNullException(nameof(sCode));
-			m_sName = sName ?? throw new ArgumentNullException(nameof(sName));
+			m_sCode = sCode;
+			m_sName = sName;
 			m_nType = nType;
 		}
 
@@ -37,11 +37,6 @@ namespace Galvira.World
 			get { return m_sCode; }
 		}
 
-		/// <summary>English name.</summary>
-		public string Name
-		{
-			get { return m_sName; }
-		}
 
 		public CurrencyTypes Type
 		{
