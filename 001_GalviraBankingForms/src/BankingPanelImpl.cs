@@ -55,7 +55,7 @@ namespace Galvira.BankingForms
 			get { return m_vCurrencies; }
 			set
 			{
-				m_vCurrencies = value ?? new CurrencyInfo[0];
+				m_vCurrencies = value;
 				m_aPopUp.RemoveAllItems();
 				m_aPopUp.AddItems(m_vCurrencies.Select(aCurrency => aCurrency.ToString()).ToArray());
 				SetInput(Text);

@@ -17,7 +17,7 @@ namespace Galvira.BankingForms
 		public void SetImages(NSImage[] vImages)
 		{
 			Stop();
-			m_vImages = vImages ?? new NSImage[0];
+			m_vImages = vImages;
 			m_nIndex = 0;
 			Image = m_vImages.Length > 0 ? m_vImages[0] : null;
 		}

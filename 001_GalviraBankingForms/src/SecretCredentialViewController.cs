@@ -38,7 +38,7 @@ namespace Galvira.BankingForms
                 vRows.Add(m_aUserTextBox);
             }
 
-            m_aSecretTextLabel = ElementFactory.CreateLabel(aCredential.SecretLabel ?? string.Empty, false);
+            m_aSecretTextLabel = ElementFactory.CreateLabel(aCredential.SecretLabel, false);
             m_aSecretTextField = FormComponentFactoryImpl.CreateSecureTextField();
             m_aSecretTextField.AccessibilityLabel = m_aSecretTextLabel.StringValue;
             m_aSecretTextField.SetFrameSize(new CGSize(fWidth, TEXTFIELDHEIGHT));

@@ -165,10 +165,8 @@ namespace Galvira.FinModel
 
 		protected ContextMenuItem(CommandType nType, string sMenuItem, IFormHost aOwnerFormHost) : base(nType, sMenuItem, Banking4.Txt.TryGet(sMenuItem))
 		{
-			OwnerFormHost = aOwnerFormHost;
 		}
 
-		public IFormHost OwnerFormHost { get; }
 		public ContextMenu Menu { get; internal set; }
 
 		public override void Execute(ModelObjectList vSelectedObjects)
