@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using AppKit;
 using Galvira.FinModel;
 using Galvira.Forms;

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using AppKit;
-using CoreGraphics;
 using Galvira.FinModel;
 using Galvira.Forms;
 using Galvira.World;

@@ -1,10 +1,8 @@
-using System;
 using System.Collections.Generic;
 using AppKit;
 using CoreGraphics;
 using Galvira.AuthUI;
 using Galvira.Forms;
-using Galvira.Forms.Elements;
 
 namespace Galvira.BankingForms
 {

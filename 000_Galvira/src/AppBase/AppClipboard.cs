@@ -1,5 +1,3 @@
-using System;
-
 namespace Galvira.AppBase
 {
 	/// <summary>The system's clipboard, for text.</summary>

@@ -1,4 +1,3 @@
-using System;
 using AppKit;
 
 namespace Galvira.AppBase

@@ -1,4 +1,3 @@
-using System;
 using Galvira.FinModel;
 
 namespace Galvira.AppTool

@@ -1,5 +1,3 @@
-using System;
-
 namespace Galvira.Biometric
 {
 	/// <summary>Unlocking with the fingerprint sensor (Touch ID); the platform sets its implementation at start.</summary>

@@ -135,7 +135,7 @@ namespace Galvira.FinModel
 		/// <summary>Works out from the selection whether the command applies to it.</summary>
 		public void RefreshEnabledState(ModelObjectList vSelectedObjects)
 		{
-			bool fEnabled = Type == CommandType.Command && IsEnabledFor(vSelectedObjects ?? new ModelObjectList());
+			bool fEnabled = Type == CommandType.Command && IsEnabledFor(vSelectedObjects);
 			if (fEnabled != m_fEnabled)
 			{
 				m_fEnabled = fEnabled;

@@ -1,5 +1,3 @@
-using System;
-
 namespace Galvira.FinModel
 {
 	/// <summary>A transfer order waiting to be sent to the bank.</summary>

@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using AppKit;
 using CoreGraphics;
-using Foundation;
 using Galvira.AppBase;
 
 namespace Galvira.Forms

@@ -1,4 +1,3 @@
-using System;
 using AppKit;
 using CoreGraphics;
 

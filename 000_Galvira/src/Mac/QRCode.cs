@@ -1,4 +1,3 @@
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -18,7 +17,7 @@ namespace Galvira.Mac
 		{
 			List<BitArray> vRows;
 			using (QRCoder.QRCodeGenerator aGenerator = new QRCoder.QRCodeGenerator())
-			using (QRCoder.QRCodeData aData = aGenerator.CreateQrCode(sText ?? string.Empty, QRCoder.QRCodeGenerator.ECCLevel.M))
+			using (QRCoder.QRCodeData aData = aGenerator.CreateQrCode(sText, QRCoder.QRCodeGenerator.ECCLevel.M))
 			{
 				vRows = aData.ModuleMatrix;
 			}

@@ -1,5 +1,3 @@
-using System;
-
 namespace Galvira.Sepa.VerificationOfPayee
 {
 	/// <summary>How the payee's name of an order matches the holder of the account (SEPA verification of payee).</summary>

@@ -1,5 +1,3 @@
-using System;
-
 namespace Galvira.VisionML
 {
 	/// <summary>Takes photos with the camera (of invoices, QR codes); the platform sets its implementation at start.</summary>
