@@ -159,11 +159,11 @@ namespace Galvira.FinModel
 	/// </summary>
 	public class ContextMenuItem : CommandMain
 	{
-		public ContextMenuItem(string sMenuItem, IFormHost aOwnerFormHost) : this(CommandType.Command, sMenuItem, aOwnerFormHost)
+		public ContextMenuItem(string sMenuItem, IFormHost aOwnerFormHost) : this(CommandType.Command, sMenuItem)
 		{
 		}
 
-		protected ContextMenuItem(CommandType nType, string sMenuItem, IFormHost aOwnerFormHost) : base(nType, sMenuItem, Banking4.Txt.TryGet(sMenuItem))
+		protected ContextMenuItem(CommandType nType, string sMenuItem) : base(nType, sMenuItem, Banking4.Txt.TryGet(sMenuItem))
 		{
 		}
 
@@ -186,7 +186,7 @@ namespace Galvira.FinModel
 	/// <summary>The line between groups of items.</summary>
 	public class ContextMenuSeparator : ContextMenuItem
 	{
-		public ContextMenuSeparator(string sID) : base(CommandType.Sep, sID, null)
+		public ContextMenuSeparator(string sID) : base(CommandType.Sep, sID)
 		{
 		}
 	}
