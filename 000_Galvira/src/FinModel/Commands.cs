@@ -135,7 +135,7 @@ namespace Galvira.FinModel
 		/// <summary>Works out from the selection whether the command applies to it.</summary>
 		public void RefreshEnabledState(ModelObjectList vSelectedObjects)
 		{
-			bool fEnabled = Type == CommandType.Command && IsEnabledFor(vSelectedObjects ?? new ModelObjectList());
+			bool fEnabled = Type == CommandType.Command && IsEnabledFor(vSelectedObjects);
 			if (fEnabled != m_fEnabled)
 			{
 				m_fEnabled = fEnabled;
@@ -159,16 +159,14 @@ namespace Galvira.FinModel
 	/// </summary>
 	public class ContextMenuItem : CommandMain
 	{
-		public ContextMenuItem(string sMenuItem, IFormHost aOwnerFormHost) : this(CommandType.Command, sMenuItem, aOwnerFormHost)
+		public ContextMenuItem(string sMenuItem, IFormHost aOwnerFormHost) : this(CommandType.Command, sMenuItem)
 		{
 		}
 
-		protected ContextMenuItem(CommandType nType, string sMenuItem, IFormHost aOwnerFormHost) : base(nType, sMenuItem, Banking4.Txt.TryGet(sMenuItem))
+		protected ContextMenuItem(CommandType nType, string sMenuItem) : base(nType, sMenuItem, Banking4.Txt.TryGet(sMenuItem))
 		{
-			OwnerFormHost = aOwnerFormHost;
 		}
 
-		public IFormHost OwnerFormHost { get; }
 		public ContextMenu Menu { get; internal set; }
 
 		public override void Execute(ModelObjectList vSelectedObjects)
@@ -188,7 +186,7 @@ namespace Galvira.FinModel
 	/// <summary>The line between groups of items.</summary>
 	public class ContextMenuSeparator : ContextMenuItem
 	{
-		public ContextMenuSeparator(string sID) : base(CommandType.Sep, sID, null)
+		public ContextMenuSeparator(string sID) : base(CommandType.Sep, sID)
 		{
 		}
 	}

@@ -1,5 +1,3 @@
-using System;
-
 namespace Galvira.FinModel
 {
 	/// <summary>A transfer order waiting to be sent to the bank.</summary>
@@ -17,6 +15,5 @@ namespace Galvira.FinModel
 
 		public string CurrencyCode { get; set; }
 
-		public string Purpose { get; set; }
 	}
 }

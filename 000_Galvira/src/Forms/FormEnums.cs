@@ -1,5 +1,3 @@
-using System;
-
 namespace Galvira.Forms
 {
 	/// <summary>
@@ -28,7 +26,5 @@ namespace Galvira.Forms
 	public enum FormTextInputMode
 	{
 		PlainText,
-		Number,
-		Email,
 	}
 }
