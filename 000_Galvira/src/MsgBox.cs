@@ -9,19 +9,21 @@ namespace Galvira
 	{
 		public static void ShowError(string sText)
 		{
-			_Show(sText, NSAlertStyle.Critical);
+			Show(null, sText, NSAlertStyle.Critical);
 		}
 
 		public static void ShowInfo(string sText)
 		{
-			_Show(sText, NSAlertStyle.Informational);
+			Show(null, sText, NSAlertStyle.Informational);
 		}
 
-		private static void _Show(string sText, NSAlertStyle nStyle)
+		/// <summary>With a title, the title is the message and the text explains it.</summary>
+		public static void Show(string sTitle, string sText, NSAlertStyle nStyle)
 		{
 			NSAlert aAlert = new NSAlert();
 			aAlert.AlertStyle = nStyle;
-			aAlert.MessageText = sText ?? string.Empty;
+			aAlert.MessageText = sTitle ?? sText ?? string.Empty;
+			aAlert.InformativeText = sTitle != null ? sText ?? string.Empty : string.Empty;
 			aAlert.AddButton(Banking4.Txt.Get("OK"));
 			aAlert.RunModal();
 		}

@@ -112,12 +112,7 @@ namespace Galvira.Forms
 
 		private static void _Alert(string sTitle, string sText, NSAlertStyle nStyle, Action fnDone)
 		{
-			NSAlert aAlert = new NSAlert();
-			aAlert.AlertStyle = nStyle;
-			aAlert.MessageText = sTitle ?? sText ?? string.Empty;
-			aAlert.InformativeText = sTitle != null ? sText ?? string.Empty : string.Empty;
-			aAlert.AddButton(Banking4.Txt.Get("OK"));
-			aAlert.RunModal();
+			MsgBox.Show(sTitle, sText, nStyle);
 			fnDone?.Invoke();
 		}
 	}
