@@ -209,6 +209,13 @@ namespace Galvira.Banking4
             NSAppleEventManager.SharedAppleEventManager.SetEventHandler(this, new Selector("handleGetURLEvent:withReplyEvent:"), AEEventClass.Internet, AEEventID.GetUrl);
 
             _SubscribteToShutdownNotifications();
+
+            // Every key press, click or scroll the application receives keeps the open wallet alive.
+            NSEvent.AddLocalMonitorForEventsMatchingMask(NSEventMask.KeyDown | NSEventMask.LeftMouseDown | NSEventMask.RightMouseDown | NSEventMask.ScrollWheel, aEvent =>
+            {
+                TryKeepAlive(aEvent);
+                return aEvent;
+            });
 		}
 
 		public override bool OpenFile (NSApplication sender, string filename)

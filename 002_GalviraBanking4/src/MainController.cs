@@ -6,7 +6,9 @@ using CoreGraphics;
 using Galvira.BankingForms;
 using Galvira.FinModel;
 using Galvira.Forms;
+using Galvira.InAppPurchase;
 using Galvira.SuperWallet;
+using Galvira.Swat;
 
 namespace Galvira.Banking4
 {
@@ -16,14 +18,16 @@ namespace Galvira.Banking4
 		/// <summary>aOnCompletion gets the main window, or null after the alert that says why the wallet did not open.</summary>
 		public static void Create(NSWindow parWindow, WalletInfo aWalletInfo, Action<NSWindow> aOnCompletion)
 		{
-			Model aModel;
+			Model aModel = null;
+			string sText = null;
 			try
 			{
 				if (File.Exists(aWalletInfo.FileName))
 				{
 					aModel = Model.Open(aWalletInfo.FileName, aWalletInfo.Password);
 				}
-				else
+				// A new wallet needs a password that WalletManager does not refuse, as in the start window.
+				else if (WalletManager.GetPasswordRating(aWalletInfo.Password, out sText, out string sHint) != WalletPasswordRating.None)
 				{
 					aModel = new Model();
 					aModel.Save(aWalletInfo.FileName, aWalletInfo.Password);
@@ -31,7 +35,11 @@ namespace Galvira.Banking4
 			}
 			catch (Exception aEx) when (aEx is WalletPasswordException || aEx is IOException || aEx is UnauthorizedAccessException || aEx is InvalidDataException)
 			{
-				string sText = aEx is WalletPasswordException ? Txt.Get("MainController_WrongPassword") : aEx.Message;
+				aModel = null;
+				sText = aEx is WalletPasswordException ? Txt.Get("MainController_WrongPassword") : aEx.Message;
+			}
+			if (aModel == null)
+			{
 				new FormHost(parWindow).ShowAlert(Txt.Format("MainController_OpenFailed", aWalletInfo.FileName), sText, null);
 				aOnCompletion(null);
 				return;
@@ -43,7 +51,8 @@ namespace Galvira.Banking4
 	}
 
 	/// <summary>
-	/// The main window of the open wallet, titled with its name, showing the model's notifications.
+	/// The main window of the open wallet, titled with its name, showing the model's notifications
+	/// and, while the program is unlicensed, the way in to the licence dialog of the App Store build.
 	/// It makes the wallet the session's; closing it saves the wallet and ends the session.
 	/// </summary>
 	public class BankingMainWindowController
@@ -51,6 +60,7 @@ namespace Galvira.Banking4
 		private readonly Model m_aModel;
 		private string m_sPassword;
 		private readonly NSTextField m_aNotifications;
+		private readonly NSButton m_aEnterLicense;
 
 		public BankingMainWindowController(Model aModel, string sPassword)
 		{
@@ -62,9 +72,13 @@ namespace Galvira.Banking4
 			aHeader.SetFrameOrigin(new CGPoint(20, 360));
 			m_aNotifications = ElementFactory.CreateMultiLineLabel(null);
 			m_aNotifications.AccessibilityLabel = aHeader.StringValue;
-			m_aNotifications.Frame = new CGRect(20, 20, 600, 330);
+			m_aNotifications.Frame = new CGRect(20, 60, 600, 290);
+			m_aEnterLicense = ElementFactory.CreateTextButton(Txt.Get("BankingMainWindowController_EnterLicense"));
+			m_aEnterLicense.SetFrameOrigin(new CGPoint(20, 20));
+			m_aEnterLicense.Activated += (sender, e) => InAppStore.Singleton.StartLicenseCode(new FormHost(Window));
 			Window.ContentView.AddSubview(aHeader);
 			Window.ContentView.AddSubview(m_aNotifications);
+			Window.ContentView.AddSubview(m_aEnterLicense);
 			Window.WillClose += _WindowWillClose;
 			m_aModel.NotificationsChanged += _ModelNotificationsChanged;
 
@@ -102,6 +116,8 @@ namespace Galvira.Banking4
 		{
 			ModelNotification[] vNotifications = m_aModel.Notifications;
 			m_aNotifications.StringValue = vNotifications.Length == 0 ? Txt.Get("BankingMainWindowController_NoNotifications") : string.Join("\n", vNotifications.Select(aNotification => aNotification.Text));
+			// While unlicensed, a store that takes licence codes is the way in to the licence dialog.
+			m_aEnterLicense.Hidden = ModelLicense.Singleton == null || ModelLicense.Singleton.IsLicensed || InAppStore.Singleton?.CanStartLicenseCode != true;
 		}
 
 		private void _WindowWillClose(object sender, EventArgs e)

@@ -76,6 +76,7 @@ namespace AppKit
 		/// <summary>The user picks the item at nIndex: it is selected, and the action is sent.</summary>
 		internal void Pick(nint nIndex)
 		{
+			NSEvent.Receive(NSEventType.LeftMouseDown);
 			if (Enabled && m_aMenu.ItemAt(nIndex) is NSMenuItem aItem && aItem.Enabled)
 			{
 				m_nSelected = nIndex;
@@ -114,6 +115,7 @@ namespace AppKit
 		/// <summary>The user sets a date: the value changes and the action is sent.</summary>
 		public void PickDate(DateTime tDate)
 		{
+			NSEvent.Receive(NSEventType.LeftMouseDown);
 			DateValue = (NSDate)tDate;
 			OnActivated();
 		}

@@ -601,6 +601,7 @@ namespace AppKit
 		/// <summary>Sends the control's action, as a click or Return does.</summary>
 		public virtual void PerformClick(NSObject aSender)
 		{
+			NSEvent.Receive(NSEventType.LeftMouseDown);
 			if (Enabled)
 			{
 				OnActivated();
@@ -673,6 +674,7 @@ namespace AppKit
 		/// <summary>Types the text into the field as a user does: the value changes and Changed is raised.</summary>
 		public void TypeText(string sText)
 		{
+			NSEvent.Receive(NSEventType.KeyDown, sText);
 			Window?.MakeFirstResponder(this);
 			StringValue = sText;
 			FieldEditor.SelectedRange = new NSRange(StringValue.Length, 0);
@@ -687,6 +689,7 @@ namespace AppKit
 		/// </summary>
 		public void PerformKeyCommand(string sCommand)
 		{
+			NSEvent.Receive(NSEventType.KeyDown);
 			Selector aSelector = new Selector(sCommand);
 			if (DoCommandBySelector?.Invoke(this, FieldEditor, aSelector) != true)
 			{
@@ -739,6 +742,7 @@ namespace AppKit
 		/// </summary>
 		public override void PerformClick(NSObject aSender)
 		{
+			NSEvent.Receive(NSEventType.LeftMouseDown);
 			if (!Enabled)
 			{
 				return;
@@ -868,6 +872,12 @@ namespace AppKit
 
 	public enum NSEventType : ulong { LeftMouseDown = 1, RightMouseDown = 3, KeyDown = 10, ScrollWheel = 22 }
 
+	/// <summary>The event types a monitor takes: bit n stands for the type of value n.</summary>
+	[Flags]
+	public enum NSEventMask : ulong { LeftMouseDown = 1 << 1, RightMouseDown = 1 << 3, KeyDown = 1 << 10, ScrollWheel = 1 << 22 }
+
+	public delegate NSEvent LocalEventHandler(NSEvent aEvent);
+
 	/// <summary>A keyboard or mouse event as the program is handed it.</summary>
 	public class NSEvent : NSObject
 	{
@@ -880,6 +890,28 @@ namespace AppKit
 
 		/// <summary>Where the mouse is on the screen: where the last mouse event happened.</summary>
 		public static CGPoint CurrentMouseLocation { get; private set; }
+
+		static readonly List<(NSEventMask, LocalEventHandler)> g_vMonitors = new List<(NSEventMask, LocalEventHandler)>();
+
+		/// <summary>aHandler sees each event of the mask that the application receives; the stand-in's controls act on the event whatever it returns.</summary>
+		public static NSObject AddLocalMonitorForEventsMatchingMask(NSEventMask nMask, LocalEventHandler aHandler)
+		{
+			g_vMonitors.Add((nMask, aHandler));
+			return new NSObject();
+		}
+
+		/// <summary>The application receives an event the user makes (typing, a key, a click): the local monitors of its type see it, as AppKit's sendEvent hands it them.</summary>
+		internal static void Receive(NSEventType nType, string sCharacters = "")
+		{
+			NSEvent aEvent = new NSEvent { Type = nType, Characters = sCharacters, CharactersIgnoringModifiers = sCharacters };
+			foreach ((NSEventMask nMask, LocalEventHandler aHandler) in g_vMonitors.ToArray())
+			{
+				if (((ulong)nMask & (1UL << (int)nType)) != 0)
+				{
+					aHandler(aEvent);
+				}
+			}
+		}
 
 		public static NSEvent KeyEvent(NSEventType nType, CGPoint tLocation, NSEventModifierMask nFlags, double nTime, nint nWindowNumber, NSGraphicsContext aContext, string sCharacters, string sCharactersIgnoringModifiers, bool fRepeat, ushort nKeyCode)
 		{

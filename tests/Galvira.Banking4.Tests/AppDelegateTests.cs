@@ -8,7 +8,7 @@ using AppKit;
 using Foundation;
 using Galvira.AppBase;
 using Galvira.FinModel;
-using Galvira.Forms;
+using Galvira.InAppPurchase;
 using Galvira.MacBackingShared;
 using StoreKitTest;
 using Xunit;
@@ -49,20 +49,24 @@ namespace Galvira.Banking4.Tests
 			string sFirst = _NewWallet("First", aModel => aModel.Invoices.Add(new Invoice(aModel) { InvoiceNo = "R7", PayeeName = "Power Co", Amount = 80, CurrencyCode = "EUR", DueDate = new DateTime(2020, 3, 1) }));
 			string sSecond = _NewWallet("Second", null);
 
-			// The command line opens the wallet at once; the program stays until it is told to quit.
-			Process aProcess = _Launch("-Wallet", sFirst, "-Password", c_sPASSWORD);
-			string sLine = aProcess.StandardOutput.ReadLine();
-			Process.Start("kill", "-TERM " + aProcess.Id).WaitForExit();
-			Assert.True(aProcess.WaitForExit(30000));
-			Assert.Equal("Window opened: First" + Environment.NewLine + "Window closed: First", (sLine + Environment.NewLine + aProcess.StandardOutput.ReadToEnd()).Trim());
-			Assert.Equal(0, aProcess.ExitCode);
+			// The command line opens the wallet at once; the program stays until it is told to quit. An empty name is no wallet.
+			Assert.Equal("Window opened: First" + Environment.NewLine + "Window closed: First", _LaunchAndQuit("-Wallet", sFirst, "-Password", c_sPASSWORD));
+			Assert.Equal("Window opened: Open Wallet", _LaunchAndQuit("-Wallet", "", "-Password", c_sPASSWORD));
 
-			string sNotifications = null, sOpen = null;
+			string sNotifications = null, sOpen = null, sNew = Path.Combine(Path.GetDirectoryName(sSecond), "New.gvw");
+			bool fLicenceOffered = true;
 			string sOutput = Ui.Output(() => _RunProgram(() =>
 			{
-				// The same arguments in a URL.
+				// The same arguments in a URL; without the App Store the wallet's window offers no licence dialog.
 				_SendUrl("galvira-banking4://open?Wallet=" + Uri.EscapeDataString(sFirst) + "&Password=" + c_sPASSWORD);
 				sNotifications = Ui.Control<NSTextField>(Ui.Window("First"), "Notifications").StringValue;
+				fLicenceOffered = Ui.All(Ui.Window("First").ContentView).OfType<NSButton>().Any(aButton => !aButton.Hidden);
+
+				// No wallet name, or a new wallet with too short a password: the open wallet stays as it is, with its changes.
+				ModelSession.Singleton.Model.Invoices.Add(new Invoice(ModelSession.Singleton.Model) { InvoiceNo = "R8" });
+				_SendUrl("galvira-banking4://open?Wallet=&Password=" + c_sPASSWORD);
+				_SendUrl("galvira-banking4://open?Wallet=" + Uri.EscapeDataString(sNew) + "&Password=");
+				Assert.Equal(sFirst, ModelSession.Singleton.Model.FileName);
 
 				// A file from the Finder: the start window asks its password.
 				Assert.True(NSApplication.SharedApplication.Delegate.OpenFile(NSApplication.SharedApplication, sSecond));
@@ -77,9 +81,12 @@ namespace Galvira.Banking4.Tests
 			}));
 
 			Assert.Equal(sSecond, sOpen);
+			Assert.False(fLicenceOffered);
+			Assert.False(File.Exists(sNew));
+			Assert.Equal(new[] { "R7", "R8" }, Model.Open(sFirst, c_sPASSWORD).Invoices.Select(aInvoice => aInvoice.InvoiceNo));
 			Assert.Contains("not licensed", sNotifications);
 			Assert.Contains("Invoice R7 to Power Co over 80.00 EUR was due on", sNotifications);
-			Assert.Equal(new[] { "Window opened: Open Wallet", "Window opened: First", "Window closed: Open Wallet", "Window opened: Open Wallet", "Alert: The wallet " + sSecond + " could not be opened. - The password is wrong.", "Window opened: Second", "Window closed: First", "Window closed: Open Wallet", "Window closed: Second" },
+			Assert.Equal(new[] { "Window opened: Open Wallet", "Window opened: First", "Window closed: Open Wallet", "Alert: The wallet " + sNew + " could not be opened. - The password is too short; it needs at least 6 characters.", "Window opened: Open Wallet", "Alert: The wallet " + sSecond + " could not be opened. - The password is wrong.", "Window opened: Second", "Window closed: First", "Window closed: Open Wallet", "Window closed: Second" },
 				sOutput.Trim().Split(Environment.NewLine));
 		}
 
@@ -87,16 +94,27 @@ namespace Galvira.Banking4.Tests
 		public void KeepAliveHoldsOffTheLock()
 		{
 			string sWallet = _NewWallet("Kept", null);
-			bool fOpenWhileKept = false, fOpenWhileStopped = false, fLocked = false;
+			bool fOpenWhileKept = true, fOpenWhileStopped = false, fLocked = false;
 			_RunProgram(() =>
 			{
 				App.Singleton.Settings.SetValue("Swat.LockTimeoutSeconds", "1");
 				_SendUrl("galvira-banking4://open?Wallet=" + Uri.EscapeDataString(sWallet) + "&Password=" + c_sPASSWORD);
-				NSEvent aKey = NSEvent.KeyEvent(NSEventType.KeyDown, default, 0, 0, 0, null, "a", "a", false, 0);
-				NSTimer aTyping = NSTimer.CreateRepeatingScheduledTimer(0.1, aTimer => AppDelegate.Singleton.TryKeepAlive(aKey));
-				_Wait(2);
-				fOpenWhileKept = BankingMainWindowController.Shared != null;
-				aTyping.Invalidate();
+
+				// A person types, then clicks, in a window of the program for longer than the timeout.
+				NSWindow aWindow = new NSWindow(new CoreGraphics.CGRect(0, 0, 200, 100), NSWindowStyle.Titled, NSBackingStore.Buffered, false);
+				NSTextField aField = new NSTextField();
+				NSButton aButton = new NSButton();
+				aWindow.ContentView.AddSubview(aField);
+				aWindow.ContentView.AddSubview(aButton);
+				aWindow.MakeKeyAndOrderFront(null);
+				foreach (Action fnUser in new Action[] { () => aField.TypeText("a"), () => aButton.PerformClick(null) })
+				{
+					NSTimer aUser = NSTimer.CreateRepeatingScheduledTimer(0.1, aTimer => fnUser());
+					_Wait(1.5);
+					aUser.Invalidate();
+					fOpenWhileKept &= BankingMainWindowController.Shared != null;
+				}
+				aWindow.Close();
 
 				AppDelegate.Singleton.StopTimeOut(true);
 				_Wait(1.5);
@@ -121,11 +139,13 @@ namespace Galvira.Banking4.Tests
 			Assert.Equal((0, "Wallet created: " + sWallet + "\nAccount added: Household", ""), _Cmd(vsOpen.Append("-AddAcct").Append("Household").ToArray()));
 			Assert.Equal((0, "Wallet opened: " + sWallet + "\nAccount added: Coins\nHousehold · Current Account · EUR\nCoins · Crypto Wallet · BTC", ""),
 				_Cmd(vsOpen.Concat(new[] { "-AddAcct", "Coins", "-AcctType", "crypto", "-Currency", "btc", "-ListAccts" }).ToArray()));
-			Assert.Equal(new[] { "Household", "Coins" }, Model.Open(sWallet, c_sPASSWORD).Accts.Select(aAcct => aAcct.AcctName));
 
 			Assert.Equal((2, "", "The password does not open the wallet " + sWallet + "."), _Cmd("-Cmd", "-Wallet", sWallet, "-Password", "wrong-pw", "-ListAccts"));
 			Assert.Equal(1, _Cmd(vsOpen.Concat(new[] { "-AddAcct", "Coins", "-AcctType", "crypto" }).ToArray()).Item1);
+			Assert.Equal(1, _Cmd(vsOpen.Concat(new[] { "-AddAcct", "" }).ToArray()).Item1);
 			Assert.Equal(1, _Cmd("-Cmd", "-Wallet", sWallet).Item1);
+			Assert.Equal(1, _Cmd("-Cmd", "-Wallet", "", "-Password", c_sPASSWORD).Item1);
+			Assert.Equal(new[] { "Household", "Coins" }, Model.Open(sWallet, c_sPASSWORD).Accts.Select(aAcct => aAcct.AcctName));
 			Assert.Equal(3, _Cmd("-Cmd", "-Wallet", typeof(AppDelegate).Assembly.Location, "-Password", c_sPASSWORD).Item1);
 		}
 
@@ -164,24 +184,47 @@ namespace Galvira.Banking4.Tests
 				Assert.Equal((sOwner, sKey), (aFeature.LicenseOwner, aFeature.LicenseKey));
 				Assert.True(ModelLicense.Singleton.IsLicensed);
 
-				// The licence code panel keeps only a key the program made.
+				// Unlicensed, the App Store build's wallet window opens the licence dialog, which keeps only a key the program made.
+				aSession.ClearTransactions();
 				aFeature.LicenseKey = null;
-				Ui.Next(() =>
+				string sWallet = _NewWallet("Store", null), sNotifications = null, sKeyEntered = null;
+				bool fOfferedAfter = true;
+				Environment.SetEnvironmentVariable("APP_SANDBOX_CONTAINER_ID", "com.galvira.Banking4");
+				_RunProgram(() =>
 				{
-					NSWindow aWindow = Ui.Window("Licence");
-					Ui.Control<NSTextField>(aWindow, "Licence owner").TypeText(sOwner);
-					NSTextField aKey = Ui.Control<NSTextField>(aWindow, "Licence key");
-					aKey.TypeText(sKey.Substring(0, sKey.Length - 1) + (sKey.EndsWith("0") ? "1" : "0"));
-					Assert.Contains("This licence key is not valid.", Ui.Output(() => Ui.Button(aWindow, "OK").PerformClick(null)));
-					Assert.Null(aFeature.LicenseKey);
-					aKey.TypeText(sKey.ToLowerInvariant());
-					Ui.Button(aWindow, "OK").PerformClick(null);
+					_SendUrl("galvira-banking4://open?Wallet=" + Uri.EscapeDataString(sWallet) + "&Password=" + c_sPASSWORD);
+					NSWindow aWallet = Ui.Window("Store");
+					NSButton aWayIn = Ui.Button(aWallet, "Enter Licence…");
+					Ui.Next(() =>
+					{
+						NSWindow aWindow = Ui.Window("Licence");
+						Ui.Control<NSTextField>(aWindow, "Licence owner").TypeText(sOwner);
+						NSTextField aKey = Ui.Control<NSTextField>(aWindow, "Licence key");
+						aKey.TypeText(sKey.Substring(0, sKey.Length - 1) + (sKey.EndsWith("0") ? "1" : "0"));
+						Assert.Contains("This licence key is not valid.", Ui.Output(() => Ui.Button(aWindow, "OK").PerformClick(null)));
+						Assert.True(aWindow.IsVisible);
+						Assert.False(ModelLicense.Singleton.IsLicensed);
+						// Typed with a leading space and in lower case.
+						aKey.TypeText(" " + sKey.ToLowerInvariant());
+						Ui.Button(aWindow, "OK").PerformClick(null);
+						Assert.False(aWindow.IsVisible);
+					});
+					aWayIn.PerformClick(null);
+					sNotifications = Ui.Control<NSTextField>(aWallet, "Notifications").StringValue;
+					fOfferedAfter = !aWayIn.Hidden;
+					// The program started from the test host keeps its settings apart.
+					AppLicenseFeature aEntered = App.Singleton.License.Policy.FindFeature("BANKING", null);
+					sKeyEntered = aEntered.LicenseKey;
+					aEntered.LicenseKey = aEntered.LicenseOwner = null;
 				});
-				aStore.StartLicenseCode(new FormHost(null));
-				Assert.Equal(sKey, aFeature.LicenseKey);
+				Assert.Equal(sKey, sKeyEntered);
+				Assert.Equal("No notifications.", sNotifications);
+				Assert.False(fOfferedAfter);
 			}
 			finally
 			{
+				Environment.SetEnvironmentVariable("APP_SANDBOX_CONTAINER_ID", null);
+				InAppStore.Singleton = null;
 				aSession.ClearTransactions();
 				aFeature.LicenseKey = null;
 				aFeature.LicenseOwner = null;
@@ -241,6 +284,17 @@ namespace Galvira.Banking4.Tests
 			aStart.ArgumentList.Add(typeof(AppDelegate).Assembly.Location);
 			vsArgs.ToList().ForEach(aStart.ArgumentList.Add);
 			return Process.Start(aStart);
+		}
+
+		/// <summary>The window program's output from its start until it is told to quit (SIGTERM), which ends it with 0.</summary>
+		static string _LaunchAndQuit(params string[] vsArgs)
+		{
+			Process aProcess = _Launch(vsArgs);
+			string sLine = aProcess.StandardOutput.ReadLine();
+			Process.Start("kill", "-TERM " + aProcess.Id).WaitForExit();
+			Assert.True(aProcess.WaitForExit(30000));
+			Assert.Equal(0, aProcess.ExitCode);
+			return (sLine + Environment.NewLine + aProcess.StandardOutput.ReadToEnd()).Trim();
 		}
 
 		static (int, string, string) _Cmd(params string[] vsArgs)

@@ -183,6 +183,7 @@ namespace Galvira.AppBase
 
 		public bool IsValidKey(string sOwner, string sKey)
 		{
+			sKey = sKey?.Trim();
 			int nDash = sKey?.IndexOf('-') ?? -1;
 			if (string.IsNullOrEmpty(sOwner) || nDash <= 0)
 			{
@@ -197,7 +198,7 @@ namespace Galvira.AppBase
 			{
 				return false;
 			}
-			return CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(_MakeKey(sOwner, vbFlags)), Encoding.ASCII.GetBytes(sKey.Trim().ToUpperInvariant()));
+			return CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(_MakeKey(sOwner, vbFlags)), Encoding.ASCII.GetBytes(sKey.ToUpperInvariant()));
 		}
 
 		private string _MakeKey(string sOwner, byte[] vbFlags)

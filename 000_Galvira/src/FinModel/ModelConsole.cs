@@ -28,7 +28,8 @@ namespace Galvira.FinModel
 		{
 			m_sFileName = aArgs.GetOption("-Wallet");
 			m_sPassword = aArgs.GetOption("-Password");
-			if (m_sFileName == null || m_sPassword == null)
+			// An empty wallet or account name is none: the account name is mandatory, as on the new-account page.
+			if (string.IsNullOrEmpty(m_sFileName) || m_sPassword == null || aArgs.GetOption("-AddAcct") == string.Empty)
 			{
 				return _Error(RC_USAGE, "ModelConsole_Usage");
 			}

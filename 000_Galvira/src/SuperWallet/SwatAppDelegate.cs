@@ -242,7 +242,7 @@ namespace Galvira.SuperWallet
 		private bool _ActOnArgs(AppArgs aArgs)
 		{
 			string sFileName = aArgs.GetOption("-Wallet");
-			if (sFileName == null)
+			if (string.IsNullOrEmpty(sFileName))
 			{
 				return false;
 			}
