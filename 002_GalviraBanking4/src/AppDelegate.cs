@@ -68,6 +68,8 @@ namespace Galvira.Banking4
             {
                 App.Singleton.Logging.Exception(vEx, "Main");
                 App.Singleton.Logging.Message("OSX:" + Foundation.NSProcessInfo.ProcessInfo.OperatingSystemVersionString);
+                // A run that ended in an exception is no success to the script that called it.
+                Environment.ExitCode = ModelConsole.RC_FAILED;
             }
         }
 

@@ -147,6 +147,13 @@ namespace Galvira.Banking4.Tests
 			Assert.Equal(1, _Cmd("-Cmd", "-Wallet", "", "-Password", c_sPASSWORD).Item1);
 			Assert.Equal(new[] { "Household", "Coins" }, Model.Open(sWallet, c_sPASSWORD).Accts.Select(aAcct => aAcct.AcctName));
 			Assert.Equal(3, _Cmd("-Cmd", "-Wallet", typeof(AppDelegate).Assembly.Location, "-Password", c_sPASSWORD).Item1);
+
+			// A key file opened as a wallet fails in the console's work: the run says so in its exit code.
+			string sKeyFile = Path.ChangeExtension(sWallet, "gkey");
+			OnlineContact aContact = new OnlineContact(new Model());
+			aContact.SetKeys(new byte[] { 1, 2, 3 }, c_sPASSWORD);
+			aContact.ExternalizeKeyFile(sKeyFile, c_sPASSWORD, c_sPASSWORD, false);
+			Assert.Equal(4, _Cmd("-Cmd", "-Wallet", sKeyFile, "-Password", c_sPASSWORD).Item1);
 		}
 
 		[Fact]

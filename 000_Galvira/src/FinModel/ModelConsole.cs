@@ -19,6 +19,7 @@ namespace Galvira.FinModel
 		public const int RC_USAGE = 1;
 		public const int RC_PASSWORD = 2;
 		public const int RC_FILE = 3;
+		public const int RC_FAILED = 4;
 
 		private Model m_aModel;
 		private string m_sFileName;
