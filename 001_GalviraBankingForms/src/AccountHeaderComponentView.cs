@@ -112,11 +112,15 @@ namespace Galvira.BankingForms
       {
         switch (key.KeyCode)
         {
-          // Virtual key codes: Return, Space and keypad Enter all select the item and close the
-          // menu.
+          // Virtual key codes: Return, Space and keypad Enter select the highlighted item and
+          // close the menu; every row's view is asked, so the others leave the key alone.
           case 36:  // Return
           case 49:  // Space
           case 76:  // Enter
+            if (!m_aMenuItem.Highlighted)
+            {
+              return false;
+            }
             _SelectItemAndCloseMenu();
             return true;
           default:

@@ -194,7 +194,7 @@ namespace Galvira.BankingForms
 			
 			if (oColValue is ModelIcon aModelIcon)
 			{
-				return new ModelTableViewImage(_GetImage(aModelIcon), aModelIcon.IconText);
+				return new ModelTableViewImage(_GetImage(aModelIcon, aStringColor), aModelIcon.IconText);
 			}
 
 			return null; 
@@ -204,10 +204,8 @@ namespace Galvira.BankingForms
 		/// Draws the icon, then places the overlay mask and the colored overlay on top of it; with
 		/// no overlay the plain icon is returned.
 		/// </summary>
-		private static NSImage _GetImage(ModelIcon aModelIcon)
+		private static NSImage _GetImage(ModelIcon aModelIcon, NSColor aStringColor)
 		{
-			NSColor aStringColor = AppThemeImplBase.Singleton.ShinyColorTextSecondary;
-
 			NSImage aImage = FinModelImages.GetToolImage(FormIconsSourceCollection.Singleton, aModelIcon.IconName, aStringColor);
 
 			ModelIconOverlay nOverlay = aModelIcon.IconOverlay;

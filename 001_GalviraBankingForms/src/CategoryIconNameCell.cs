@@ -182,10 +182,7 @@ namespace Galvira.BankingForms
                 {
                     NSString sSubText = new NSString(m_sSubTitle ?? string.Empty);
                     NSDictionary dictSub = CreateDict(m_aSubTitleFont, m_aSubTitleColor);
-                    // The subtitle is measured with the title attributes but drawn with its own;
-                    // both fonts are 12 points by default, so the sizes agree unless Font is
-                    // changed.
-                    CGRect subTextSize = SizeForString(sSubText, dict);
+                    CGRect subTextSize = SizeForString(sSubText, dictSub);
                     CGRect textDrawSubRect = new CGRect(textDrawRect.Right + 4, (Bounds.Height - subTextSize.Size.Height) / 2, subTextSize.Size.Width, subTextSize.Size.Height);
                     DrawString(sSubText, dictSub, textDrawSubRect);
                 }

@@ -35,7 +35,7 @@ namespace Galvira.BankingForms
 			set {
 				m_fHasHat = value;
 				// Each setter redraws the whole view.
-				NeedsToDraw(Bounds);
+				SetNeedsDisplayInRect(Bounds);
 			}
 		}
 		public bool HasFeet { 
@@ -44,7 +44,7 @@ namespace Galvira.BankingForms
 			} 
 			set {
 				m_fHasFeet = value;
-				NeedsToDraw(Bounds);
+				SetNeedsDisplayInRect(Bounds);
 			}
 		}
 		public bool HasDash { 
@@ -53,7 +53,7 @@ namespace Galvira.BankingForms
 			} 
 			set {
 				m_fHasDash = value;
-				NeedsToDraw(Bounds);
+				SetNeedsDisplayInRect(Bounds);
 			}
 		}
 		#endregion

@@ -21,7 +21,7 @@ namespace Galvira.BankingForms
 		private CGImage					m_aImage;
 		private static readonly nfloat[]	g_vBlackBackground = new nfloat[] {0, 0, 0, 255};
 		private static readonly nfloat[]	g_vWhiteBackground = new nfloat[] {255, 255, 255, 255};
-		private static readonly nfloat[]	g_vMarkerColor = new nfloat[] {64, 96, 128, 255};
+		private static readonly nfloat[]	g_vMarkerColor = new nfloat[] {64 / 255f, 96 / 255f, 128 / 255f, 1};
 
 		private int m_nInterval;
 
@@ -54,6 +54,7 @@ namespace Galvira.BankingForms
 		{
 			if (m_aTimer != null)
 			{
+				m_aTimer.Invalidate();
 				m_aTimer.Dispose();
 				m_aTimer = null;
 			}

@@ -169,11 +169,12 @@ namespace Galvira.BankingForms
 				if( aModelItem != null )
 				{
 					// Only CommandMain items follow enabled changes; every item follows name
-					// changes.
+					// and icon changes.
 					aModelItem.EnabledChanged += _ModelItem_EnabledChanged;
 					aItem.Enabled = aModelItem.IsEnabled;
 				}
 				info.NameChanged += _ModelItem_NameChanged;
+				info.IconChanged += _ModelItem_IconChanged;
 
 				aItem.Identifier = info.ID;
 				aItem.Image = _GetIcon( info );

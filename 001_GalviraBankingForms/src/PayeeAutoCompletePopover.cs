@@ -126,12 +126,12 @@ namespace Galvira.BankingForms
 
         public void MoveUp()
         {
-            m_fDisableSelection = true;
-            // RowCount is never negative, so an empty table still goes on to select row 0.
-            if (m_aTable.RowCount < 0)
+            // An empty list has no row to move to.
+            if (m_aTable.RowCount < 1)
             {
                 return;
             }
+            m_fDisableSelection = true;
             nint iRow = 0;
             // With no selection, or at the top, this selects row 0.
             if (m_aTable.SelectedRow > 0)
@@ -144,11 +144,11 @@ namespace Galvira.BankingForms
         }
         public void MoveDown()
         {
-            m_fDisableSelection = true;
-            if (m_aTable.RowCount < 0)
+            if (m_aTable.RowCount < 1)
             {
                 return;
             }
+            m_fDisableSelection = true;
             nint iRow = 0;
             if (m_aTable.SelectedRow > -1)
             {
@@ -324,10 +324,12 @@ namespace Galvira.BankingForms
             }
             public override void MouseDown(NSEvent theEvent)
             {
+                nint nRow = SelectedRow;
                 base.MouseDown(theEvent);
-                // A click raises UserSelected even when the row was already selected, because
+                // A click on the row that was already selected raises UserSelected here, because
                 // selection-change notifications fire only on a change.
-                OnSelectionChanged(this, EventArgs.Empty);
+                if (SelectedRow == nRow)
+                    OnSelectionChanged(this, EventArgs.Empty);
             }
         }
 

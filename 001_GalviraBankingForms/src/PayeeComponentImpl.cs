@@ -290,8 +290,9 @@ namespace Galvira.BankingForms
         }
 
         /// <summary>
-        /// Returns true when the key was consumed. Keys that are not used here go to the field
-        /// editor, and are marked handled unless the field's window is the modal window.
+        /// Returns true when the key was consumed. Keys that are not used here are done on the field
+        /// editor and marked handled, unless the field's window is the modal window: there the
+        /// field editor does them itself.
         /// </summary>
         private bool handleCommandSelectors(NSControl control, NSTextView textView, ObjCRuntime.Selector commandSelector)
         {
@@ -315,13 +316,10 @@ namespace Galvira.BankingForms
                     return fHandled;
             }
 
-            if (textView.RespondsToSelector(commandSelector))
+            if (textView.RespondsToSelector(commandSelector) && (NSApplication.SharedApplication.ModalWindow == null || NSApplication.SharedApplication.ModalWindow != textView.Window))
             {
                 _ = textView.PerformSelector(commandSelector, null, -1);
-                if (NSApplication.SharedApplication.ModalWindow == null || NSApplication.SharedApplication.ModalWindow != textView.Window)
-                {
-                    fHandled = true;
-                }
+                fHandled = true;
             }
 
             return fHandled;

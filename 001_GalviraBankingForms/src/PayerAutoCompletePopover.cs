@@ -164,14 +164,19 @@ namespace Galvira.BankingForms
 			}
 
 			/// <summary>
-			/// Raises the selection event after a click even when the row was already selected and
-			/// the selection did not change.
+			/// Raises the selection event after a click on the row that was already selected, where
+			/// the selection did not change and so raised none.
 			/// </summary>
 			public override void MouseDown(NSEvent theEvent)
 			{
+				nint nRow = SelectedRow;
+
 				base.MouseDown(theEvent);
 
-				OnSelectionChanged(this, EventArgs.Empty);
+				if (SelectedRow == nRow)
+				{
+					OnSelectionChanged(this, EventArgs.Empty);
+				}
 			}
 
 			#endregion
@@ -431,14 +436,13 @@ namespace Galvira.BankingForms
 		/// </summary>
 		public void MoveUp()
 		{
-			m_fDisableSelection = true;
-
-			// RowCount is never below zero, so this return never happens and the flag is not reset
-			// here.
-			if (m_aTable.RowCount < 0)
+			// An empty list has no row to move to.
+			if (m_aTable.RowCount < 1)
 			{
 				return;
 			}
+
+			m_fDisableSelection = true;
 
 			nint nIndex = 0;
 
@@ -459,12 +463,12 @@ namespace Galvira.BankingForms
 		/// </summary>
 		public void MoveDown()
 		{
-			m_fDisableSelection = true;
-
-			if (m_aTable.RowCount < 0)
+			if (m_aTable.RowCount < 1)
 			{
 				return;
 			}
+
+			m_fDisableSelection = true;
 
 			nint nIndex = 0;
 

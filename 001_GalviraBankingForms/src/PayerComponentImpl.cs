@@ -277,16 +277,14 @@ namespace Galvira.BankingForms
 			    		return fHandled;
 			    	}
 			    }
-			    if( textView.RespondsToSelector( commandSelector ) )
+			    // Inside a modal window that owns this field, the command is left to the field
+			    // editor, which does it itself.
+			    if( textView.RespondsToSelector( commandSelector ) &&
+			        ( NSApplication.SharedApplication.ModalWindow == null ||
+			          NSApplication.SharedApplication.ModalWindow != textView.Window ) )
 				{
 					textView.PerformSelector( commandSelector, null, -1 );
-					// A command run inside a modal window that owns this field is reported as not
-					// handled.
-					if( NSApplication.SharedApplication.ModalWindow == null ||
-					    NSApplication.SharedApplication.ModalWindow != textView.Window )
-					{
-						fHandled = true;
-					}
+					fHandled = true;
 				}
 
 				return fHandled;

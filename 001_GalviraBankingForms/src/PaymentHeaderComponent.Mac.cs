@@ -108,8 +108,7 @@ public class PaymentHeaderView : NSView
         g_nInfoHeight = (int) aLayoutManager.GetDefaultLineHeight(g_aInfoFont);
         g_nNormalHeight = (int) aLayoutManager.GetDefaultLineHeight(g_aNormalFont);
 
-        // The sum uses g_nInfoHeight, but the date row is laid out at g_nNormalHeight, so the card
-        // fits only while those two are close.
+        // The date row in the info font, then the amount row.
         g_nHeightCard = c_nMARGIN + c_nMARGIN + g_nInfoHeight + g_nAmountHeight + c_nSMALLPADDING;
     }
 
@@ -217,8 +216,8 @@ public class PaymentHeaderView : NSView
         // Frames are set again on every value change as well as in Layout, so a new text shows at
         // once.
         m_aCardView.Frame = new CGRect(0, 0, nWidth, g_nHeightCard);
-        m_aDateFieldField.Frame = new CGRect(c_nMARGIN, c_nMARGIN, m_aCardView.Frame.Width - c_nMARGIN - c_nMARGIN, g_nNormalHeight);
-        m_aAmountField.Frame = new CGRect(c_nMARGIN, c_nMARGIN + g_nNormalHeight + c_nSMALLPADDING, m_aCardView.Frame.Width - c_nMARGIN - c_nMARGIN, g_nAmountHeight);
+        m_aDateFieldField.Frame = new CGRect(c_nMARGIN, c_nMARGIN, m_aCardView.Frame.Width - c_nMARGIN - c_nMARGIN, g_nInfoHeight);
+        m_aAmountField.Frame = new CGRect(c_nMARGIN, c_nMARGIN + g_nInfoHeight + c_nSMALLPADDING, m_aCardView.Frame.Width - c_nMARGIN - c_nMARGIN, g_nAmountHeight);
 
         NFloat nNextY = m_aCardView.Frame.Bottom + c_nMARGIN;
         if (!string.IsNullOrEmpty(m_aPrimaryTextField.StringValue))

@@ -53,8 +53,8 @@ namespace Galvira.BankingForms
 			ResetScroll();
 
 			m_aSelectionView = _CreateSelectionView();
-			// MaxXMargin keeps the badge anchored from the left when the view resizes.
-			m_aSelectionView.AutoresizingMask = NSViewResizingMask.MaxXMargin;
+			// MinXMargin and MinYMargin keep the badge in the top-right corner when the view resizes.
+			m_aSelectionView.AutoresizingMask = NSViewResizingMask.MinXMargin | NSViewResizingMask.MinYMargin;
 			_DefaultLocationSelectionView();
 			AddSubview(m_aSelectionView);
 
@@ -86,8 +86,9 @@ namespace Galvira.BankingForms
 		protected override void Dispose(bool disposing)
 		{
 			// Teardown runs before the base dispose so the event handler and tracking area are
-			// removed while the native view still exists.
-			Teardown();
+			// removed while the native view still exists; a finalizer leaves the views alone.
+			if (disposing)
+				Teardown();
 			base.Dispose(disposing);
 		}
 

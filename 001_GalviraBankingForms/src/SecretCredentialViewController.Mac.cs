@@ -309,6 +309,8 @@ namespace Galvira.BankingForms
                 fHeight += fTabPad;
             }
             NSTabView aTabView = new NSTabView(new CGRect(0, 0, fWidth, fHeight));
+            // _UpdateBluetoothIcon below selects the Bluetooth tab through this field.
+            m_aControlTabView = aTabView;
             aTabView.DrawsBackground = true;
             aTabView.WantsLayer = true;
             aTabView.Layer.BackgroundColor = AppThemeImplBase<NSColor>.Singleton.ShinyColorBackground.CGColor;
@@ -901,7 +903,10 @@ namespace Galvira.BankingForms
                         MsgBox.ShowError(FinHHD.GetErrorText(eError, 0));
                     }
                 }
-                catch { }
+                catch (Exception aException)
+                {
+                    MsgBox.ShowError(aException.Message);
+                }
             }
         }
 
@@ -940,14 +945,16 @@ namespace Galvira.BankingForms
 
         /// <summary>
         /// This restores the generate button and its prompt, so the user can try again after an
-        /// error.
+        /// error. Like the other device events, it can arrive off the main thread.
         /// </summary>
         private void ChipTanUSB_ReceiveError(object sender, FinHHDErrorEventArgs e)
         {
-            MsgBox.ShowError(e.ErrorText);
+            base.InvokeOnMainThread(() => {
+                MsgBox.ShowError(e.ErrorText);
 
-            m_aGenerateButton.Enabled = true;
-            m_aGeneratePromptTextBlock.Value = Txt.Get("SecretCredentialViewController_USB_PromptGenerateTan");
+                m_aGenerateButton.Enabled = true;
+                m_aGeneratePromptTextBlock.Value = Txt.Get("SecretCredentialViewController_USB_PromptGenerateTan");
+            });
         }
 
         void _InstallUSB()

@@ -518,7 +518,6 @@ namespace AppKit
 			set => m_fNeedsLayout = value;
 		}
 
-		public void NeedsToDraw(CGRect tRect) => NeedsDisplay = true;
 		public void SetNeedsDisplayInRect(CGRect tRect) => NeedsDisplay = true;
 
 		public virtual void DrawRect(CGRect tDirtyRect)

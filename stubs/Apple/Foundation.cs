@@ -454,11 +454,5 @@ namespace Foundation
 			IsValid = false;
 			NSRunLoop.Main.RemoveTimer(this);
 		}
-
-		protected override void Dispose(bool fDisposing)
-		{
-			Invalidate();
-			base.Dispose(fDisposing);
-		}
 	}
 }

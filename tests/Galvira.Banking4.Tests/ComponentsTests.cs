@@ -257,6 +257,17 @@ namespace Galvira.Banking4.Tests
 			Ui.All(NSApplication.SharedApplication.KeyWindow.ContentView).OfType<NSTableView>().Single().SelectRow(3, false);
 			Assert.Equal("Stadtwerke", aField.StringValue);
 			Assert.Same(aModel.Payees[2], aPayee.SelectedPayee);
+
+			// In a modal window, Return in the field is done once.
+			int nActions = 0;
+			aField.Activated += (sender, e) => nActions++;
+			Ui.Next(() =>
+			{
+				aField.PerformKeyCommand("insertNewline:");
+				NSApplication.SharedApplication.StopModal();
+			});
+			NSApplication.SharedApplication.RunModalForWindow(aWindow);
+			Assert.Equal(1, nActions);
 		}
 
 		[Fact]
@@ -320,8 +331,17 @@ namespace Galvira.Banking4.Tests
 
 			aPopUp.Menu.ItemAt(1).View.MouseUp(null);
 			Assert.Equal("Visa", sPicked);
-			aPopUp.Menu.ItemAt(0).View.KeyDown(NSEvent.KeyEvent(NSEventType.KeyDown, CGPoint.Empty, 0, 0, 0, null, "\r", "\r", false, 36));
+			NSEvent aReturn = NSEvent.KeyEvent(NSEventType.KeyDown, CGPoint.Empty, 0, 0, 0, null, "\r", "\r", false, 36);
+			aPopUp.Menu.HighlightItem(aPopUp.Menu.ItemAt(0));
+			aPopUp.Menu.ItemAt(0).View.KeyDown(aReturn);
 			Assert.Equal("Main", sPicked);
+
+			// Return, offered to every row of the menu, picks only the highlighted one.
+			aPopUp.Menu.HighlightItem(aPopUp.Menu.ItemAt(1));
+			Assert.False(aPopUp.Menu.ItemAt(0).View.PerformKeyEquivalent(aReturn));
+			Assert.Equal("Main", sPicked);
+			Assert.True(aPopUp.Menu.ItemAt(1).View.PerformKeyEquivalent(aReturn));
+			Assert.Equal("Visa", sPicked);
 		}
 	}
 }

@@ -82,6 +82,8 @@ namespace Galvira.Banking4.Tests
 			}
 			aBeamer.Stop();
 			Assert.False(aBeamer.IsRunning);
+			NSRunLoop.Main.RunUntil(() => !vShown.SequenceEqual(_Bars(aBeamer)), DateTime.UtcNow.AddSeconds(0.2));
+			Assert.Equal(vShown, _Bars(aBeamer));
 		}
 
 		/// <summary>Draws the beamer into a bitmap and reads which of its five bars are lit.</summary>
