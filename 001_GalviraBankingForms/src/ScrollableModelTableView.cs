@@ -78,8 +78,8 @@ namespace Galvira.BankingForms
 		public override void ViewDidMoveToWindow()
 		{
 			base.ViewDidMoveToWindow();
-			// The tracking area covers Bounds, so it is rebuilt whenever the window or the size
-			// changes.
+			// The tracking area follows the visible rect (InVisibleRect), so it keeps up with any
+			// resize; it is rebuilt whenever the window changes.
 			_UpdateTrackingArea();
 		}
 
@@ -144,12 +144,12 @@ namespace Galvira.BankingForms
 
 		private void _UpdateTrackingArea()
 		{
-			// Only one tracking area is kept; the old one is removed before its replacement covers
-			// the new bounds.
+			// Only one tracking area is kept; the old one is removed before its replacement is
+			// added.
 			if (m_aFocusTrackingArea != null)
 				RemoveTrackingArea(m_aFocusTrackingArea);
 
-			var nOptions = NSTrackingAreaOptions.MouseEnteredAndExited | NSTrackingAreaOptions.MouseMoved | NSTrackingAreaOptions.ActiveInActiveApp;
+			var nOptions = NSTrackingAreaOptions.MouseEnteredAndExited | NSTrackingAreaOptions.MouseMoved | NSTrackingAreaOptions.ActiveInActiveApp | NSTrackingAreaOptions.InVisibleRect;
 			m_aFocusTrackingArea = new NSTrackingArea(Bounds, nOptions, this, null);
 			AddTrackingArea(m_aFocusTrackingArea);
 		}

@@ -859,7 +859,7 @@ namespace AppKit
 	}
 
 	[Flags]
-	public enum NSTrackingAreaOptions : ulong { MouseEnteredAndExited = 1, MouseMoved = 2, ActiveInActiveApp = 64 }
+	public enum NSTrackingAreaOptions : ulong { MouseEnteredAndExited = 1, MouseMoved = 2, ActiveInActiveApp = 64, InVisibleRect = 512 }
 
 	/// <summary>A region of a view in which the owner is told of the mouse's moves.</summary>
 	public class NSTrackingArea : NSObject
