@@ -39,8 +39,8 @@ namespace Galvira.BankingForms
 
     private NSMenuItem        m_aMenuItem;
     private NSImage           m_aAcctImage;
-    private string            m_aAcctName;
-    private string            m_aAcctDesc;
+    private string            m_sAcctName;
+    private string            m_sAcctDesc;
 
     #endregion
     #region Constructors
@@ -52,13 +52,13 @@ namespace Galvira.BankingForms
     {
       m_aMenuItem       = aMenuItem;
       m_aAcctImage      = FinModelImages.GetImage(FormIconsSourceCollection.Singleton, aAcct);
-      m_aAcctName       = aAcct.AcctName;
-      m_aAcctDesc       = aAcct.AcctInfoDisplayString ?? string.Empty;
+      m_sAcctName       = aAcct.AcctName;
+      m_sAcctDesc       = aAcct.AcctInfoDisplayString ?? string.Empty;
 
-      this.AccessibilityTitle    = m_aAcctName;
+      this.AccessibilityTitle    = m_sAcctName;
       // Reports the view as a menu item to accessibility, since its custom drawing hides the
       // native item.
-      this.AccessibilityRole     = (string) NSAccessibilityRoles.MenuItemRole;
+      this.AccessibilityRole     = NSAccessibilityRoles.MenuItemRole;
       this.AccessibilityElement  = true;
       this.AccessibilityEnabled  = true;
     }
@@ -171,7 +171,7 @@ namespace Galvira.BankingForms
     {
       if (m_aMenuItem.Highlighted)
       {
-        ((AppThemeImplBase<NSColor>) AppThemeImplBase<NSColor>.Singleton).ShinyColorBackgroundSelected.SetFill();
+        AppThemeImplBase<NSColor>.Singleton.ShinyColorBackgroundSelected.SetFill();
         NSGraphics.RectFill(this.Bounds);
       }
 
@@ -191,8 +191,8 @@ namespace Galvira.BankingForms
       NFloat nTextWidth = this.Frame.Width - m_nLeftMargin - aIconSize.Width - VPADDING - m_nLeftMargin;
       // Name line is 18 high, its bottom at 52-18-8 = 26; the 14-high description below it starts
       // at 12.
-      _DrawString(m_aAcctName, AppThemeImplBase<NSColor>.Singleton.GetFont(AppThemeFonts.Body1), ((AppThemeImplBase<NSColor>) AppThemeImplBase<NSColor>.Singleton).ShinyColorTextPrimary, new CGRect(m_nLeftMargin + aIconSize.Width + VPADDING, this.Frame.Height - 18 - VPADDING, nTextWidth, 18));
-      _DrawString(m_aAcctDesc ?? string.Empty, AppThemeImplBase<NSColor>.Singleton.GetFont(AppThemeFonts.Body2), ((AppThemeImplBase<NSColor>) AppThemeImplBase<NSColor>.Singleton).ShinyColorTextSecondary, new CGRect(m_nLeftMargin + aIconSize.Width + VPADDING, this.Frame.Height - 18 - VPADDING - 14, nTextWidth, 14));
+      _DrawString(m_sAcctName, AppThemeImplBase<NSColor>.Singleton.GetFont(AppThemeFonts.Body1), AppThemeImplBase<NSColor>.Singleton.ShinyColorTextPrimary, new CGRect(m_nLeftMargin + aIconSize.Width + VPADDING, this.Frame.Height - 18 - VPADDING, nTextWidth, 18));
+      _DrawString(m_sAcctDesc ?? string.Empty, AppThemeImplBase<NSColor>.Singleton.GetFont(AppThemeFonts.Body2), AppThemeImplBase<NSColor>.Singleton.ShinyColorTextSecondary, new CGRect(m_nLeftMargin + aIconSize.Width + VPADDING, this.Frame.Height - 18 - VPADDING - 14, nTextWidth, 14));
 
       base.DrawRect(dirtyRect);
     }

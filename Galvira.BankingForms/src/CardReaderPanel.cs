@@ -40,10 +40,10 @@ namespace Galvira.BankingForms
 			}
 
 			List<string> vReaderNames = new List<string>();
-			int code= 0;
+			int nReaderCount= 0;
 			try
 			{
-				code = scardResourceManager.ListReaders(vReaderNames);
+				nReaderCount = scardResourceManager.ListReaders(vReaderNames);
 			}
 			catch(Exception )
 			{
@@ -55,9 +55,9 @@ namespace Galvira.BankingForms
 			scardResourceManager.Dispose();
 			scardResourceManager = null;
 
-			// A zero result from ListReaders, or an exception that leaves code at 0, is reported
+			// A zero result from ListReaders, or an exception that leaves nReaderCount at 0, is reported
 			// as "no card readers" even if names were collected.
-			if(code== 0 )
+			if(nReaderCount== 0 )
 			{
 				m_aText.Text = Txt.Get("CardReaderPanel_NoCardReaders");
 				return;

@@ -129,8 +129,7 @@ namespace Galvira.BankingForms
             {
                 NSMenuItem item = new NSMenuItem();
                 item.Title = aIcon.CategoryName;
-                NSImage aImage = FinModelImages.GetCategory18px(FormIconsSourceCollection.Singleton, aIcon.IconName, AppThemeImpl.Singleton.ShinyColorTextPrimary);
-                item.Image = aImage;
+                item.Image = FinModelImages.GetCategory18px(FormIconsSourceCollection.Singleton, aIcon.IconName, AppThemeImpl.Singleton.ShinyColorTextPrimary);
                 aMenu.AddItem(item);
             }
             m_aCombo.Menu = aMenu;

@@ -179,21 +179,21 @@ namespace Galvira.BankingForms
     {
       // The return value has three meanings: null means success, an empty string means a failure
       // already reported, and any other text is a message to show.
-      string sContactCount = aContact.ExternalizeKeyFile(sFilePath, sPassword, sFilePassword, fAdoptKeyFile);
-      if (sContactCount == null)
+      string sErrorMessage = aContact.ExternalizeKeyFile(sFilePath, sPassword, sFilePassword, fAdoptKeyFile);
+      if (sErrorMessage == null)
       {
         return true;
       }
       else
       {
-        if (sContactCount == string.Empty)
+        if (sErrorMessage == string.Empty)
         {
           return false;
         }
         else
         {
           // Returning false here keeps the form open after the message.
-          this.ShowInfo(null, sContactCount, null);
+          this.ShowInfo(null, sErrorMessage, null);
           return false;
         }
       }

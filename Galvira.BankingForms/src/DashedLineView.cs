@@ -68,14 +68,14 @@ namespace Galvira.BankingForms
 			context.SaveGraphicsState();
 
 			Mac.Color.FromRGBA( 128, 128, 128, 255 ).Set();
-			// The caps are 8 wide and centred; for a 20 point wide frame, x2X is 6, so they run
+			// The caps are 8 wide and centred; for a 20 point wide frame, nCapLeft is 6, so they run
 			// from 6 to 14 and the line sits at 10.
-			NFloat	x2X = Frame.Width/(NFloat)2 - 4.0f;		
+			NFloat	nCapLeft = Frame.Width/2 - 4.0f;		
 			NSBezierPath bezierPath = new NSBezierPath();
 			if( HasFeet )
 			{
-				bezierPath.MoveTo( new CGPoint( 0 + x2X, 1 ) );
-				bezierPath.LineTo( new CGPoint( 8 + x2X, 1 ) );
+				bezierPath.MoveTo( new CGPoint( 0 + nCapLeft, 1 ) );
+				bezierPath.LineTo( new CGPoint( 8 + nCapLeft, 1 ) );
 				// A pattern of 4 on and 0 off draws the caps solid.
 				bezierPath.SetLineDash( new NFloat[] { 4, 0 }, 0 );
 				bezierPath.LineWidth = 2;
@@ -83,16 +83,16 @@ namespace Galvira.BankingForms
 			}
 			if( HasHat )
 			{
-				bezierPath.MoveTo( new CGPoint( 0 + x2X, Bounds.Height - 1 ) );
-				bezierPath.LineTo( new CGPoint( 8 + x2X, Bounds.Height - 1 ) );
+				bezierPath.MoveTo( new CGPoint( 0 + nCapLeft, Bounds.Height - 1 ) );
+				bezierPath.LineTo( new CGPoint( 8 + nCapLeft, Bounds.Height - 1 ) );
 				bezierPath.SetLineDash( new NFloat[] { 4, 0 }, 0 );
 				bezierPath.LineWidth = 2;
 				bezierPath.Stroke();
 			}
 			if( m_fHasDash )
 			{
-				bezierPath.MoveTo( new CGPoint( 4 + x2X, 0 ) );
-				bezierPath.LineTo( new CGPoint( 4 + x2X, Bounds.Height ) );
+				bezierPath.MoveTo( new CGPoint( 4 + nCapLeft, 0 ) );
+				bezierPath.LineTo( new CGPoint( 4 + nCapLeft, Bounds.Height ) );
 				// The line is 4 on and 2 off.
 				bezierPath.SetLineDash( new NFloat[] { 4, 2 }, 0 );
 				bezierPath.LineWidth = 2;

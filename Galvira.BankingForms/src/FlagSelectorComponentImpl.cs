@@ -176,8 +176,7 @@ namespace Galvira.BankingForms
             foreach (AcctStmtEntryFlagItem flagItem in AllFlagItems)
             {
                 NSMenuItem menuItem = new NSMenuItem();
-                string? sDescription = flagItem.Description;
-                menuItem.Title = sDescription ?? String.Empty;
+                menuItem.Title = flagItem.Description ?? String.Empty;
                 menuItem.Image = FlagColor.GetFlag(flagItem.Flag, false);
                 menu.AddItem(menuItem);
             }

@@ -112,7 +112,6 @@ public class IbanComponentImpl : IbanComponent
 
     protected override void OnVisibleChanged(EventArgs e)
     {
-        bool fVisible = Visible;
         m_aAccessoryButton.Hidden = !(Visible && EffectiveEnabled);
         // A hidden button changes the row, so the form lays out again.
         Form.Layout();
@@ -143,6 +142,6 @@ public class IbanComponentImpl : IbanComponent
 
         var aPopover = PopoverHelper.GetMandatoryPopover(message);
 
-        aPopover.Show(new CGRect(), (NSView) (NSButton) sender, NSRectEdge.MaxXEdge);
+        aPopover.Show(new CGRect(), (NSButton) sender, NSRectEdge.MaxXEdge);
     }
 }

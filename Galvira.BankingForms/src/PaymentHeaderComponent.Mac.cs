@@ -35,16 +35,16 @@ public class PaymentHeaderView : NSView
     private static NFloat g_nHeightCard;
 
     private NSTextField m_aAmountField;
-    private NSTextField m_aDateFieldField;
+    private NSTextField m_aDateField;
     private NSView m_aCardView;
     private NSTextField m_aPrimaryTextField = null;
     private NSTextField m_aTextLines;
 
     #region Referenzen
 
-    internal void ValueColor(NSColor aUIColor)
+    internal void ValueColor(NSColor aColor)
     {
-        m_aAmountField.TextColor = aUIColor;
+        m_aAmountField.TextColor = aColor;
     }
 
     internal string ValueText
@@ -60,7 +60,7 @@ public class PaymentHeaderView : NSView
     {
         set
         {
-            m_aDateFieldField.StringValue = value ?? string.Empty;
+            m_aDateField.StringValue = value ?? string.Empty;
             _Layout();
         }
     }
@@ -119,15 +119,15 @@ public class PaymentHeaderView : NSView
         m_aAmountField.Selectable = true;
         m_aAmountField.Alignment = NSTextAlignment.Right;
 
-        m_aDateFieldField = ElementFactory.CreateLabel("", false);
-        m_aDateFieldField.Font = g_aInfoFont;
-        m_aDateFieldField.Alignment = NSTextAlignment.Right;
-        m_aDateFieldField.Selectable = true;
-        m_aDateFieldField.TextColor = ((AppThemeImplBase<NSColor>) AppThemeImplBase<NSColor>.Singleton).ShinyColorTextSecondary;
+        m_aDateField = ElementFactory.CreateLabel("", false);
+        m_aDateField.Font = g_aInfoFont;
+        m_aDateField.Alignment = NSTextAlignment.Right;
+        m_aDateField.Selectable = true;
+        m_aDateField.TextColor = AppThemeImplBase<NSColor>.Singleton.ShinyColorTextSecondary;
 
         m_aCardView = new NSView();
         m_aCardView.WantsLayer = true;
-        m_aCardView.Layer.BackgroundColor = ((AppThemeImplBase<NSColor>) AppThemeImplBase<NSColor>.Singleton).ShinyColorBackgroundPanel.CGColor;
+        m_aCardView.Layer.BackgroundColor = AppThemeImplBase<NSColor>.Singleton.ShinyColorBackgroundPanel.CGColor;
         // The corner radius is set only on Big Sur or later; older systems get square corners.
         if (MacVersion.IsBigSurOrHigher())
         {
@@ -135,7 +135,7 @@ public class PaymentHeaderView : NSView
         }
 
         m_aCardView.AddSubview(m_aAmountField);
-        m_aCardView.AddSubview(m_aDateFieldField);
+        m_aCardView.AddSubview(m_aDateField);
 
         this.AddSubview(m_aCardView);
 
@@ -143,12 +143,12 @@ public class PaymentHeaderView : NSView
         m_aPrimaryTextField.Font = g_aNormalFont;
         m_aPrimaryTextField.Alignment = NSTextAlignment.Left;
         m_aPrimaryTextField.Selectable = true;
-        m_aPrimaryTextField.TextColor = ((AppThemeImplBase<NSColor>) AppThemeImplBase<NSColor>.Singleton).ShinyColorTextPrimary;
+        m_aPrimaryTextField.TextColor = AppThemeImplBase<NSColor>.Singleton.ShinyColorTextPrimary;
 
         this.AddSubview(m_aPrimaryTextField);
 
         m_aTextLines = ElementFactory.CreateMultiLineLabel(string.Empty);
-        m_aTextLines.TextColor = ((AppThemeImplBase<NSColor>) AppThemeImplBase<NSColor>.Singleton).ShinyColorTextSecondary;
+        m_aTextLines.TextColor = AppThemeImplBase<NSColor>.Singleton.ShinyColorTextSecondary;
         m_aTextLines.Font = g_aNormalFont;
         m_aTextLines.Selectable = true;
 
@@ -185,9 +185,6 @@ public class PaymentHeaderView : NSView
     /// </summary>
     private NFloat _GetRequiredHeight()
     {
-        NFloat nWidth = base.Bounds.Width;
-        NFloat nHeight = base.Bounds.Height;
-
         // This adds margin above the card, but _Layout places the card at y 0, so the height
         // leaves slack at the bottom.
         NFloat nTotalHeight = c_nMARGIN + g_nHeightCard + c_nMARGIN;
@@ -211,12 +208,11 @@ public class PaymentHeaderView : NSView
     private void _Layout()
     {
         var nWidth = base.Bounds.Width;
-        var nHeight = base.Bounds.Height;
 
         // Frames are set again on every value change as well as in Layout, so a new text shows at
         // once.
         m_aCardView.Frame = new CGRect(0, 0, nWidth, g_nHeightCard);
-        m_aDateFieldField.Frame = new CGRect(c_nMARGIN, c_nMARGIN, m_aCardView.Frame.Width - c_nMARGIN - c_nMARGIN, g_nInfoHeight);
+        m_aDateField.Frame = new CGRect(c_nMARGIN, c_nMARGIN, m_aCardView.Frame.Width - c_nMARGIN - c_nMARGIN, g_nInfoHeight);
         m_aAmountField.Frame = new CGRect(c_nMARGIN, c_nMARGIN + g_nInfoHeight + c_nSMALLPADDING, m_aCardView.Frame.Width - c_nMARGIN - c_nMARGIN, g_nAmountHeight);
 
         NFloat nNextY = m_aCardView.Frame.Bottom + c_nMARGIN;

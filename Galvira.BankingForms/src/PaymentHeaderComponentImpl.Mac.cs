@@ -13,8 +13,8 @@ namespace Galvira.BankingForms;
 /// </summary>
 public class PaymentHeaderComponentImpl : PaymtHeaderComponent
 {
-    private NSColor m_tPlusColor;
-    private NSColor m_tMinusColor;
+    private NSColor m_aPlusColor;
+    private NSColor m_aMinusColor;
 
     private PaymentHeaderView m_aPaymtHeaderView;
 
@@ -25,12 +25,12 @@ public class PaymentHeaderComponentImpl : PaymtHeaderComponent
         SetComponentView(m_aPaymtHeaderView, null, null, null);
 
         // Theme colours are read once here; the amount colour changes only when the value changes.
-        m_tPlusColor = ((AppThemeImplBase<NSColor>) AppThemeImplBase<NSColor>.Singleton).ShinyColorTextPlusAmount;
-        m_tMinusColor = ((AppThemeImplBase<NSColor>) AppThemeImplBase<NSColor>.Singleton).ShinyColorTextMinusAmount;
+        m_aPlusColor = AppThemeImplBase<NSColor>.Singleton.ShinyColorTextPlusAmount;
+        m_aMinusColor = AppThemeImplBase<NSColor>.Singleton.ShinyColorTextMinusAmount;
 
         m_aPaymtHeaderView.ValueText = this.ValueText;
         // Zero counts as plus, so an amount of 0 takes the plus colour.
-        m_aPaymtHeaderView.ValueColor(this.Value >= 0 ? m_tPlusColor : m_tMinusColor);
+        m_aPaymtHeaderView.ValueColor(this.Value >= 0 ? m_aPlusColor : m_aMinusColor);
         m_aPaymtHeaderView.DateText = this.DateText;
     }
 
@@ -39,7 +39,7 @@ public class PaymentHeaderComponentImpl : PaymtHeaderComponent
     protected override void OnValueChanged(EventArgs e)
     {
         m_aPaymtHeaderView.ValueText = this.ValueText;
-        m_aPaymtHeaderView.ValueColor(this.Value >= 0 ? m_tPlusColor : m_tMinusColor);
+        m_aPaymtHeaderView.ValueColor(this.Value >= 0 ? m_aPlusColor : m_aMinusColor);
         base.OnValueChanged(e);
     }
 
@@ -68,8 +68,7 @@ public class PaymentHeaderComponentImpl : PaymtHeaderComponent
     protected override void OnTextLinesChanged(EventArgs e)
     {
         // Lines are joined with newlines into one multi-line label; null clears it.
-        string tText = (this.TextLines != null) ? string.Join("\n", this.TextLines) : null;
-        m_aPaymtHeaderView.TextLines = tText;
+        m_aPaymtHeaderView.TextLines = (this.TextLines != null) ? string.Join("\n", this.TextLines) : null;
         base.OnTextLinesChanged(e);
         _InvalidateSize();
     }
@@ -97,8 +96,7 @@ public class PaymentHeaderComponentImpl : PaymtHeaderComponent
 
     protected override void OnVisibleChanged(EventArgs e)
     {
-        bool fVisible = Visible;
-        m_aPaymtHeaderView.Hidden = !fVisible;
+        m_aPaymtHeaderView.Hidden = !Visible;
         Form.Layout();
         base.OnVisibleChanged(e);
     }
