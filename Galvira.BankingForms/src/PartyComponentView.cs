@@ -167,11 +167,11 @@ namespace Galvira.BankingForms
             }
         }
 
-        public void SetPayer(PayerWrapper aPayeeWrapper)
+        public void SetPayer(PayerWrapper aPayerWrapper)
         {
 
-            m_aMainTitle.StringValue = aPayeeWrapper.ListPrimaryText ?? string.Empty;
-            m_aSubTitle.StringValue = aPayeeWrapper.ListSecondaryText ?? string.Empty;
+            m_aMainTitle.StringValue = aPayerWrapper.ListPrimaryText ?? string.Empty;
+            m_aSubTitle.StringValue = aPayerWrapper.ListSecondaryText ?? string.Empty;
         }
 
         /// <summary>

@@ -90,7 +90,6 @@ namespace Galvira.BankingForms
             // The scroller is inset 8 points at the top and bottom: a 300-point popover leaves a
             // 284-point list.
             nfloat h = View.Frame.Height - PADDINGTOP - PADDINGBOTTOM;
-            var fr = new CGRect(0, 0, w, h);
             m_aScroller.Frame = new CGRect(0, PADDINGTOP, w, h);
             // Only the width follows the scroller; the table keeps its own height so it can
             // scroll.

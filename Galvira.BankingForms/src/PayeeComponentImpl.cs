@@ -335,10 +335,10 @@ namespace Galvira.BankingForms
             {
                 bool fFilter = !string.IsNullOrEmpty(m_aTextField.StringValue);
                 bool fIncludeAdd = !fFilter && Options.HasFlag(PayeeComponentOptions.AllowCreatePayee);
-                PayeeWrapper[] aFilteredPayeeWrappers = GetPayees(fFilter, fIncludeAdd);
+                PayeeWrapper[] vFilteredPayees = GetPayees(fFilter, fIncludeAdd);
 
-                if (aFilteredPayeeWrappers.Length != 0)
-                    UpdatePopover(aFilteredPayeeWrappers);
+                if (vFilteredPayees.Length != 0)
+                    UpdatePopover(vFilteredPayees);
                 else
                     return false;
             }

@@ -71,19 +71,19 @@ namespace Galvira.BankingForms
 			}
 
 			/// <summary>
-			/// Matches by Payee.OID, not by wrapper identity; a wrapper without a Payee never
+			/// Matches by Payer.OID, not by wrapper identity; a wrapper without a Payer never
 			/// matches and yields -1.
 			/// </summary>
 			public int GetRow(PayerWrapper aPayer)
 			{
-				if (aPayer.Payee == null)
+				if (aPayer.Payer == null)
 				{
 					return -1;
 				}
 
 				for (int i = 0; i < m_vPayer.Length; i++)
 				{
-					if (m_vPayer[i].Payee != null && m_vPayer[i].Payee.OID == aPayer.Payee.OID)
+					if (m_vPayer[i].Payer != null && m_vPayer[i].Payer.OID == aPayer.Payer.OID)
 					{
 						return i;
 					}
@@ -249,23 +249,23 @@ namespace Galvira.BankingForms
 
 					if (aRowView != null)
 					{
-						PartyComponentView aAcctView = null;
+						PartyComponentView aPartyView = null;
 
-						for (int e = 0; e < aRowView.Subviews.Length; e++)
+						for (int j = 0; j < aRowView.Subviews.Length; j++)
 						{
-							aAcctView = aRowView.Subviews[e] as PartyComponentView;
+							aPartyView = aRowView.Subviews[j] as PartyComponentView;
 
-							if (aAcctView != null)
+							if (aPartyView != null)
 							{
 								break;
 							}
 						}
 
-						if (aAcctView != null)
+						if (aPartyView != null)
 						{
 							aRowView.BackgroundColor = aRowView.Selected ? AppThemeImplBase.Singleton.ShinyColorBackgroundSelected : NSColor.Clear;
 
-							aAcctView.SetSelected(aRowView.Selected);
+							aPartyView.SetSelected(aRowView.Selected);
 						}
 					}
 				}
@@ -384,8 +384,6 @@ namespace Galvira.BankingForms
 
 			NFloat fHeight = View.Frame.Height - PADDINGTOP - PADDINGBOTTOM;
 
-			CGRect aViewRect = new CGRect(0, 0, fWidth, fHeight);
-
 			m_aScroller.Frame = new CGRect(0, PADDINGTOP, fWidth, fHeight);
 
 			m_aTable.Frame = new CGRect(0, 0, m_aScroller.Frame.Width, m_aTable.Frame.Height);
@@ -402,9 +400,9 @@ namespace Galvira.BankingForms
 		/// <summary>
 		/// Replaces the whole data source; the current selection is not carried over.
 		/// </summary>
-		public void SetPayers(PayerWrapper[] vPayees)
+		public void SetPayers(PayerWrapper[] vPayers)
 		{
-			m_aTable.DataSource = new TableSource(vPayees);
+			m_aTable.DataSource = new TableSource(vPayers);
 
 			m_aTable.ReloadData();
 		}
@@ -413,11 +411,11 @@ namespace Galvira.BankingForms
 		/// Selects the matching row without raising PayerChanged; an unknown payer leaves the
 		/// selection as it is.
 		/// </summary>
-		public void SetPayer(PayerWrapper aPayee)
+		public void SetPayer(PayerWrapper aPayer)
 		{
 			m_fDisableSelection = true;
 
-			int nIndex = ((TableSource)m_aTable.DataSource).GetRow(aPayee);
+			int nIndex = ((TableSource)m_aTable.DataSource).GetRow(aPayer);
 
 			if (nIndex < 0)
 			{
@@ -426,7 +424,7 @@ namespace Galvira.BankingForms
 				return; 
 			}
 
-			m_aTable.SelectRow((nint)nIndex, false);
+			m_aTable.SelectRow(nIndex, false);
 
 			m_fDisableSelection = false;
 		}
@@ -515,13 +513,13 @@ namespace Galvira.BankingForms
 		/// The popover is as wide as the anchor view and 300 points tall; Semitransient closes it
 		/// on interaction outside it.
 		/// </summary>
-		internal static  PayerPopover CreatePopover(NSView aPositionView, PayerWrapper[] vPayee)
+		internal static  PayerPopover CreatePopover(NSView aPositionView, PayerWrapper[] vPayer)
 		{
 			PayerPopover aPopover = new PayerPopover();
 
-			aPopover.ContentSize = new CGSize(aPositionView.Frame.Width, 300);
+			aPopover.ContentSize = new CGSize(aPositionView.Frame.Width, HEIGHT);
 
-			PayerAutoCompletePopover aViewController = new PayerAutoCompletePopover(vPayee, aPopover);
+			PayerAutoCompletePopover aViewController = new PayerAutoCompletePopover(vPayer, aPopover);
 
 			aPopover.Behavior = NSPopoverBehavior.Semitransient;
 

@@ -23,14 +23,14 @@ namespace Galvira.BankingForms
 	{
 		public PayerWrapper(Payer aPayer)
 		{
-			Payee = aPayer;
+			Payer = aPayer;
 		}
 
-		public Payer Payee { get; }
+		public Payer Payer { get; }
 
-		public string ListPrimaryText => Payee.Name;
+		public string ListPrimaryText => Payer.Name;
 
-		public string ListSecondaryText => Payee.Iban;
+		public string ListSecondaryText => Payer.Iban;
 	}
 
 	/// <summary>

@@ -25,7 +25,7 @@ namespace Galvira.BankingForms
 		private NSTextField					m_aTextField;
 		private NSButton					m_aMandatoryButton;
 		private NSButton					m_aAccessoryButton;
-		private PayerPickerController		m_aPayeePickerController;
+		private PayerPickerController		m_aPayerPickerController;
 		/// <summary>
 		/// Set only while the popover is being shown, so the focus change that Show causes does not
 		/// close it again.
@@ -40,7 +40,7 @@ namespace Galvira.BankingForms
 
 		#endregion
 
-		#region PayeeComponent Members
+		#region PayerComponent Members
 
 		public PayerComponentImpl( FormPanelImpl aParentFormPanel )
 			: base( aParentFormPanel )
@@ -86,7 +86,7 @@ namespace Galvira.BankingForms
 				m_aAccessoryButton.Activated -= AccessoryButton_Clicked;
 			}
 			// Closes the picker window too, so it does not outlive this component.
-			_CloseBigPayeePicker();
+			_CloseBigPayerPicker();
 			
 			base.Dispose( fDisposing );
 		}
@@ -125,9 +125,9 @@ namespace Galvira.BankingForms
 			return base.GetComponentHeight();
 		}
 
-		public override void SelectPayer( Payer aPayee )
+		public override void SelectPayer( Payer aPayer )
 		{
-			OnPayerSelected( new PayerEventArgs( aPayee ) );
+			OnPayerSelected( new PayerEventArgs( aPayer ) );
 		}
 		
 		protected override void OnEnabledChanged( EventArgs e )
@@ -138,7 +138,7 @@ namespace Galvira.BankingForms
 			// The accessory button shows only when the component is both visible and enabled.
 			m_aAccessoryButton.Hidden = Visible == false || EffectiveEnabled == false;
 			// Closes any open picker when the enabled state changes.
-			_CloseBigPayeePicker();
+			_CloseBigPayerPicker();
 		}
 
 		public override NSButton GetAccessoryButton()
@@ -158,7 +158,6 @@ namespace Galvira.BankingForms
 
 		protected override void OnVisibleChanged( EventArgs e )
 		{
-			bool	fVisible = Visible;
 			m_aAccessoryButton.Hidden = Visible == false || EffectiveEnabled == false;
 			Form.Layout();
 			base.OnVisibleChanged( e );
@@ -168,18 +167,18 @@ namespace Galvira.BankingForms
 		/// </summary>
 		public void handleTextDidChange( NSNotification obj )
 		{
- 			_CloseBigPayeePicker();
+ 			_CloseBigPayerPicker();
 			// Reads the text from the field editor in the notification rather than from the text
 			// field.
 			bool fFilter = !String.IsNullOrEmpty(((NSText)obj.UserInfo.ObjectForKey((NSString)"NSFieldEditor")).Value);
 			bool fIncludePaste = !fFilter; 
-			PayerWrapper[] vFilteredPayees = GetPayers( fFilter, fIncludePaste );
+			PayerWrapper[] vFilteredPayers = GetPayers( fFilter, fIncludePaste );
 
 			// The popover update runs on a later main-queue turn, after the current text change
 			// has been handled.
 			CoreFoundation.DispatchQueue.MainQueue.DispatchAsync(()=>
 			{
-				UpdatePopover( vFilteredPayees );
+				UpdatePopover( vFilteredPayers );
 			});
  		}
 
@@ -189,38 +188,38 @@ namespace Galvira.BankingForms
 			{
 				return new PayerWrapper[ 0 ];
 			}
-			List<PayerWrapper> vPayees = new List<PayerWrapper>();
+			List<PayerWrapper> vPayerWrappers = new List<PayerWrapper>();
 			Payer[] vPayers = fFilter ? FilteredPayers : Payers;
 			if( vPayers == null )
 				vPayers = new Payer[ 0 ];
-			foreach( Payer aPayee in vPayers )
+			foreach( Payer aPayer in vPayers )
 			{
-				vPayees.Add( new PayerWrapper( aPayee ) );
+				vPayerWrappers.Add( new PayerWrapper( aPayer ) );
 			}
-			return vPayees.ToArray();
+			return vPayerWrappers.ToArray();
 		}
 
 		/// <summary>
 		/// Shows the popover with the first payer selected when there are matches, and closes it
 		/// when there are none.
 		/// </summary>
-		private void UpdatePopover( PayerWrapper[] vFilteredPayees )
+		private void UpdatePopover( PayerWrapper[] vFilteredPayers )
 		{
 			if (m_fVoiceoverEnabled)
 					return;
-			if ( vFilteredPayees == null )
+			if ( vFilteredPayers == null )
 			{
-				vFilteredPayees = new PayerWrapper[ 0 ];
+				vFilteredPayers = new PayerWrapper[ 0 ];
 			}
 			if( m_aAutoCompletePopover == null || m_aAutoCompletePopover.ContentViewController == null )
 			{
 				return;
 			}
-			m_aAutoCompletePopover.ContentViewController.SetPayers( vFilteredPayees );
+			m_aAutoCompletePopover.ContentViewController.SetPayers( vFilteredPayers );
 			
-			if( vFilteredPayees.Length > 0 )
+			if( vFilteredPayers.Length > 0 )
 			{
-				m_aAutoCompletePopover.ContentViewController.SetPayer( vFilteredPayees[ 0 ] );
+				m_aAutoCompletePopover.ContentViewController.SetPayer( vFilteredPayers[ 0 ] );
 				if( !m_aAutoCompletePopover.Shown )
 				{
 					m_fShowingPop = true;
@@ -298,10 +297,10 @@ namespace Galvira.BankingForms
 			{
 				bool fFilter = !String.IsNullOrEmpty(m_aTextField.StringValue);
 				bool fIncludePaste = !fFilter;
-				PayerWrapper[] vFilteredPayees = GetPayers( fFilter, fIncludePaste );
-				if( vFilteredPayees.Length > 0 )
+				PayerWrapper[] vFilteredPayers = GetPayers( fFilter, fIncludePaste );
+				if( vFilteredPayers.Length > 0 )
 				{
-					UpdatePopover( vFilteredPayees );
+					UpdatePopover( vFilteredPayers );
 				}
 				else
 				{
@@ -334,10 +333,10 @@ namespace Galvira.BankingForms
 				return false;
 			}
 
-			PayerWrapper vSelectedPayee = m_aAutoCompletePopover.ContentViewController.GetSelectedPayer();
-			if( vSelectedPayee != null )
+			PayerWrapper aSelectedPayer = m_aAutoCompletePopover.ContentViewController.GetSelectedPayer();
+			if( aSelectedPayer != null )
 			{
-				m_aTextField.StringValue = vSelectedPayee.Payee.Name ?? string.Empty;
+				m_aTextField.StringValue = aSelectedPayer.Payer.Name ?? string.Empty;
 			}
 			m_aAutoCompletePopover.ContentViewController.Enter();
 			return true;
@@ -348,7 +347,7 @@ namespace Galvira.BankingForms
 		/// </summary>
 		private void TextField_Changed( object sender, EventArgs e )
 		{
-			_CloseBigPayeePicker();
+			_CloseBigPayerPicker();
 			int	nCharOffset = 0;
 			if( this == null || m_aTextField == null )
 			{
@@ -366,7 +365,7 @@ namespace Galvira.BankingForms
 			if( m_fShowingPop )
 				return;
 			_CloseAutoCompletePopover();
-			_CloseBigPayeePicker();
+			_CloseBigPayerPicker();
 			LooseFocus();
 		}
 
@@ -384,66 +383,66 @@ namespace Galvira.BankingForms
 		private void PopupAutoCompeleteChanged( object sender, EventArgs e )
 		{
 			_CloseAutoCompletePopover();
-			PayerWrapper vSelectedPayee = m_aAutoCompletePopover.ContentViewController.GetSelectedPayer();
-			Payer aPayee = vSelectedPayee == null ? null : vSelectedPayee.Payee;
-			m_aTextField.StringValue = aPayee == null ? string.Empty : aPayee.Name ?? string.Empty;
+			PayerWrapper aSelectedPayer = m_aAutoCompletePopover.ContentViewController.GetSelectedPayer();
+			Payer aPayer = aSelectedPayer == null ? null : aSelectedPayer.Payer;
+			m_aTextField.StringValue = aPayer == null ? string.Empty : aPayer.Name ?? string.Empty;
 			m_aTextField.SelectText(m_aTextField);
-			if( aPayee == null )
+			if( aPayer == null )
 			{
 				return;
 			}
 
-			OnPayerSelected( new PayerEventArgs( aPayee ) );
+			OnPayerSelected( new PayerEventArgs( aPayer ) );
 		}
 
 		private void AccessoryButton_Clicked( object sender, EventArgs e )
 		{
-			_ShowBigPayeePicker();
+			_ShowBigPayerPicker();
 		}
 
-		private void PayeePickerController_Selected( object sender, PayerWrapper e )
+		private void PayerPickerController_Selected( object sender, PayerWrapper e )
 		{
 			if( e != null )
 			{
-				SelectPayer( e.Payee );
+				SelectPayer( e.Payer );
 			}
-			_CloseBigPayeePicker();
+			_CloseBigPayerPicker();
 		}
 
 		/// <summary>
 		/// The controller is set to null by the window's WillClose handler, not here.
 		/// </summary>
-		private void _CloseBigPayeePicker()
+		private void _CloseBigPayerPicker()
 		{
-			if( m_aPayeePickerController != null )
+			if( m_aPayerPickerController != null )
 			{
-				m_aPayeePickerController.Selected -= PayeePickerController_Selected;
-				m_aPayeePickerController.View.Window.Close();
+				m_aPayerPickerController.Selected -= PayerPickerController_Selected;
+				m_aPayerPickerController.View.Window.Close();
 			}
 		}
 
 		/// <summary>
 		/// A second click brings the existing picker to the front instead of opening another.
 		/// </summary>
-		private void _ShowBigPayeePicker()
+		private void _ShowBigPayerPicker()
 		{
-			if( m_aPayeePickerController != null )
+			if( m_aPayerPickerController != null )
 			{
-				m_aPayeePickerController.View.Window.OrderFrontRegardless();
+				m_aPayerPickerController.View.Window.OrderFrontRegardless();
 				return;
 			}
 			
 			NSWindow		aParentWindow = Form.FullView.Window;
 			// The picker always lists all payers, whatever has been typed.
-			PayerWrapper[] vPayeeInput = GetPayers( false, true );
-			m_aPayeePickerController = new PayerPickerController( vPayeeInput );
-			m_aPayeePickerController.Selected += PayeePickerController_Selected;
+			PayerWrapper[] vPayerWrappers = GetPayers( false, true );
+			m_aPayerPickerController = new PayerPickerController( vPayerWrappers );
+			m_aPayerPickerController.Selected += PayerPickerController_Selected;
 			NSWindow aWindow = new Panel();
 			aWindow.StyleMask |= NSWindowStyle.Closable | NSWindowStyle.Resizable;
-			aWindow.ContentViewController = m_aPayeePickerController;
+			aWindow.ContentViewController = m_aPayerPickerController;
 			aWindow.WillClose += (object sender, EventArgs e) => 
 			{ 
-				m_aPayeePickerController = null;
+				m_aPayerPickerController = null;
 			};
 			aParentWindow.AddChildWindow( aWindow, NSWindowOrderingMode.Above );
 			
