@@ -47,7 +47,7 @@ namespace Galvira.BankingForms
 		/// Keys listed here load under the mapped name instead of the enum name; empty unless
 		/// filled elsewhere.
 		/// </summary>
-		private static Dictionary<BankingFormImages.Keys, string> g_sAlternateNames = new Dictionary<BankingFormImages.Keys, string>();
+		private static Dictionary<BankingFormImages.Keys, string> g_vAlternateNames = new Dictionary<BankingFormImages.Keys, string>();
 
 		private static Dictionary<AcctStmtEntryFlag, NSImage> g_vAcctStmtImages = []; 
 
@@ -57,7 +57,7 @@ namespace Galvira.BankingForms
 		/// Starts true, so the first call on a dark theme clears the still-empty cache and records
 		/// the theme.
 		/// </summary>
-		private static bool g_sIsLightTheme = true; 
+		private static bool g_fIsLightTheme = true; 
 
 		#region Public Properties
 
@@ -117,11 +117,11 @@ namespace Galvira.BankingForms
 		/// </summary>
 		private static void _CheckCacheValid() 
 		{
-			if (g_sIsLightTheme != ((AppTheme)AppThemeImplBase.Singleton).IsLightTheme)
+			if (g_fIsLightTheme != AppThemeImplBase.Singleton.IsLightTheme)
 			{
 				_ClearCache(); 
 
-				g_sIsLightTheme = ((AppTheme)AppThemeImplBase.Singleton).IsLightTheme; 
+				g_fIsLightTheme = AppThemeImplBase.Singleton.IsLightTheme; 
 			}
 		}
 
@@ -253,9 +253,9 @@ namespace Galvira.BankingForms
 		{
 			string sName = nKey.ToString();
 
-			if (g_sAlternateNames.ContainsKey(nKey))
+			if (g_vAlternateNames.ContainsKey(nKey))
 			{
-				sName = g_sAlternateNames[nKey];
+				sName = g_vAlternateNames[nKey];
 			}
 
 			return sName;

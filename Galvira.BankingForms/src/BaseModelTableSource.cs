@@ -199,7 +199,7 @@ namespace Galvira.BankingForms
 		}
 
 		public abstract void ReloadCache();
-		public abstract object GetValue(ModelTableView tableView, string sIdentifer, int fRow);
+		public abstract object GetValue(ModelTableView tableView, string sIdentifer, int nRow);
 		public abstract ModelObject GetObject(int nRow);
 		public abstract ModelObject[] GetAllObjects();
 		public abstract int GetRowCount();
@@ -289,10 +289,10 @@ namespace Galvira.BankingForms
 
 		protected virtual void OnContextMenu_Activated(ContextMenuItem aMenuItem, ModelObjectList vSelectedObjects)
 		{
-			var sCategory = aMenuItem.ID;
+			var sItemID = aMenuItem.ID;
 			// Only the category item is handled here; subclasses override to handle other item
 			// IDs.
-			if (sCategory == "ContextMenuItemCategory") {
+			if (sItemID == "ContextMenuItemCategory") {
 				var aTable = this.Table;
 				var aNSView = aTable.Window.ContentView;
 				this.SelectCategory(aNSView, vSelectedObjects);
@@ -336,19 +336,18 @@ namespace Galvira.BankingForms
 				return;
 			}
 
-			ICategorizableObject aSingleton = null;
+			ICategorizableObject aSingleObject = null;
 			// The popover gets a preselected object only for a single selection; multi-selections
 			// start with none.
 			if(aObjects.Count == 1)
-				aSingleton = aObjects[0] as ICategorizableObject;
+				aSingleObject = aObjects[0] as ICategorizableObject;
 
-			var aCategoryPopover = CategoryTreeViewController.CreateSingleSelection(aSingleton, this.TableView.ViewID);
+			var aCategoryPopover = CategoryTreeViewController.CreateSingleSelection(aSingleObject, this.TableView.ViewID);
 			// The category is applied when the user picks one in the popover, not when the popover
 			// opens.
 			aCategoryPopover.CategoryTable.Selected += delegate {
 				var aCategory = aCategoryPopover.CategoryTable.SelectedCategory;
-				var aList = aObjects;
-				Util.SelectCategory(aList, aCategory);
+				Util.SelectCategory(aObjects, aCategory);
 			};
 
 			aCategoryPopover.ShowPopover(aSourceView);
@@ -356,9 +355,7 @@ namespace Galvira.BankingForms
 
 		private void ModelContextMenu_Activated(object sender, ContextMenu.ActivatedArgs e)
 		{
-			var aMenu = e.MenuItem;
-			var vSelectedObjects = e.SelectedObjects;
-			this.OnContextMenu_Activated(aMenu, vSelectedObjects);
+			this.OnContextMenu_Activated(e.MenuItem, e.SelectedObjects);
 		}
 
 		private void ModelContextMenu_SelectObjects(object sender, ContextMenu.ActivatedArgs e)

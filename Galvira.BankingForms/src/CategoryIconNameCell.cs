@@ -21,7 +21,7 @@ namespace Galvira.BankingForms
         private NSColor m_aTitleColor = AppThemeImpl.Singleton.ShinyColorTextSecondary;
         private NSFont m_aSubTitleFont = NSFont.SystemFontOfSize(12);
         private NSColor m_aSubTitleColor = AppThemeImpl.Singleton.ShinyColorTextPrimary.ThemeDisabled();
-        private NSImageView m_aImage;
+        private NSImageView m_aImageView;
         private nfloat m_nLeftMargin= 8;
 
         internal const float WIDTH = 200;
@@ -44,25 +44,25 @@ namespace Galvira.BankingForms
             AutoresizingMask = NSViewResizingMask.WidthSizable;
             AutoresizesSubviews = true;
 
-            m_aImage = new NSImageView();
-            m_aImage.Hidden = true;
+            m_aImageView = new NSImageView();
+            m_aImageView.Hidden = true;
             // Until an image is set the icon is hidden and DrawRect starts the text at the left
             // margin instead of after the icon.
-            m_aImage.Frame = new CGRect(m_nLeftMargin, 0, HEIGHT, HEIGHT);
-            m_aImage.ImageAlignment = NSImageAlignment.Center;
-            m_aImage.ImageScaling = NSImageScale.None;
-            m_aImage.AutoresizingMask = NSViewResizingMask.MaxXMargin;
-            m_aImage.AccessibilityElement = false;
-            AddSubview(m_aImage);
+            m_aImageView.Frame = new CGRect(m_nLeftMargin, 0, HEIGHT, HEIGHT);
+            m_aImageView.ImageAlignment = NSImageAlignment.Center;
+            m_aImageView.ImageScaling = NSImageScale.None;
+            m_aImageView.AutoresizingMask = NSViewResizingMask.MaxXMargin;
+            m_aImageView.AccessibilityElement = false;
+            AddSubview(m_aImageView);
         }
         public override void Layout()
         {
             // The icon frame takes the image's own size, centred vertically: a 16-point image in a
             // 24-point cell gets y = (int)(12 - 8) = 4.
-            if (m_aImage.Image != null)
+            if (m_aImageView.Image != null)
             {
-                var y = (int)(Frame.Height / 2 - m_aImage.Image.Size.Height / 2);
-                m_aImage.Frame = new CGRect(m_nLeftMargin, y, m_aImage.Image.Size.Width, m_aImage.Image.Size.Height);
+                var y = (int)(Frame.Height / 2 - m_aImageView.Image.Size.Height / 2);
+                m_aImageView.Frame = new CGRect(m_nLeftMargin, y, m_aImageView.Image.Size.Width, m_aImageView.Image.Size.Height);
             }
             base.Layout();
         }
@@ -146,10 +146,10 @@ namespace Galvira.BankingForms
         }
         public void SetImage(NSImage aImage)
         {
-            m_aImage.Image = aImage;
+            m_aImageView.Image = aImage;
             // Once an image has been set the icon is never hidden again; passing null keeps the
             // text shifted past the old icon frame.
-            m_aImage.Hidden = false;
+            m_aImageView.Hidden = false;
             NeedsLayout = true;
         }
 
@@ -160,7 +160,7 @@ namespace Galvira.BankingForms
             {
                 // With an icon, text starts 8 points past its right edge; right and centre
                 // alignment below override this x completely.
-                nfloat x = m_aImage.Hidden ? m_nLeftMargin : m_aImage.Frame.Right + 8;
+                nfloat x = m_aImageView.Hidden ? m_nLeftMargin : m_aImageView.Frame.Right + 8;
                 NSString sText = new NSString(m_sTitle ?? string.Empty);
                 NSDictionary dict = CreateDict(m_aTitleFont, m_aTitleColor);
                 CGRect textSize = SizeForString(sText, dict);
@@ -202,16 +202,14 @@ namespace Galvira.BankingForms
         {
             // A very large box lets the string be measured at its natural size without wrapping.
             CGSize size = new CGSize(9999, 9999);
-            CGRect aRect = aNSString.BoundingRectWithSize(size, NSStringDrawingOptions.UsesLineFragmentOrigin, aDict);
-            return aRect;
+            return aNSString.BoundingRectWithSize(size, NSStringDrawingOptions.UsesLineFragmentOrigin, aDict);
         }
 
         private static NSDictionary CreateDict(NSFont aFont, NSColor aColor)
         {
             NSObject[] values = { aFont, aColor };
             NSObject[] keys = { NSStringAttributeKey.Font, NSStringAttributeKey.ForegroundColor };
-            NSDictionary dict = NSDictionary.FromObjectsAndKeys(values, keys);
-            return dict;
+            return NSDictionary.FromObjectsAndKeys(values, keys);
         }
     }
 }

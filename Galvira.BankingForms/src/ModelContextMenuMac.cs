@@ -71,11 +71,11 @@ namespace Galvira.BankingForms
 			}
 			if( m_aModelMenu != null && m_aModelMenu.Count > 0 )
 			{
-				foreach( ContextMenuItem e in m_aModelMenu )
+				foreach( ContextMenuItem aItem in m_aModelMenu )
 				{
-					e.EnabledChanged -= _ModelItem_EnabledChanged;
-					e.NameChanged -= _ModelItem_NameChanged;
-					e.IconChanged -= _ModelItem_IconChanged;
+					aItem.EnabledChanged -= _ModelItem_EnabledChanged;
+					aItem.NameChanged -= _ModelItem_NameChanged;
+					aItem.IconChanged -= _ModelItem_IconChanged;
 				}
 				m_aModelMenu = null;
 			}

@@ -61,7 +61,7 @@ namespace Galvira.BankingForms
             // The row height is the source's line count times the scaled line height, and never
             // less than the scaled minimum row height. For example, 2 lines at scale 1 give
             // max(32, 20) = 32.
-            this.RowHeight = (System.Runtime.InteropServices.NFloat)Math.Max(aSource.RowHeightInTextLines() * this.LineHeight, this.MinRowHeight);
+            this.RowHeight = Math.Max(aSource.RowHeightInTextLines() * this.LineHeight, this.MinRowHeight);
             this.IntercellSpacing = new CGSize(4f, 8f);
 
             this.CreateColumns();
@@ -85,8 +85,7 @@ namespace Galvira.BankingForms
         // Calculates the size so all rows can be shown. Must be at least one row height.
         public CGSize GetTableSize()
         {
-            int nRows = (int)this.RowCount;
-            return this.GetTableSize(nRows);
+            return this.GetTableSize((int)this.RowCount);
         }
 
         // Calculates the size so all rows can be shown. Must be at least one row height.
@@ -296,7 +295,7 @@ namespace Galvira.BankingForms
                 // Casting through uint truncates the native index to the 32-bit row numbers the
                 // source uses.
                 int nRow = (int)(uint)hRow;
-                return ((object)this.ModelViewTableSource.GetObject(nRow));
+                return (this.ModelViewTableSource.GetObject(nRow));
             }
 
             return (null);
@@ -313,8 +312,7 @@ namespace Galvira.BankingForms
         public nint GetScrolledToRow()
         {
             CGRect viewRect = this.VisibleRect();
-            nint lowerRow = this.GetRow(viewRect.Location);
-            return lowerRow;
+            return this.GetRow(viewRect.Location);
         }
 
         /// <summary>
@@ -378,7 +376,7 @@ namespace Galvira.BankingForms
             }
             else
             {
-                this.ScrollRowToVisible((nint)0);
+                this.ScrollRowToVisible(0);
             }
         }
 
@@ -398,9 +396,8 @@ namespace Galvira.BankingForms
                 return;
             }
 
-            // The literal 131072 is the Shift modifier bit, so Shift extends the selection instead
-            // of replacing it.
-            bool fMultiSelect = this.AllowsMultipleSelection && ((((long)aEvent.ModifierFlags) & 131072 /*NSEventModifierFlags.ShiftKeyMask*/) != 0);
+            // Shift extends the selection instead of replacing it.
+            bool fMultiSelect = this.AllowsMultipleSelection && ((((long)aEvent.ModifierFlags) & (long)NSEventModifierMask.ShiftKeyMask) != 0);
             if (fMultiSelect)
             {
                 this.SelectRow(nRow, fMultiSelect);
@@ -421,7 +418,7 @@ namespace Galvira.BankingForms
         private void CreateColumns()
         {
             TableLayout aLayout;
-            bool fHeaderSorting;
+            bool fInhibitSorting;
 
             if (this.TableColumns() != null)
             {
@@ -434,14 +431,13 @@ namespace Galvira.BankingForms
             aLayout = this.ModelViewTableSource.TableLayout;
             if (aLayout == null) { return; }
 
-            // Despite its name, fHeaderSorting holds InhibitSorting. When it is true, no column
-            // gets a sort descriptor.
-            fHeaderSorting = aLayout.TableInfo.InhibitSorting;
+            // When InhibitSorting is true, no column gets a sort descriptor.
+            fInhibitSorting = aLayout.TableInfo.InhibitSorting;
             for (int z = 0; z < aLayout.Count; z++)
             {
                 TableColumn aColumnLayout = aLayout[z];
 
-                bool fShouldAllowSorting = !fHeaderSorting && !((aColumnLayout.DisplayStyle & TableColumnDisplayStyle.NotSortable) == TableColumnDisplayStyle.NotSortable);
+                bool fShouldAllowSorting = !fInhibitSorting && !((aColumnLayout.DisplayStyle & TableColumnDisplayStyle.NotSortable) == TableColumnDisplayStyle.NotSortable);
 
                 Column aColumn = CreateNSColumn(aColumnLayout);
                 this._FormatColumn(aColumnLayout.Tag, aColumn, fShouldAllowSorting);
@@ -844,8 +840,8 @@ namespace Galvira.BankingForms
             m_nPadding = NSNumber.FromNFloat(nPadding);
             // The image area is the full height minus padding at the top and bottom. For example,
             // a height of 20 with padding 2 gives 16.
-            CGSize nImageSize = new CGSize(fWidth, fHeight - ((nfloat)2 * nPadding));
-            m_aImageView = this.CreateImageView(nImageSize);
+            CGSize tImageSize = new CGSize(fWidth, fHeight - ((nfloat)2 * nPadding));
+            m_aImageView = this.CreateImageView(tImageSize);
             this.m_aImageView.SetFrameOrigin(new CGPoint(0, nPadding));
             this.AddSubview(this.m_aImageView);
         }
@@ -886,9 +882,9 @@ namespace Galvira.BankingForms
             set { this.m_aImageView.ToolTip = value ?? string.Empty; }
         }
 
-        private NSImageView CreateImageView(CGSize nSize)
+        private NSImageView CreateImageView(CGSize tSize)
         {
-            NSImageView aView = new NSImageView(new CGRect(0, 0, nSize.Width, nSize.Height));
+            NSImageView aView = new NSImageView(new CGRect(0, 0, tSize.Width, tSize.Height));
             aView.ImageScaling = NSImageScale.None;
             aView.ImageAlignment = NSImageAlignment.Top;
             aView.AutoresizingMask = NSViewResizingMask.WidthSizable | NSViewResizingMask.HeightSizable;
@@ -918,7 +914,7 @@ namespace Galvira.BankingForms
 
         public override nint GetRowCount(NSTableView tableView)
         {
-            return (nint)m_aModelViewSource.GetRowCount();
+            return m_aModelViewSource.GetRowCount();
         }
 
         public override NSObject GetObjectValue(NSTableView tableView, NSTableColumn tableColumn, nint row)
