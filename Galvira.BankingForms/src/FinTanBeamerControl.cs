@@ -20,7 +20,7 @@ namespace Galvira.BankingForms
 		private NSTimer					m_aTimer;
 		private CGImage					m_aImage;
 		private static readonly nfloat[]	g_vBlackBackground = new nfloat[] {0, 0, 0, 255};
-		private static readonly nfloat[]	g_vWhiteBackground = new nfloat[] {255, 255, 255, 255};
+		private static readonly nfloat[]	g_vWhiteBar = new nfloat[] {255, 255, 255, 255};
 		private static readonly nfloat[]	g_vMarkerColor = new nfloat[] {64 / 255f, 96 / 255f, 128 / 255f, 1};
 
 		private int m_nInterval;
@@ -42,10 +42,9 @@ namespace Galvira.BankingForms
 		{
 			Stop();
 			m_aTimer = NSTimer.CreateRepeatingScheduledTimer(new TimeSpan(0, 0, 0, 0, m_nInterval), new Action<NSTimer>(Timer_Tick));
-			NSRunLoopMode mode = NSRunLoopMode.ModalPanel;
 			// Adding the timer to the ModalPanel mode keeps it ticking while a modal session or
 			// sheet runs the loop.
-			NSRunLoop.Current.AddTimer(m_aTimer, mode);
+			NSRunLoop.Current.AddTimer(m_aTimer, NSRunLoopMode.ModalPanel);
 			// Firing at once paints the first frame without waiting a full interval.
 			m_aTimer.Fire();
 		}
@@ -108,7 +107,7 @@ namespace Galvira.BankingForms
 					if (vbData != null)
 					{
 						// The block is prefixed with 0x00 and 0xFF. Steps begin at 2, which is the
-						// low nibble of the 0x00 byte.
+						// high nibble of the 0x00 byte.
 						m_vbTransmissionBlock = new byte[2 + vbData.Length];
 						m_vbTransmissionBlock[0] = 0x00;
 						m_vbTransmissionBlock[1] = 0xff;
@@ -228,7 +227,7 @@ namespace Galvira.BankingForms
 			float fBlockWidth = nInnerWidth * 10.5f / (5 * 10.5f); 
 			float fRectHeight = nInnerHeight;
 			float fX = nMargin;
-			aContext.SetFillColor(g_vWhiteBackground);
+			aContext.SetFillColor(g_vWhiteBar);
 			for (int nIndex = 0; nIndex < vPattern.Length; nIndex += 1)
 			{
 				if (vPattern[nIndex])

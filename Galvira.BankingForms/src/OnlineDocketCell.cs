@@ -17,14 +17,14 @@ namespace Galvira.BankingForms
 	/// </summary>
 	public class OnlineDocketCell : NSView	
 	{
-		private NSTextView			aLabel;
-		private NSImageView			aImageView;
+		private NSTextView			m_aLabel;
+		private NSImageView			m_aImageView;
 		private NSView				m_aBackGroundView;	
 
-		private	float ICONSIZE = (float) 16;
-		private	float PADDING = (float) 8;
-		private	float MARGIN = (float) 8;
-		private	float IMAGEOFFSET = (float) (-4);	
+		private	float ICONSIZE = 16;
+		private	float PADDING = 8;
+		private	float MARGIN = 8;
+		private	float IMAGEOFFSET = -4;	
 
 		public OnlineDocketCell() : base()
 		{
@@ -42,20 +42,20 @@ namespace Galvira.BankingForms
 			m_aBackGroundView.AutoresizingMask = NSViewResizingMask.WidthSizable | NSViewResizingMask.HeightSizable;
 			AddSubview(m_aBackGroundView);
 
-			aLabel = new NSTextView();
-			aLabel.BackgroundColor = NSColor.Clear;
-			aLabel.AutoresizingMask = NSViewResizingMask.WidthSizable;
-			aLabel.Editable = false;
-			aLabel.Selectable = true;
+			m_aLabel = new NSTextView();
+			m_aLabel.BackgroundColor = NSColor.Clear;
+			m_aLabel.AutoresizingMask = NSViewResizingMask.WidthSizable;
+			m_aLabel.Editable = false;
+			m_aLabel.Selectable = true;
 			// Reading TextContainers forces the text view to build its layout objects before the
 			// first SizeToFit in Layout or GetHeight.
-			_ = aLabel.LayoutManager.TextContainers;
+			_ = m_aLabel.LayoutManager.TextContainers;
 
-			AddSubview(aLabel);
+			AddSubview(m_aLabel);
 
-			aImageView = new NSImageView();
-			aImageView.ImageScaling = NSImageScale.None;
-			AddSubview(aImageView);
+			m_aImageView = new NSImageView();
+			m_aImageView.ImageScaling = NSImageScale.None;
+			AddSubview(m_aImageView);
 
 			Layout();
 		}
@@ -66,42 +66,42 @@ namespace Galvira.BankingForms
 		/// </summary>
 		public static NSColor GetBackgroundColor(OnlineDocketListItem aItem)
 		{
-			NSColor userBGColor = AppThemeImplBase<NSColor>.Singleton.ShinyColorBackground;
+			NSColor aBackgroundColor = AppThemeImplBase<NSColor>.Singleton.ShinyColorBackground;
 
 			switch(aItem.Icon)
 			{
 				case OnlineDocketIcon.GroupStart:
 				case OnlineDocketIcon.GroupEnd:
 				{
-					userBGColor = AppThemeImplBase<NSColor>.Singleton.ShinyColorBackgroundPanel;
+					aBackgroundColor = AppThemeImplBase<NSColor>.Singleton.ShinyColorBackgroundPanel;
 					break;
 				}
 			}
 
-			return userBGColor;
+			return aBackgroundColor;
 		}
 
 		public void SetDocketItem(OnlineDocketListItem aItem)
 		{
-			NSColor userTextColor = AppThemeImplBase<NSColor>.Singleton.ShinyColorTextPrimary;
+			NSColor aTextColor = AppThemeImplBase<NSColor>.Singleton.ShinyColorTextPrimary;
 			switch(aItem.Icon)
 			{
 				case OnlineDocketIcon.GroupStart:
 				case OnlineDocketIcon.GroupEnd:
 				{
-					userTextColor = AppThemeImplBase<NSColor>.Singleton.ShinyColorTextSecondary;
+					aTextColor = AppThemeImplBase<NSColor>.Singleton.ShinyColorTextSecondary;
 					break;
 				}
 			}
 			
 			// A null Text becomes an empty string so the label and the height measurement never
 			// see null.
-			aLabel.Value = aItem.Text ?? string.Empty;
-			aLabel.TextColor = userTextColor;
+			m_aLabel.Value = aItem.Text ?? string.Empty;
+			m_aLabel.TextColor = aTextColor;
 			// Only GroupStart is bold; GroupEnd shares the secondary colour but keeps the regular
 			// font.
-			aLabel.Font = (aItem.Icon == OnlineDocketIcon.GroupStart) ? NSFont.BoldSystemFontOfSize(NSFont.SystemFontSize) : NSFont.SystemFontOfSize(NSFont.SystemFontSize);	
-			aImageView.Image = GetImage(aItem.Icon);
+			m_aLabel.Font = (aItem.Icon == OnlineDocketIcon.GroupStart) ? NSFont.BoldSystemFontOfSize(NSFont.SystemFontSize) : NSFont.SystemFontOfSize(NSFont.SystemFontSize);	
+			m_aImageView.Image = GetImage(aItem.Icon);
 
 			NeedsLayout = true;
 		}
@@ -114,21 +114,21 @@ namespace Galvira.BankingForms
 			// Example: a 300 point wide cell with a 16 point icon and 8 point padding leaves 300 -
 			// 16 - 8 - 8 = 268 points for text.
 			nfloat textWidth = width - ICONSIZE - PADDING - PADDING;
-			nfloat textHeight = TextView.HeightOfText(aLabel.Value, textWidth, aLabel.Font);
+			nfloat textHeight = TextView.HeightOfText(m_aLabel.Value, textWidth, m_aLabel.Font);
 
 			m_aBackGroundView.Frame = new CGRect(0, 0, width, height);
 
-			aLabel.SizeToFit();
+			m_aLabel.SizeToFit();
 			// The label is centred vertically; its x of 32 is fixed and does not follow ICONSIZE
 			// or PADDING.
-			aLabel.Frame = new CGRect(32, 
-				height / 2 -aLabel.Frame.Height / 2, 
+			m_aLabel.Frame = new CGRect(32, 
+				height / 2 -m_aLabel.Frame.Height / 2, 
 				textWidth,
-				aLabel.Frame.Height );
+				m_aLabel.Frame.Height );
 
 			// AppKit's origin is at the bottom, so this places the icon in the top-left corner, 8
 			// points in from both edges.
-			aImageView.Frame = new CGRect(PADDING,
+			m_aImageView.Frame = new CGRect(PADDING,
 										height - ICONSIZE - PADDING, 
 										ICONSIZE, 
 										ICONSIZE);
@@ -143,10 +143,10 @@ namespace Galvira.BankingForms
 		public nfloat GetHeight(nfloat fWidth)
 		{
 			// initial autofit to fix height
-			aLabel.SetFrameSize(new CGSize(fWidth, 14));
-			aLabel.SizeToFit();
+			m_aLabel.SetFrameSize(new CGSize(fWidth, 14));
+			m_aLabel.SizeToFit();
 
-			nfloat h = aLabel.Frame.Size.Height + ICONSIZE;
+			nfloat h = m_aLabel.Frame.Size.Height + ICONSIZE;
 			if(h < 32)
 			{
 				return 32;

@@ -74,22 +74,21 @@ namespace Galvira.BankingForms
 
 			View.AddSubview(m_aScrollingContainer);
 
-			nfloat scrollbar = View.Frame.Width - 2 * m_aScrollingContainer.VerticalLineScroll;
+			nfloat fColumnWidth = View.Frame.Width - 2 * m_aScrollingContainer.VerticalLineScroll;
 
 			m_aTableView = new NSTableView();
 			m_aTableView.AutosizesSubviews = true;
 			m_aTableView.AutoresizingMask = NSViewResizingMask.WidthSizable | NSViewResizingMask.HeightSizable;
 
 			NSTableColumn aColumn = new NSTableColumn("Column1");
-			aColumn.Width = scrollbar;
+			aColumn.Width = fColumnWidth;
 			m_aTableView.AddColumn(aColumn);
 
 			m_aTableViewSource = new TableViewSource(this);
 			m_aTableView.DataSource = m_aTableViewSource;
 
-			TableViewDelegate oTableDelegate = new TableViewDelegate();
-			m_aTableView.Delegate = oTableDelegate;
-			m_aTableView.HeaderView = new NSTableHeaderView(new CGRect(0, 0, scrollbar, 0));
+			m_aTableView.Delegate = new TableViewDelegate();
+			m_aTableView.HeaderView = new NSTableHeaderView(new CGRect(0, 0, fColumnWidth, 0));
 			m_aTableView.HeaderView.Hidden = true;
 			m_aTableView.SizeLastColumnToFit();
 
@@ -218,7 +217,7 @@ namespace Galvira.BankingForms
 
 		private NSScrollView CreateScroller(CGRect aFrame)
 		{
-			ScrollView oScrollView = new ScrollView(aFrame)
+			return new ScrollView(aFrame)
 			{ 
 				AutohidesScrollers = true,
 				HasVerticalScroller = true, 
@@ -227,29 +226,27 @@ namespace Galvira.BankingForms
 				AutoresizesSubviews = true, 
 				DrawsBackground = false,
 			};
-		
-			return oScrollView;
 		}
 
 		private NSView CreateBottomToolBar(nfloat fWidth)
 		{
-			NSView uBottomBar = new NSView(new CGRect(0, 0, fWidth, TOOLBARHEIGHT));
+			NSView aBottomBar = new NSView(new CGRect(0, 0, fWidth, TOOLBARHEIGHT));
 
 			m_aFinishButton = ElementFactory.CreateTextButton(Txt.Get("Close"));
-			uBottomBar.AddSubview(m_aFinishButton);
+			aBottomBar.AddSubview(m_aFinishButton);
 			m_aFinishButton.Activated += FinishButton_Clicked;
 			// Return triggers Close, and Finish gives it the focus once the script ends.
 			m_aFinishButton.KeyEquivalent = "\r";
 			m_aFinishButton.Frame = new CGRect(fWidth - 24 - m_aFinishButton.Frame.Width, 24f - m_aFinishButton.Frame.Height / 2, m_aFinishButton.Frame.Width , m_aFinishButton.Frame.Height);
 
 			m_aCancelButton = ElementFactory.CreateTextButton(Txt.Get("Cancel"));
-			uBottomBar.AddSubview(m_aCancelButton);
+			aBottomBar.AddSubview(m_aCancelButton);
 			m_aCancelButton.Activated += CancelButton_Clicked;
 			// Cancel sits directly to the left of Close, and both are centred on the 48 point
 			// toolbar's midline at y = 24.
 			m_aCancelButton.Frame = new CGRect(m_aFinishButton.Frame.Left-m_aCancelButton.Frame.Width, 24f- m_aCancelButton.Frame.Height / 2, m_aCancelButton.Frame.Width, m_aCancelButton.Frame.Height);
 
-			return uBottomBar;
+			return aBottomBar;
 		}
 
 		void FinishButton_Clicked(object sender, EventArgs e)
@@ -363,15 +360,15 @@ namespace Galvira.BankingForms
 			return m_aOnlineDocketList[(int)row];
 		}
 
-		public void Add(OnlineDocketListItem Item, NSTableView tableView)
+		public void Add(OnlineDocketListItem aItem, NSTableView tableView)
 		{
-			m_aOnlineDocketList.Add(Item);
+			m_aOnlineDocketList.Add(aItem);
 
-			int intNewItem = (m_aOnlineDocketList.Count - 1);
+			int nNewRow = (m_aOnlineDocketList.Count - 1);
 			tableView.BeginUpdates();
 			// Inserts only the new last row with a fade animation rather than reloading the whole
 			// table.
-			tableView.InsertRows(new NSIndexSet((uint)intNewItem), NSTableViewAnimation.Fade);
+			tableView.InsertRows(new NSIndexSet((uint)nNewRow), NSTableViewAnimation.Fade);
 			tableView.EndUpdates();
 
 			tableView.NoteNumberOfRowsChanged();
@@ -383,20 +380,20 @@ namespace Galvira.BankingForms
 
 	public class TableViewDelegate : NSTableViewDelegate
 	{
-		private float ICONSIZE = (float) 24;
-		private float PADDING = (float) 8;
-		private float MARGIN = (float) 8;
-		private float IMAGEOFFSET = (float) (-4);
+		private float ICONSIZE = 24;
+		private float PADDING = 8;
+		private float MARGIN = 8;
+		private float IMAGEOFFSET = -4;
 		
 		/// <summary>
 		/// A new cell is built for every request; nothing is reused.
 		/// </summary>
 		public override NSView GetViewForItem(NSTableView tableView, NSTableColumn tableColumn, nint row)
 		{
-			OnlineDocketListItem Item = ((TableViewSource)tableView.DataSource).GetValue(row);
+			OnlineDocketListItem aItem = ((TableViewSource)tableView.DataSource).GetValue(row);
 	
 			OnlineDocketCell aOnlineDocketCell = new OnlineDocketCell();		
-			aOnlineDocketCell.SetDocketItem(Item);
+			aOnlineDocketCell.SetDocketItem(aItem);
 			aOnlineDocketCell.SetFrameSize(new CGSize(tableColumn.Width, GetRowHeight(tableView, row)));
 			aOnlineDocketCell.Layout();
 			
@@ -414,19 +411,18 @@ namespace Galvira.BankingForms
 
 		public override nfloat GetRowHeight(NSTableView tableView, nint row)
 		{
-			OnlineDocketListItem Item = ((TableViewSource)tableView.DataSource).GetValue(row);	
+			OnlineDocketListItem aItem = ((TableViewSource)tableView.DataSource).GetValue(row);	
 
 			// Uses a 24 point icon size here, while the cell itself lays out with 16, so the
 			// measured width is narrower than the one the cell draws with.
 			nfloat textWidth = tableView.TableColumns()[0].Width - ICONSIZE - PADDING - PADDING;
 
 			OnlineDocketCell aOnlineDocketCell = new OnlineDocketCell();		
-			aOnlineDocketCell.SetDocketItem(Item);
+			aOnlineDocketCell.SetDocketItem(aItem);
 			// The first GetHeight call only warms the layout; the second call's result is the one
 			// returned.
 			aOnlineDocketCell.GetHeight(textWidth);
-			nfloat height = aOnlineDocketCell.GetHeight(textWidth);
-			return height;
+			return aOnlineDocketCell.GetHeight(textWidth);
 		}
 
 	}

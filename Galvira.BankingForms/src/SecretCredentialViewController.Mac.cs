@@ -45,8 +45,7 @@ namespace Galvira.BankingForms
                 FinChallengeHHDUC aChallenge = 
                     FinChallengeHHDUC.FromString(aCredential.ChallengeHHDUC, aCredential.VersionHHDUC);
 
-                byte[] aTransmitBlock = aChallenge.CreateTransmissionBlock();
-                aHHD.TransmitHHDUC(aTransmitBlock);
+                aHHD.TransmitHHDUC(aChallenge.CreateTransmissionBlock());
 
                 // m_aHHD is kept only when Bluetooth is present. It has to be assigned before
                 // init(), because _InstallHHD inside CreateControlTabView subscribes to its events
@@ -261,12 +260,12 @@ namespace Galvira.BankingForms
             if (m_aControlTabView != null)
             {
                 aMainView.AddSubview(m_aControlTabView);
-                fY += m_aControlTabView.Frame.Height + 8;
+                fY += m_aControlTabView.Frame.Height + PADDING;
             }
 
             m_aCredentialView = _CreateCredentialView(m_aCredential);
             aMainView.AddSubview(m_aCredentialView);
-            fY += m_aCredentialView.Frame.Height + 8;
+            fY += m_aCredentialView.Frame.Height + PADDING;
 
             m_aHeaderView = _CreateHeaderView(m_aCredential.Caption);
             aMainView.AddSubview(m_aHeaderView);
@@ -277,14 +276,14 @@ namespace Galvira.BankingForms
             nfloat fControlY = HMARGIN;
 
             m_aCredentialView.SetFrameOrigin(new CGPoint(0, fControlY));
-            fControlY += m_aCredentialView.Frame.Height + 8;
+            fControlY += m_aCredentialView.Frame.Height + PADDING;
             
             if (m_aControlTabView != null)
             {
                 // The tab view is centered horizontally. Its width is the view width minus 2 *
                 // VMARGIN.
                 m_aControlTabView.SetFrameOrigin(new CGPoint((View.Frame.Width / 2) - (m_aControlTabView.Frame.Width / 2), fControlY));
-                fControlY += m_aControlTabView.Frame.Height + 8;
+                fControlY += m_aControlTabView.Frame.Height + PADDING;
             }
 
             m_aHeaderView.SetFrameOrigin(new CGPoint(VMARGIN, fControlY));
@@ -537,8 +536,7 @@ namespace Galvira.BankingForms
             try
             {
                 string sIdentifier = args.Item.Identifier.ToString();
-                TabView eTab = (TabView)Enum.Parse(typeof(TabView), sIdentifier);
-                PreferedTab = eTab;
+                PreferedTab = (TabView)Enum.Parse(typeof(TabView), sIdentifier);
             }
             catch { }
         }
@@ -894,7 +892,7 @@ namespace Galvira.BankingForms
                     if (eError == FinHHDError.None)
                     {
                         // The button stays disabled until the device reports an error, which
-                        // resets it in ChipTan USB_ReceiveError.
+                        // resets it in ChipTanUSB_ReceiveError.
                         m_aGenerateButton.Enabled = false;
                         m_aGeneratePromptTextBlock.Value = Txt.Get("SecretCredentialViewController_USB_PromptGeneratingTan");
                     }

@@ -20,7 +20,7 @@ namespace Galvira.BankingForms
 		const float PADDINGTOP = 16.0f;
 		const float MARGIN = 16.0f;
 		const float SMALLICON = 30.0f;
-		const float HEIGHTITLE = 24.0f;
+		const float HEIGHTTITLE = 24.0f;
 		const float WIDTHPANEL = 400.0f;
 		const float HEIGHTHEADER = 24.0f;
 		const float CHECKBOXHEIGHT = 24;
@@ -50,7 +50,7 @@ namespace Galvira.BankingForms
 			nfloat fReasonY = 64 + HEIGHTHEADER * vObjects.Length;
 			// These frame positions are only starting values, because the constraints added below
 			// override the label placement.
-			nfloat fHeightitlesY = 56 + fTextHeight + PADDING + (HEIGHTHEADER * vObjects.Length);
+			nfloat fTitleY = 56 + fTextHeight + PADDING + (HEIGHTHEADER * vObjects.Length);
 			nfloat fViewWidth = WIDTHPANEL;
 			// Initial height covers the prompt, the header, the toolbar and the top padding. The
 			// bottom constraint on the toolbar then lets Auto Layout grow the view by one row per
@@ -64,7 +64,7 @@ namespace Galvira.BankingForms
 			// wrap instead of widening the sheet.
 			View.AddConstraint(NSLayoutConstraint.Create(View, NSLayoutAttribute.Width, NSLayoutRelation.Equal, 0, fViewWidth));
 
-			m_aLabelTitle = new NSTextField(new CGRect(MARGIN, fHeightitlesY, fTextWidth, HEIGHTITLE));
+			m_aLabelTitle = new NSTextField(new CGRect(MARGIN, fTitleY, fTextWidth, HEIGHTTITLE));
 			m_aLabelTitle.Selectable = false;
 			m_aLabelTitle.Bordered = false;
 			m_aLabelTitle.Font = NSFont.SystemFontOfSize (20, NSFontWeight.Light);
