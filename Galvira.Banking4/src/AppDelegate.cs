@@ -78,8 +78,8 @@ namespace Galvira.Banking4
             // SwatApp must exist before NSApplication.Main loads the nib, because AwakeFromNib and
             // every delegate callback forward to it.
             SwatApp = new SwatAppDelegate();
-            SwatApp.OpenWalletHandler = (parWindow, aWalletInfo, aOnCompletion) =>
-                MainController.Create(parWindow, aWalletInfo, aOnCompletion);
+            SwatApp.OpenWalletHandler = (aParentWindow, aWalletInfo, aOnCompletion) =>
+                MainController.Create(aParentWindow, aWalletInfo, aOnCompletion);
 
             NSApplication.Main (args);
         }
@@ -98,7 +98,7 @@ namespace Galvira.Banking4
                     nRC = vModelConsole.OpenOrCreate(vArgs);
                     // Execute runs only when opening or creating succeeded with 0; otherwise that
                     // failure code is the exit code.
-                    if (nRC == 0)
+                    if (nRC == ModelConsole.RC_OK)
                     {
                         nRC = vModelConsole.Execute(vArgs);
                     }
@@ -109,14 +109,14 @@ namespace Galvira.Banking4
 
         #region ITryKeepAlive Implementation
 
-        public void KeepAlive(bool fbool)
+        public void KeepAlive(bool fRestart)
         {
-            SwatApp.KeepAlive(fbool);
+            SwatApp.KeepAlive(fRestart);
         }
 
-        public void StopTimeOut(bool fbool)
+        public void StopTimeOut(bool fStop)
         {
-            SwatApp.StopTimeOut(fbool);
+            SwatApp.StopTimeOut(fStop);
         }
 
         public void TryKeepAlive(NSEvent aEvent)

@@ -16,7 +16,7 @@ namespace Galvira.Banking4
 	public static class MainController
 	{
 		/// <summary>aOnCompletion gets the main window, or null after the alert that says why the wallet did not open.</summary>
-		public static void Create(NSWindow parWindow, WalletInfo aWalletInfo, Action<NSWindow> aOnCompletion)
+		public static void Create(NSWindow aParentWindow, WalletInfo aWalletInfo, Action<NSWindow> aOnCompletion)
 		{
 			Model aModel = null;
 			string sText = null;
@@ -40,7 +40,7 @@ namespace Galvira.Banking4
 			}
 			if (aModel == null)
 			{
-				new FormHost(parWindow).ShowAlert(Txt.Format("MainController_OpenFailed", aWalletInfo.FileName), sText, null);
+				new FormHost(aParentWindow).ShowAlert(Txt.Format("MainController_OpenFailed", aWalletInfo.FileName), sText, null);
 				aOnCompletion(null);
 				return;
 			}

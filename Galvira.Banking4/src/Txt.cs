@@ -156,10 +156,10 @@ namespace Galvira.Banking4
 					nIndex = nNext + sNext.Length;
 				}
 			}
-            string sString_ = sString.Substring(nIndex);
-            if (!fRemoveEmptyEntries || sString_.Length > 0)
+            string sRest = sString.Substring(nIndex);
+            if (!fRemoveEmptyEntries || sRest.Length > 0)
             {
-                listStrings.Add(sString_);
+                listStrings.Add(sRest);
             }
             return listStrings.ToArray();
 		}

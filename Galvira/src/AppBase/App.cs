@@ -17,7 +17,7 @@ namespace Galvira.AppBase
 
 		private static App g_aSingleton;
 
-		private Assembly m_vAssembly;
+		private Assembly m_aAssembly;
 		private AppArgs m_aArgs;
 		private AppSettings m_aSettings;
 
@@ -30,9 +30,9 @@ namespace Galvira.AppBase
 			get { return g_aSingleton; }
 		}
 
-		public static void SetAppSingleton(App aApp, Assembly vAssembly)
+		public static void SetAppSingleton(App aApp, Assembly aAssembly)
 		{
-			aApp.m_vAssembly = vAssembly;
+			aApp.m_aAssembly = aAssembly;
 			aApp.m_aArgs = new AppArgs(Environment.GetCommandLineArgs().Skip(1).ToArray());
 			aApp.m_aSettings = new AppSettings(Path.Combine(aApp.GetAppDataFolder(), "Settings.json"));
 			g_aSingleton = aApp;
@@ -44,7 +44,7 @@ namespace Galvira.AppBase
 
 		public string ProductName
 		{
-			get { return m_vAssembly.GetName().Name; }
+			get { return m_aAssembly.GetName().Name; }
 		}
 
 		public AppArgs Args

@@ -104,9 +104,9 @@ namespace Galvira.FinModel
 			m_sPassword = null;
 		}
 
-		private static int _Error(int nRC, string sText, params object[] vParams)
+		private static int _Error(int nRC, string sResName, params object[] vParams)
 		{
-			Console.Error.WriteLine(Txt.Format(sText, vParams));
+			Console.Error.WriteLine(Txt.Format(sResName, vParams));
 			return nRC;
 		}
 	}

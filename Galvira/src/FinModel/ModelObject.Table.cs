@@ -47,7 +47,7 @@ namespace Galvira.FinModel
 			m_aOwnerList?.RemoveItem(this);
 		}
 
-		/// <summary>Orders objects by their values of the column; objects without a value come first.</summary>
+		/// <summary>Orders objects by their values of the column; objects without a value come first, or last in descending order.</summary>
 		public static IComparer<T> CreateComparer<T>(string sTag, TableSortOrder nSortOrder) where T : ModelObject
 		{
 			int nSign = nSortOrder == TableSortOrder.Descending ? -1 : 1;

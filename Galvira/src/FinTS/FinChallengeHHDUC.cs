@@ -35,11 +35,11 @@ namespace Galvira.FinTS
 		//  Private Fields
 		//──────────────────────────────────────────────────────────────────────
 
-		private bool m_bVersion13;
+		private bool m_fVersion13;
 		private List<byte> m_vnControl = new List<byte>();
 		// Index 0 is the start code, 1..3 are DE1..DE3 as far as the challenge has them.
 		private List<string> m_vsElement = new List<string>();
-		private List<bool> m_vbAscii = new List<bool>();
+		private List<bool> m_vfAscii = new List<bool>();
 
 		#endregion
 		#region Constructors
@@ -65,15 +65,15 @@ namespace Galvira.FinTS
 			}
 			string sText = sChallenge.Trim();
 			FinChallengeHHDUC aChallenge = new FinChallengeHHDUC();
-			aChallenge.m_bVersion13 = sVersion != null && sVersion.Trim().StartsWith("1.3", StringComparison.Ordinal);
+			aChallenge.m_fVersion13 = sVersion != null && sVersion.Trim().StartsWith("1.3", StringComparison.Ordinal);
 			int nPos = 0;
-			int nLC = _ReadNumber(sText, ref nPos, aChallenge.m_bVersion13 ? 2 : 3, false);
+			int nLC = _ReadNumber(sText, ref nPos, aChallenge.m_fVersion13 ? 2 : 3, false);
 			if (nLC != sText.Length - nPos)
 			{
 				throw new FormatException("HHD challenge length LC " + nLC + " does not match " + (sText.Length - nPos) + " characters.");
 			}
 			int nLS = _ReadNumber(sText, ref nPos, 2, true);
-			if (!aChallenge.m_bVersion13 && (nLS & CONTROL_FLAG) != 0)
+			if (!aChallenge.m_fVersion13 && (nLS & CONTROL_FLAG) != 0)
 			{
 				int nControl;
 				do
@@ -109,7 +109,7 @@ namespace Galvira.FinTS
 			for (int nIndex = 0; nIndex < m_vsElement.Count; nIndex++)
 			{
 				byte[] vbData = _EncodeElement(nIndex);
-				int nLength = vbData.Length | (m_vbAscii[nIndex] ? ASCII_FLAG : 0);
+				int nLength = vbData.Length | (m_vfAscii[nIndex] ? ASCII_FLAG : 0);
 				if (nIndex == 0 && m_vnControl.Count > 0)
 				{
 					nLength |= CONTROL_FLAG;
@@ -153,11 +153,11 @@ namespace Galvira.FinTS
 		//  Private Methods
 		//──────────────────────────────────────────────────────────────────────
 
-		private static int _ReadNumber(string sText, ref int nPos, int nDigits, bool bHex)
+		private static int _ReadNumber(string sText, ref int nPos, int nDigits, bool fHex)
 		{
 			int nValue;
 			if (nPos + nDigits > sText.Length || !int.TryParse(sText.AsSpan(nPos, nDigits),
-				bHex ? NumberStyles.AllowHexSpecifier : NumberStyles.None, CultureInfo.InvariantCulture, out nValue))
+				fHex ? NumberStyles.AllowHexSpecifier : NumberStyles.None, CultureInfo.InvariantCulture, out nValue))
 			{
 				throw new FormatException("HHD challenge has no valid " + nDigits + "-digit number at position " + nPos + ".");
 			}
@@ -173,28 +173,28 @@ namespace Galvira.FinTS
 				throw new FormatException("HHD challenge element of " + nCount + " characters runs past the end.");
 			}
 			string sData = sText.Substring(nPos, nCount);
-			bool bAscii = (nLength & ASCII_FLAG) != 0;
+			bool fAscii = (nLength & ASCII_FLAG) != 0;
 			foreach (char cChar in sData)
 			{
 				if (cChar > '\u00FF')
 				{
 					throw new FormatException("HHD challenge element holds a character beyond Latin-1.");
 				}
-				bAscii |= cChar < '0' || cChar > '9';
+				fAscii |= cChar < '0' || cChar > '9';
 			}
-			if ((bAscii ? nCount : (nCount + 1) / 2) > LENGTH_MASK)
+			if ((fAscii ? nCount : (nCount + 1) / 2) > LENGTH_MASK)
 			{
 				throw new FormatException("HHD challenge element is too long.");
 			}
 			nPos += nCount;
 			m_vsElement.Add(sData);
-			m_vbAscii.Add(bAscii);
+			m_vfAscii.Add(fAscii);
 		}
 
 		private byte[] _EncodeElement(int nIndex)
 		{
 			string sData = m_vsElement[nIndex];
-			if (m_vbAscii[nIndex])
+			if (m_vfAscii[nIndex])
 			{
 				return Encoding.Latin1.GetBytes(sData);
 			}

@@ -175,7 +175,7 @@ namespace Galvira.Forms
 
 		public virtual NFloat GetComponentHeight() => GetControl()?.Frame.Height ?? 0;
 
-		/// <summary>Shows aValue in the control when the text is set by the program.</summary>
+		/// <summary>Shows sInputText in the control when the text is set by the program.</summary>
 		protected virtual void SetInput(string sInputText)
 		{
 		}

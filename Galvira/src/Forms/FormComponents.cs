@@ -173,7 +173,7 @@ namespace Galvira.Forms
 		{
 			NSSavePanel aPanel = NSSavePanel.SavePanel;
 			aPanel.NameFieldStringValue = _WithExtension(Text ?? string.Empty);
-			if (aPanel.RunModal() == 1)
+			if (aPanel.RunModal() == (nint)NSModalResponse.OK)
 			{
 				string sPath = _WithExtension(aPanel.Url.Path);
 				if (fnSave(sPath))

@@ -36,8 +36,7 @@ namespace Galvira.Forms
 		public bool ShowForm(FormPanelImpl aPanel, object aObject, FormMode nMode)
 		{
 			NSWindow aWindow = new NSWindow(new CGRect(0, 0, 480, 200), NSWindowStyle.Titled | NSWindowStyle.Closable, NSBackingStore.Buffered, false);
-			FormHost aInnerHost = new FormHost(aWindow);
-			aPanel.FormShow(aInnerHost, aObject, nMode);
+			aPanel.FormShow(new FormHost(aWindow), aObject, nMode);
 			aWindow.Title = aPanel.FormTitle ?? string.Empty;
 
 			bool fSheet = m_aParentWindow != null && (nMode == FormMode.Sheet || nMode == FormMode.Read);
