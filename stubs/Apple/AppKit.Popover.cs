@@ -1,6 +1,6 @@
 // Stand-in for Apple's AppKit and CoreFoundation (macOS only): popovers (shown in a window of their
 // own, which writes its line like other windows), the field editor of text fields and its key
-// commands, the workspace, the general pasteboard, simple drawing calls and the main dispatch queue.
+// commands, simple drawing calls and the main dispatch queue.
 using System;
 using CoreGraphics;
 using Foundation;

@@ -150,7 +150,7 @@ namespace AppKit
 			return new NSColor(Mix(RedComponent, aColor.RedComponent), Mix(GreenComponent, aColor.GreenComponent), Mix(BlueComponent, aColor.BlueComponent), Mix(AlphaComponent, aColor.AlphaComponent));
 		}
 
-		/// <summary>Makes this the current context's fill and stroke colour.</summary>
+		/// <summary>Makes this the current context's fill colour.</summary>
 		public void Set()
 		{
 			if (NSGraphicsContext.CurrentContext != null)

@@ -119,7 +119,7 @@ namespace AppKit
 
 		public CGRect ConvertRectFromScreen(CGRect tRect) => new CGRect(tRect.X - Frame.X, tRect.Y - Frame.Y, tRect.Width, tRect.Height);
 
-		/// <summary>Shows the window; the first time it is shown, its opening line is written.</summary>
+		/// <summary>Shows the window; when it was not shown, its opening line is written.</summary>
 		internal void Show(string sKind)
 		{
 			if (!IsVisible)

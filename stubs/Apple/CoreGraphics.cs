@@ -203,7 +203,7 @@ namespace CoreGraphics
 			});
 		}
 
-		void _Fill(CGRect tRect, Func<int, int, byte[]> aPixel)
+		void _Fill(CGRect tRect, Func<int, int, byte[]> fnPixel)
 		{
 			int nX0 = Math.Max(0, (int)tRect.X), nX1 = Math.Min(m_nWidth, (int)Math.Ceiling((double)tRect.Right));
 			int nY0 = Math.Max(0, (int)tRect.Y), nY1 = Math.Min(m_nHeight, (int)Math.Ceiling((double)tRect.Bottom));
@@ -211,7 +211,7 @@ namespace CoreGraphics
 			{
 				for (int x = nX0; x < nX1; x++)
 				{
-					aPixel(x, y).CopyTo(m_vbPixels, (y * m_nWidth + x) * 4);
+					fnPixel(x, y).CopyTo(m_vbPixels, (y * m_nWidth + x) * 4);
 				}
 			}
 		}

@@ -147,7 +147,7 @@ namespace Foundation
 		public double DoubleValue { get; }
 		public int Int32Value => (int)DoubleValue;
 
-		public static NSNumber FromNFloat(NFloat nValue) => new NSNumber((double)nValue);
+		public static NSNumber FromNFloat(NFloat nValue) => new NSNumber(nValue);
 
 		public override string ToString() => DoubleValue.ToString(System.Globalization.CultureInfo.InvariantCulture);
 	}
@@ -335,8 +335,8 @@ namespace Foundation
 			RunUntil(() => false, aLimit.Value);
 		}
 
-		/// <summary>Runs queued actions and due timers until fDone says so, Stop is called or the limit passes.</summary>
-		public void RunUntil(Func<bool> aDone, DateTime tLimit)
+		/// <summary>Runs queued actions and due timers until fnDone says so, Stop is called or the limit passes.</summary>
+		public void RunUntil(Func<bool> fnDone, DateTime tLimit)
 		{
 			int nStopCount = m_nStopCount;
 			while (true)
@@ -363,7 +363,7 @@ namespace Foundation
 						tNext = aTimer.FireDate;
 					}
 				}
-				if (aDone() || m_nStopCount != nStopCount || DateTime.UtcNow >= tLimit)
+				if (fnDone() || m_nStopCount != nStopCount || DateTime.UtcNow >= tLimit)
 				{
 					return;
 				}

@@ -10,9 +10,9 @@ using Xunit;
 
 namespace Galvira.Banking4.Tests
 {
-	public class FirstFilesTests
+	public class TextsColumnsAndViewsTests
 	{
-		public FirstFilesTests()
+		public TextsColumnsAndViewsTests()
 		{
 			Program.Init();
 		}
