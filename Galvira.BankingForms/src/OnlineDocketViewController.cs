@@ -45,7 +45,7 @@ namespace Galvira.BankingForms
 		internal OnlineDocketViewController(CGRect aFrame, string sCaption) : base()
 		{
 			View = new NSView(aFrame);
-			View.AutosizesSubviews = true;
+			View.AutoresizesSubviews = true;
 			View.AutoresizingMask = NSViewResizingMask.WidthSizable | NSViewResizingMask.HeightSizable;
 
 			// Document window label
@@ -69,7 +69,7 @@ namespace Galvira.BankingForms
 			}
 
 			m_aScrollingContainer = CreateScroller(new CGRect(0, TOOLBARHEIGHT, View.Frame.Width, View.Frame.Height-TOOLBARHEIGHT-fLabelHeight));
-			m_aScrollingContainer.AutosizesSubviews = true;
+			m_aScrollingContainer.AutoresizesSubviews = true;
 			m_aScrollingContainer.AutoresizingMask = NSViewResizingMask.WidthSizable | NSViewResizingMask.HeightSizable;
 
 			View.AddSubview(m_aScrollingContainer);
@@ -77,7 +77,7 @@ namespace Galvira.BankingForms
 			nfloat fColumnWidth = View.Frame.Width - 2 * m_aScrollingContainer.VerticalLineScroll;
 
 			m_aTableView = new NSTableView();
-			m_aTableView.AutosizesSubviews = true;
+			m_aTableView.AutoresizesSubviews = true;
 			m_aTableView.AutoresizingMask = NSViewResizingMask.WidthSizable | NSViewResizingMask.HeightSizable;
 
 			NSTableColumn aColumn = new NSTableColumn("Column1");

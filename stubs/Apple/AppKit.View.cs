@@ -396,12 +396,6 @@ namespace AppKit
 
 		public NSViewResizingMask AutoresizingMask { get; set; }
 		public bool AutoresizesSubviews { get; set; } = true;
-
-		public bool AutosizesSubviews
-		{
-			get => AutoresizesSubviews;
-			set => AutoresizesSubviews = value;
-		}
 		public virtual bool IsFlipped => false;
 
 		/// <summary>Applies each subview's autoresizing mask to the change of this view's size.</summary>
