@@ -197,7 +197,7 @@ namespace Galvira.BankingForms
 
             // Queued onto the main queue, so the popover is shown after the current edit event has
             // finished.
-            _ = DispatchQueue.MainQueue.DispatchAsync(
+            DispatchQueue.MainQueue.DispatchAsync(
                 new Action(() =>
                 {
                     UpdatePopover(vFilteredPayees);
@@ -318,7 +318,7 @@ namespace Galvira.BankingForms
 
             if (textView.RespondsToSelector(commandSelector) && (NSApplication.SharedApplication.ModalWindow == null || NSApplication.SharedApplication.ModalWindow != textView.Window))
             {
-                _ = textView.PerformSelector(commandSelector, null, -1);
+                textView.PerformSelector(commandSelector, null, -1);
                 fHandled = true;
             }
 

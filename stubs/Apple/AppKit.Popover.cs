@@ -120,22 +120,20 @@ namespace AppKit
 		public bool RespondsToSelector(Selector aSelector) => aSelector.Name is "insertNewline:" or "moveUp:" or "moveDown:";
 
 		/// <summary>Return ends the editing and sends the field's action; up and down move the caret to the start or end.</summary>
-		public bool PerformSelector(Selector aSelector, NSObject aArgument, double nDelay)
+		public void PerformSelector(Selector aSelector, NSObject aArgument, double nDelay)
 		{
 			switch (aSelector.Name)
 			{
 				case "insertNewline:":
 					m_aField.EndEditing();
 					m_aField.PerformClick(this);
-					return true;
+					break;
 				case "moveUp:":
 					SelectedRange = new NSRange(0, 0);
-					return true;
+					break;
 				case "moveDown:":
 					SelectedRange = new NSRange(Value.Length, 0);
-					return true;
-				default:
-					return false;
+					break;
 			}
 		}
 	}
@@ -162,11 +160,10 @@ namespace CoreFoundation
 	{
 		public static DispatchQueue MainQueue { get; } = new DispatchQueue();
 
-		/// <summary>Queues the action and returns this queue.</summary>
-		public DispatchQueue DispatchAsync(Action aAction)
+		/// <summary>Queues the action.</summary>
+		public void DispatchAsync(Action aAction)
 		{
 			NSRunLoop.Main.Enqueue(aAction);
-			return this;
 		}
 	}
 }
