@@ -104,9 +104,9 @@ public class PaymentHeaderView : NSView
 
         var aLayoutManager = new NSLayoutManager();
         // Line heights are cut to int, so the layout uses whole points.
-        g_nAmountHeight = (int) aLayoutManager.GetDefaultLineHeight(g_aAmountFont);
-        g_nInfoHeight = (int) aLayoutManager.GetDefaultLineHeight(g_aInfoFont);
-        g_nNormalHeight = (int) aLayoutManager.GetDefaultLineHeight(g_aNormalFont);
+        g_nAmountHeight = (int) aLayoutManager.DefaultLineHeightForFont(g_aAmountFont);
+        g_nInfoHeight = (int) aLayoutManager.DefaultLineHeightForFont(g_aInfoFont);
+        g_nNormalHeight = (int) aLayoutManager.DefaultLineHeightForFont(g_aNormalFont);
 
         // The date row in the info font, then the amount row.
         g_nHeightCard = c_nMARGIN + c_nMARGIN + g_nInfoHeight + g_nAmountHeight + c_nSMALLPADDING;

@@ -74,7 +74,7 @@ namespace AppKit
 	/// The stand-in's plain text rule in place of a font engine: a line is ceil(1.2 x point size)
 	/// high and a character half the point size wide; wrapping breaks at spaces.
 	/// </summary>
-	public static class NSStringMetrics
+	internal static class NSStringMetrics
 	{
 		public static NFloat LineHeight(NSFont aFont) => (NFloat)Math.Ceiling((double)aFont.PointSize * 1.2);
 		public static NFloat CharWidth(NSFont aFont) => aFont.PointSize / 2;
@@ -114,7 +114,7 @@ namespace AppKit
 
 	public class NSLayoutManager : NSObject
 	{
-		public NFloat GetDefaultLineHeight(NSFont aFont) => NSStringMetrics.LineHeight(aFont);
+		public NFloat DefaultLineHeightForFont(NSFont aFont) => NSStringMetrics.LineHeight(aFont);
 
 		public NSTextContainer[] TextContainers { get; } = new[] { new NSTextContainer() };
 	}

@@ -140,7 +140,7 @@ namespace Galvira.Banking4.Tests
 			aHeader.TextLines = new[] { "Invoice 17", "March" };
 
 			Assert.Equal(new[] { "-1,234.50 EUR", "Sunday, March 1, 2026", "Jane Doe", "Invoice 17\nMarch" }, vFields.Where(aField => !aField.Hidden).Select(aField => aField.StringValue));
-			Assert.True(aHeader.FormComponentView.Frame.Height > nHeight + 2 * NSStringMetrics.LineHeight(vFields[2].Font));
+			Assert.True(aHeader.FormComponentView.Frame.Height > nHeight + 2 * new NSLayoutManager().DefaultLineHeightForFont(vFields[2].Font));
 			Assert.Equal(AppThemeImpl.Singleton.ShinyColorTextMinusAmount, vFields[0].TextColor);
 			aHeader.Value = 0;
 			Assert.Equal("0.00 EUR", vFields[0].StringValue);

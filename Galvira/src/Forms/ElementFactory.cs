@@ -73,7 +73,7 @@ namespace Galvira.Forms
 		{
 			NSButton aButton = new NSButton();
 			aButton.Title = sTitle ?? string.Empty;
-			CGSize tSize = NSStringMetrics.Measure(aButton.Title, aButton.Font, 0);
+			CGSize tSize = aButton.SizeThatFits(CGSize.Empty);
 			aButton.Frame = new CGRect(0, 0, NFloat.Max(80, tSize.Width + 24), 32);
 			return aButton;
 		}

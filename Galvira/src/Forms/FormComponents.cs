@@ -79,7 +79,7 @@ namespace Galvira.Forms
 
 		public override NFloat GetComponentHeight()
 		{
-			return MinMultipleLines > 0 ? NSStringMetrics.LineHeight(m_aTextField.Font) * MinMultipleLines + 4 : m_aTextField.Frame.Height;
+			return MinMultipleLines > 0 ? new NSLayoutManager().DefaultLineHeightForFont(m_aTextField.Font) * MinMultipleLines + 4 : m_aTextField.Frame.Height;
 		}
 
 		protected override void OnEnabledChanged(EventArgs e)

@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using AppKit;
+using Foundation;
 
 namespace Galvira.Forms.Elements
 {
@@ -25,7 +26,8 @@ namespace Galvira.Forms.Elements
 		/// </summary>
 		public static NFloat HeightOfText(string sText, NFloat nWidth, NSFont aFont)
 		{
-			return NSStringMetrics.Measure(sText, aFont ?? NSFont.SystemFontOfSize(NSFont.SystemFontSize), nWidth).Height;
+			NSDictionary aAttributes = NSDictionary.FromObjectsAndKeys(new NSObject[] { aFont ?? NSFont.SystemFontOfSize(NSFont.SystemFontSize) }, new NSObject[] { NSStringAttributeKey.Font });
+			return new NSString(sText ?? string.Empty).BoundingRectWithSize(new CoreGraphics.CGSize(nWidth, 0), NSStringDrawingOptions.UsesLineFragmentOrigin, aAttributes).Height;
 		}
 	}
 }
